@@ -1,0 +1,45 @@
+using System;
+using Android.Widget;
+
+
+namespace JalmeTra.BigBang.Droid.Views
+{
+    /// <summary>
+    /// The binder owns the adapter. Dispose disposes it and then detaches it from the grid.
+    /// </summary>
+    public class GridViewBinder : IDisposable
+    {
+        private GridView _gridView;
+        private IListAdapter _adapter;
+
+        public GridViewBinder(GridView listView, IListAdapter adapter)
+        {
+            this._gridView = listView;
+            this._gridView.Adapter = this._adapter = adapter;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool disposing)
+        {
+            if (!disposing)
+            {
+                return;
+            }
+
+            if (this._adapter != null)
+            {
+                this._adapter.Dispose ();
+            }
+
+			if (this._gridView != null)
+			{
+				this._gridView.Adapter = null;				
+			}
+        }
+    }
+}

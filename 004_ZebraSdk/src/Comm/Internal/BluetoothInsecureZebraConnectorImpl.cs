@@ -1,0 +1,45 @@
+namespace Zebra.Sdk.Comm.Internal
+{
+    using System.IO;
+    using Android.Bluetooth;
+    using Java.Util;
+    using Zebra.Sdk.Comm;
+
+    /// <summary>Opens an insecure Bluetooth socket to a printer channel.</summary>
+    class BluetoothInsecureZebraConnectorImpl: ZebraConnector
+    {
+        private readonly string macAddress;
+
+        /// <summary>
+        /// Default is the printing channel; only Status switches to the status UUID.
+        /// </summary>
+        private readonly string channelId = BluetoothUuids.PRINTING_CHANNEL_ID;
+
+        public BluetoothInsecureZebraConnectorImpl(string macAddress, ConnectionChannel channel)
+        {
+            this.macAddress = macAddress;
+            if (channel == ConnectionChannel.Status)
+            {
+                this.channelId = BluetoothUuids.STATUS_CHANNEL_ID;
+            }
+        }
+
+        public ZebraSocket Open()
+        {
+            try
+            {
+                // Insecure RFCOMM: connects without authentication or encryption.
+                BluetoothSocket sock = BluetoothAdapter.DefaultAdapter.GetRemoteDevice(macAddress).CreateInsecureRfcommSocketToServiceRecord(UUID.FromString(channelId));
+                ZebraBluetoothSocket rfcomm = new ZebraBluetoothSocket(sock);
+                rfcomm.Connect();
+                return rfcomm;
+            }
+            catch (IOException e)
+            {
+                // Only System.IO.IOException is caught here; Java.IO.IOException from Connect is
+                // not.
+                throw new ConnectionException(e.Message, e);
+            }
+        }
+    }
+}
