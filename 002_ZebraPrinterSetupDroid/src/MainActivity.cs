@@ -154,6 +154,7 @@ namespace Zebra.PrinterSetup.Droid
             {
                 RegisterReceiver(_usbPermissionReceiver, new IntentFilter("com.zebra.printersetup.USB_PERMISSION"));
             }
+            RegisterReceiver(new UsbDeviceAttachedReceiver(this), new IntentFilter(UsbManager.ActionUsbDeviceAttached));
 
             // Change the back to default theme
             SetTheme(Resource.Style.AppTheme);

@@ -7,6 +7,9 @@ namespace Zebra.PrinterSetup.Droid {
 		
 		public partial class Style {
 			
+			// aapt resource value: 0x7f110000
+			public const int AppTheme = 2131820544;
+			
 			static Style() {
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 			}

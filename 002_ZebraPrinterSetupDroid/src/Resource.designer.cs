@@ -3,10 +3,15 @@
 namespace Zebra.PrinterSetup.Droid {
 	
 	
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]
 	public partial class Resource {
-		static Resource() {
-			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+		
+		public partial class Layout {
+			
+			// aapt resource value: 0x7f0b0000
+			public const int Tabbar = 2131427328;
+			
+			// aapt resource value: 0x7f0b0001
+			public const int Toolbar = 2131427329;
 		}
 	}
 }

@@ -12,11 +12,11 @@ namespace Zebra.PrinterSetup.Droid.Extensions
             if (discoveredPrinter is DiscoveredPrinterBluetooth)
                 return ConnectionType.Bluetooth;
             if (discoveredPrinter is DiscoveredPrinterUsb)
-                return ConnectionType.Usb;
+                return ConnectionType.USB;
             if (discoveredPrinter is DiscoveredPrinterNetwork)
-                return ConnectionType.Tcp;
+                return ConnectionType.TCP;
             if (discoveredPrinter is DiscoveredPrinterBluetoothLe)
-                return ConnectionType.BluetoothLe;
+                return ConnectionType.BluetoothLE;
 
             // Any other discovered printer type maps to Unknown instead of throwing.
             return ConnectionType.Unknown;

@@ -237,8 +237,8 @@ public class AndroidConnectionDecorator : IConnectionDecorator, ConnectionWithWr
             this.SleepWithCatch(Durations.SoftOpenCloseBufferDuration);
             WaitUntilReadyToOpen();
 
-            DebugWrite("CloseImmediately - aborting closer thread");
-            CloserThread?.Abort();
+            DebugWrite("CloseImmediately - cancelling the deferred close");
+            NeedToCloseLater = false;
             CloserThread = null;
 
             CloseUnderlyingConnection();

@@ -114,7 +114,7 @@ namespace Zebra.Sdk.Comm
 			// returns at once.
 			if (Connected)
 			{
-				ZebraSleeper.Sleep(5000);
+				Sleeper.Sleep(5000);
 			}
 			FriendlyName = "";
 			base.Close();

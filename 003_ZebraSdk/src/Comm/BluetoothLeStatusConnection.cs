@@ -109,7 +109,7 @@ namespace Zebra.Sdk.Comm
 			// returns at once.
 			if (this.Connected)
 			{
-				ZebraSleeper.Sleep(5000);
+				Sleeper.Sleep(5000);
 			}
 			FriendlyName = "";
 			base.Close();

@@ -16,6 +16,11 @@ namespace Zebra.Sdk.Comm
 		{
 		}
 
+		static ConnectionBuilder()
+		{
+			InitializeClasses();
+		}
+
 		/// <summary>
 		/// Add the many connection classes to the builder.
 		/// </summary>

@@ -28,7 +28,7 @@ namespace Zebra.Sdk.Comm.Internal
                 bleSocket.Connect();
 
                 // Android will throw a 133 error (and the connection), with no callback to my knowledge, if you open and close a BLE connection "too quickly"
-                ZebraSleeper.Sleep(1000);
+                Sleeper.Sleep(1000);
 
                 return bleSocket;
             }

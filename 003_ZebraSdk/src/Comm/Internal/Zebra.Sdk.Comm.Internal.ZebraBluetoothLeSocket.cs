@@ -83,7 +83,7 @@ namespace Zebra.Sdk.Comm.Internal {
                             // arrives, writing goes ahead with whatever Mtu connectionData already
                             // holds.
                             while (connectionData.WaitingForMtuToChange && t-- > 0) {
-                                ZebraSleeper.Sleep(100);
+                                Sleeper.Sleep(100);
                             }
                         }
 
@@ -121,7 +121,7 @@ namespace Zebra.Sdk.Comm.Internal {
                             // finished. If it does not arrive within
                             // DEFAULT_WRITE_TIMEOUT_INTERVAL, the write fails with an IOException.
                             while (!channelWriteFinished[socket.PARSER_DATA_TO_PRINTER_CHAR_UUID]) {
-                                ZebraSleeper.Sleep(1);
+                                Sleeper.Sleep(1);
 
                                 if (JavaSystem.CurrentTimeMillis() >= start + DEFAULT_WRITE_TIMEOUT_INTERVAL) {
                                     throw new System.IO.IOException("Bluetooth LE Write timed out");
@@ -329,7 +329,7 @@ namespace Zebra.Sdk.Comm.Internal {
                         // that writing to it does not run into a pairing that is still in
                         // progress. The wait stops early if Close has begun.
                         while (gatt.Device.BondState == Bond.Bonding) {
-                            ZebraSleeper.Sleep(10);
+                            Sleeper.Sleep(10);
 
                             if (socket.connectionIsClosing) {
                                 return;
@@ -346,7 +346,7 @@ namespace Zebra.Sdk.Comm.Internal {
                         if (!socket.firstWriteSuccessful) {
                             if (gatt.Device.BondState == Bond.Bonding) {
                                 do {
-                                    ZebraSleeper.Sleep(10);
+                                    Sleeper.Sleep(10);
 
                                     if (socket.connectionIsClosing) {
                                         return;
@@ -439,7 +439,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     if (bondState == (int)Bond.Bonded) {
                         // This pause comes before the descriptor retry once the Bonded state is
                         // seen.
-                        ZebraSleeper.Sleep(1000);
+                        Sleeper.Sleep(1000);
                         
                         BluetoothLeDeviceConnectionData connectionData = BluetoothLeDeviceCollection.FindConnectionData(socket.macAddress);
 
@@ -588,7 +588,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     // DEFAULT_CONNECTION_TIMEOUT_INTERVAL, or on the first status-133 error, which
                     // returns without throwing.
                     while (this.sendDataCharacteristic == null) {
-                        ZebraSleeper.Sleep(1);
+                        Sleeper.Sleep(1);
 
                         if (this.gattSuccess == false) {
                             throw new System.IO.IOException("Bluetooth LE Gatt failed to Connect");
@@ -613,7 +613,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     // succeeds. That success may depend on the user entering a passkey to finish
                     // bonding.
                     while (connectionData.Paired == false) {
-                        ZebraSleeper.Sleep(1);
+                        Sleeper.Sleep(1);
 
                         if (this.gattSuccess == false) {
                             throw new System.IO.IOException("Bluetooth LE Gatt failed to Connect");
@@ -666,7 +666,7 @@ namespace Zebra.Sdk.Comm.Internal {
                                 this.RemoveConnectionData();
                             }
 
-                            ZebraSleeper.Sleep(10);
+                            Sleeper.Sleep(10);
                         }
                     }
                 }

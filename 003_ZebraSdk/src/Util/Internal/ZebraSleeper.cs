@@ -7,19 +7,19 @@ namespace Zebra.Sdk.Util.Internal
     /// Sleeping goes through a protected virtual method on a single instance, so a subclass can
     /// replace the real delay.
     /// </summary>
-    internal class ZebraSleeper
+    internal class Sleeper
     {
-        private static ZebraSleeper? sleeper;
+        private static Sleeper? sleeper;
 
-        protected ZebraSleeper()
+        protected Sleeper()
         {
         }
 
-        private static ZebraSleeper? GetInstance()
+        private static Sleeper? GetInstance()
         {
             if (sleeper == null)
             {
-                sleeper = new ZebraSleeper();
+                sleeper = new Sleeper();
             }
             return sleeper;
         }

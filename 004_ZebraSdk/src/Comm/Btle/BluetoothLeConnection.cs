@@ -67,7 +67,7 @@ namespace Zebra.Sdk.Comm.Btle
         /// <param name="timeToWaitForMoreData">The amount of time to wait (in milliseconds) for more data to be received, after some bytes have already been received.</param>
         /// <param name="context">The android context from the app to connect the GATT client to the GATT server for this BLE printer.</param>
         public BluetoothLeConnection(String macAddress, int maxTimeoutForRead, int timeToWaitForMoreData, Context context)
-        : this(new BluetoothLeZebraConnectorImpl(Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(macAddress), context), Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(macAddress), maxTimeoutForRead, timeToWaitForMoreData, context)
+        : this(new Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl(Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(macAddress), context), Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(macAddress), maxTimeoutForRead, timeToWaitForMoreData, context)
         {
         }
         internal BluetoothLeConnection(ZebraConnector zebraConnector, String macAddress, int maxTimeoutForRead, int timeToWaitForMoreData, Context context)
@@ -113,7 +113,7 @@ namespace Zebra.Sdk.Comm.Btle
             }
             String mc = Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(matches[2]);
             this.context = context;
-            this.zebraConnector = new BluetoothLeZebraConnectorImpl(mc, this.context);
+            this.zebraConnector = new Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl(mc, this.context);
             MACAddress = mc;
             maxTimeoutForRead = ConnectionA.DEFAULT_MAX_TIMEOUT_FOR_READ;
             timeToWaitForMoreData = ConnectionA.DEFAULT_TIME_TO_WAIT_FOR_MORE_DATA;
@@ -163,7 +163,7 @@ namespace Zebra.Sdk.Comm.Btle
         }
         public override ConnectionReestablisher GetConnectionReestablisher(long thresholdTime)
         {
-            return new BluetoothLeConnectionReestablisher(this, thresholdTime);
+            return new Zebra.Sdk.Comm.Btle.Internal.BluetoothLeConnectionReestablisher(this, thresholdTime);
         }
         
         /// <summary>Gets or sets the Android context to use when connecting to get a BluetoothLe connection, e.g. when doing a GATT client connect in the BluetoothLeOpen.</summary>
@@ -179,7 +179,7 @@ namespace Zebra.Sdk.Comm.Btle
                 // the GATT connect.
                 if (this.zebraConnector != null)
                 {
-                    ((BluetoothLeZebraConnectorImpl)this.zebraConnector).Context = value;
+                    ((Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl)this.zebraConnector).Context = value;
                 }
                 context = value;
             }

@@ -10,14 +10,14 @@ namespace Zebra.Sdk.Comm.Internal
         private readonly string macAddress;
 
         /// <summary>
-        /// Default is the printing channel; only Status switches to the status UUID.
+        /// Default is the printing channel; only SINGLE_CHANNEL_STATUS switches to the status UUID.
         /// </summary>
         private readonly string channelId = BluetoothUuids.PRINTING_CHANNEL_ID;
 
         public BluetoothZebraConnectorImpl(string macAddress, ConnectionChannel channel)
         {
             this.macAddress = macAddress;
-            if (channel == ConnectionChannel.Status)
+            if (channel == ConnectionChannel.SINGLE_CHANNEL_STATUS)
             {
                 this.channelId = BluetoothUuids.STATUS_CHANNEL_ID;
             }

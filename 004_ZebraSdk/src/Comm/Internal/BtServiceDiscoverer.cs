@@ -73,11 +73,11 @@ namespace Zebra.Sdk.Comm.Internal
             // constants.
             if (parcelable.ToString().ToUpper().Equals(BluetoothUuids.STATUS_CHANNEL_ID))
             {
-                return ConnectionChannel.Status;
+                return ConnectionChannel.SINGLE_CHANNEL_STATUS;
             }
             else if (parcelable.ToString().ToUpper().Equals(BluetoothUuids.PRINTING_CHANNEL_ID))
             {
-                return ConnectionChannel.Printing;
+                return ConnectionChannel.MULTI_CHANNEL_PRINTER;
             }
 
             return null;

@@ -23,8 +23,8 @@ namespace Zebra.Sdk.Graphics.Internal
             int curBit = 0;
             AndroidBitmap bitmap = AndroidBitmap.CreateBitmap(width, height, AndroidBitmapConfig.Argb8888);
 
-            // Bits run on across rows without per-row padding. A width of 10 consumes 10 bits per
-            // row, not 2 bytes.
+            // Each row starts on a whole byte, as the dithered raster pads it. A width of 10
+            // consumes 2 bytes per row.
             byte curByte = (byte)grfData.ReadByte();
             for (int i = 0; i < height; i++)
             {
@@ -41,6 +41,7 @@ namespace Zebra.Sdk.Graphics.Internal
                     }
                     bitmap.SetPixel(j, i, b ? AndroidColor.Black : AndroidColor.White);
                 }
+                if (curBit != 0) { curBit = 0; curByte = (byte)grfData.ReadByte(); }
             }
 
             return bitmap;

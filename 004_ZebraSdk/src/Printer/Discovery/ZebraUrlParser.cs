@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Zebra.PrinterSetup.Droid
+namespace Zebra.Sdk.Printer.Discovery
 {
     public class ZebraUrlParser
     {

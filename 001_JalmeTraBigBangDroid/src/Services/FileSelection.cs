@@ -1,0 +1,8 @@
+using JalmeTra.BigBang.Interfaces;
+
+namespace JalmeTra.BigBang.Droid.Services
+{
+    public class FileSelection : IFileSelection
+    {
+    }
+}

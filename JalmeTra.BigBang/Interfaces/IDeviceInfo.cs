@@ -1,0 +1,5 @@
+namespace JalmeTra.BigBang.Interfaces;
+
+public interface IDeviceInfo
+{
+}

@@ -1,0 +1,8 @@
+namespace Zebra.PrinterSetup.Interfaces;
+
+public interface IDeviceConnectivity
+{
+    bool IsConnectedToBluetooth();
+    bool IsConnectedToUsb();
+    bool IsConnectedToWifi();
+}

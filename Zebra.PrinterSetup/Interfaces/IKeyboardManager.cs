@@ -1,0 +1,6 @@
+namespace Zebra.PrinterSetup.Interfaces;
+
+public interface IKeyboardManager
+{
+    void DismissKeyboard();
+}

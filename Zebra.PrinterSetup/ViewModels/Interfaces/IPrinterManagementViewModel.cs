@@ -1,0 +1,6 @@
+namespace Zebra.PrinterSetup.ViewModels.Interfaces;
+
+public interface IPrinterManagementViewModel
+{
+    DiscoveredPrinterInfoViewModel CurrentPrinterInfo { get; }
+}

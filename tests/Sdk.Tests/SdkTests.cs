@@ -1,0 +1,235 @@
+using System.Text;
+using Android.App;
+using Android.Content;
+using Android.Hardware.Usb;
+using Android.Scene;
+using Stubs.Printer;
+using Xunit;
+using Zebra.Sdk.Comm;
+using Zebra.Sdk.Printer;
+using Zebra.Sdk.Printer.Discovery;
+using BtleConnection = Zebra.Sdk.Comm.Btle.BluetoothLeConnection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sdk.Tests;
+
+/// <summary>The SDK against the printer stand-in, reached over the phone stand-in's Bluetooth, LE, USB and loopback.</summary>
+public sealed class SdkTests : IDisposable
+{
+    const string Mac = "AC:3F:A4:1B:2C:5D";
+    const string UsbName = "/dev/bus/usb/001/002";
+    static readonly byte[] GetSerial = Encoding.UTF8.GetBytes("! U1 getvar \"device.unique_id\"\r\n");
+
+    readonly PrinterDevice printer = new();
+    readonly string serial = "SN" + Random.Shared.Next(100000, 999999);
+    readonly Context context = Application.Context;
+
+    public SdkTests()
+    {
+        printer.Settings["device.unique_id"] = serial;
+        Phone.Bluetooth.Add(Mac, "Label printer", printer.PrintingPort, printer.StatusPort);
+        NetworkDiscoverer.DiscoveryAddress = "127.0.0.1";
+        NetworkDiscoverer.DiscoveryPort = printer.DiscoveryPort;
+    }
+
+    public void Dispose()
+    {
+        Phone.Usb.Unplug(UsbName);
+        Phone.Bluetooth.Remove(Mac);
+        printer.Dispose();
+    }
+
+    /// <summary>Opens c, asks for the serial number and closes; the answer as the printer sent it.</summary>
+    static string AskSerial(Connection c)
+    {
+        c.Open();
+        try
+        {
+            return Encoding.UTF8.GetString(c.SendAndWaitForResponse(GetSerial, 5000, 300, null));
+        }
+        finally
+        {
+            c.Close();
+        }
+    }
+
+    string Quoted => "\"" + serial + "\"";
+
+    UsbDevice PlugUsbPrinter()
+    {
+        var device = Phone.Usb.Plug(UsbName, 0x0120, "MFG:Label maker;CMD:ZPL;MDL:LP4;", printer.PrintingPort);
+        UsbManager().RequestPermission(device, PendingIntent.GetBroadcast(context, 0, new Intent("test.USB_PERMISSION"), PendingIntentFlags.Mutable));
+        Phone.Answer("Allow");
+        return device;
+    }
+
+    UsbManager UsbManager() => (UsbManager)context.GetSystemService(Context.UsbService);
+
+    [Fact]
+    public void K1_BluetoothConnections_ReadThePrintersSerial()
+    {
+        var multi = new MultichannelBluetoothConnection(Mac);
+        ((BluetoothConnection)multi.PrintingChannel).TimeToWaitBeforeClose = 0;
+        var connections = new Connection[]
+        {
+            new BluetoothConnection(Mac) { TimeToWaitBeforeClose = 0 },
+            new BluetoothConnectionInsecure(Mac) { TimeToWaitBeforeClose = 0 },
+            new BluetoothStatusConnection(Mac),
+            multi,
+        };
+        foreach (var c in connections)
+        {
+            Assert.Equal(Quoted, AskSerial(c));
+        }
+        multi.Open();
+        Assert.Equal(Quoted, Encoding.UTF8.GetString(multi.StatusChannel.SendAndWaitForResponse(GetSerial, 5000, 300, null)));
+        multi.Close();
+        Assert.False(multi.Connected);
+    }
+
+    [Fact]
+    public void K1_BadMacAddress_FailsToOpenWithConnectionException()
+    {
+        Assert.Throws<ConnectionException>(() => new BluetoothConnection("AC:3F:A4:1B:2C").Open());
+    }
+
+    [Fact]
+    public void K2_LeConnections_ReadThePrintersSerial()
+    {
+        foreach (var c in new Connection[] { new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context), new BtleConnection(Mac, context) })
+        {
+            Assert.Equal(Quoted, AskSerial(c));
+        }
+    }
+
+    [Fact]
+    public void K3_UsbConnection_ReadsTheSerialAtCreation_AndTalksToThePrinter()
+    {
+        var connection = new UsbConnection(UsbManager(), PlugUsbPrinter());
+
+        Assert.Equal(serial, connection.SerialNumber);
+        Assert.Equal(Quoted, AskSerial(connection));
+    }
+
+    [Fact]
+    public void K4_ConnectionBuilder_BuildsEachDescribedConnection()
+    {
+        var built = new[]
+        {
+            ConnectionBuilder.Build("TCP:127.0.0.1:" + printer.PrintingPort),
+            ConnectionBuilder.Build("TCP_STATUS:127.0.0.1:" + printer.StatusPort),
+            ConnectionBuilder.Build($"TCP_MULTI:127.0.0.1:{printer.PrintingPort}:{printer.StatusPort}"),
+            ConnectionBuilder.Build("BT:" + Mac),
+        };
+        Assert.Equal(new[] { typeof(TcpConnection), typeof(TcpStatusConnection), typeof(MultichannelTcpConnection), typeof(BluetoothConnectionInsecure) },
+            built.Select(c => c.GetType()));
+        ((BluetoothConnection)built[3]).TimeToWaitBeforeClose = 0;
+        foreach (var c in built)
+        {
+            Assert.Equal(Quoted, AskSerial(c));
+        }
+    }
+
+    [Fact]
+    public void K4_DescriptionNoConnectionUnderstands_Fails()
+    {
+        Assert.Throws<ConnectionException>(() => ConnectionBuilder.Build("USB:printer:one"));
+    }
+
+    sealed class Handler : DiscoveryHandler
+    {
+        public readonly List<DiscoveredPrinter> Found = new();
+        public readonly TaskCompletionSource<string> Done = new();
+        public void FoundPrinter(DiscoveredPrinter printer) { lock (Found) Found.Add(printer); }
+        public void DiscoveryFinished() => Done.TrySetResult("finished");
+        public void DiscoveryError(string message) => Done.TrySetResult("error: " + message);
+    }
+
+    static List<DiscoveredPrinter> Discover(Action<DiscoveryHandler> start)
+    {
+        var handler = new Handler();
+        start(handler);
+        Assert.True(handler.Done.Task.Wait(10000));
+        Assert.Equal("finished", handler.Done.Task.Result);
+        return handler.Found;
+    }
+
+    sealed class Services : ServiceDiscoveryHandler
+    {
+        public readonly List<ConnectionChannel> Found = new();
+        public readonly ManualResetEventSlim Done = new();
+        public void FoundService(ConnectionChannel channel) => Found.Add(channel);
+        public void DiscoveryFinished() => Done.Set();
+    }
+
+    [Fact]
+    public void K5_Discoverers_FindTheStandInPrinter()
+    {
+        var device = PlugUsbPrinter();
+        Assert.Equal(UsbName, Assert.IsType<DiscoveredPrinterUsb>(Discover(h => UsbDiscoverer.FindPrinters(context, h)).Single()).Address);
+
+        Assert.Equal(Mac, Assert.IsType<DiscoveredPrinterBluetooth>(Discover(h => BluetoothDiscoverer.FindPrinters(context, h)).Single()).Address);
+        var services = new Services();
+        BluetoothDiscoverer.FindServices(context, Mac, services);
+        Assert.True(services.Done.Wait(10000));
+        Assert.Equal(new[] { ConnectionChannel.MULTI_CHANNEL_PRINTER, ConnectionChannel.SINGLE_CHANNEL_STATUS }, services.Found.Order());
+
+        BluetoothLeDiscoverer.SetDiscoveryTimeoutInterval(500);
+        Assert.Equal(Mac, Assert.IsType<DiscoveredPrinterBluetoothLe>(Discover(h => BluetoothLeDiscoverer.FindPrinters(context, h)).Single()).Address);
+
+        var network = Assert.IsType<DiscoveredPrinterNetwork>(Discover(NetworkDiscoverer.FindPrinters).Single());
+        Assert.Equal(serial, network.DiscoveryDataMap["SERIAL_NUMBER"]);
+        Assert.Equal(Quoted, AskSerial(network.GetConnection()));
+
+        var url = "http://labelprinter.example/apps/r/nfc?mB=AC3FA41B2C5D&mW=001122334456&mE=000000000000";
+        Assert.Equal(new[] { typeof(DiscoveredPrinterBluetooth), typeof(DiscoveredPrinterNetwork) },
+            Discover(h => UrlPrinterDiscoverer.FindPrinters(url, h, context)).Select(p => p.GetType()));
+    }
+
+    [Fact]
+    public async Task K5_NetworkDiscoveryToABadAddress_ReportsAnError()
+    {
+        NetworkDiscoverer.DiscoveryAddress = "no address";
+        var handler = new Handler();
+        NetworkDiscoverer.FindPrinters(handler);
+        Assert.StartsWith("error: ", await handler.Done.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        NetworkDiscoverer.DiscoveryAddress = "127.0.0.1";
+    }
+
+    sealed class Reconnected : PrinterReconnectionHandler
+    {
+        public ZebraPrinterLinkOs Printer;
+        public string Firmware;
+        public void PrinterOnline(ZebraPrinterLinkOs printer, string firmwareVersion) => (Printer, Firmware) = (printer, firmwareVersion);
+    }
+
+    [Fact]
+    public async Task K6_Reestablishers_ReportThePrinterBackOnlineWithItsFirmware()
+    {
+        printer.Settings["appl.name"] = "V7.7.7";
+        var usb = new UsbConnection(UsbManager(), PlugUsbPrinter());
+        var connections = new Connection[] { new BluetoothConnection(Mac), new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context), new BtleConnection(Mac, context), usb };
+        foreach (var c in connections)
+        {
+            printer.Online = false;
+            if (c == usb) Phone.Usb.Unplug(UsbName);
+            var reconnected = new Reconnected();
+            var waiting = Task.Run(() => c.GetConnectionReestablisher(60000).ReestablishConnection(reconnected));
+            await Task.Delay(1000);
+            printer.Online = true;
+            if (c == usb) PlugUsbPrinter();
+            await waiting.WaitAsync(TimeSpan.FromSeconds(45));
+            Assert.Equal("V7.7.7", reconnected.Firmware);
+            reconnected.Printer.Connection.Close();
+        }
+    }
+
+    [Fact]
+    public void K6_PrinterThatStopsAnswering_ReestablisherGivesUpPastItsThreshold()
+    {
+        printer.Online = false;
+        var reestablisher = new BluetoothConnection(Mac).GetConnectionReestablisher(1000);
+        Assert.Throws<ConnectionException>(() => reestablisher.ReestablishConnection(new Reconnected()));
+    }
+}
