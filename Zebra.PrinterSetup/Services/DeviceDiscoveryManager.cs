@@ -35,15 +35,18 @@ public class DeviceDiscoveryManager : IEnableLogger
     /// </summary>
     public DeviceDiscoveryHandler AddDiscoveryDevice(ConnectionType connectionType)
     {
+        // The handler keeps its own list, so a printer reported after a reset (or a newer discovery of the
+        // type) does not land in the newer results.
+        var found = new List<DiscoveredPrinter>();
         lock (_devices)
-            _devices[connectionType] = new List<DiscoveredPrinter>();
+            _devices[connectionType] = found;
 
         return new DeviceDiscoveryHandler
         (
             printer =>
             {
                 lock (_devices)
-                    _devices[connectionType].Add(printer);
+                    found.Add(printer);
             },
             () => this.Log().Debug($"Discovery finished: {connectionType}"),
             message => MessageBus.Current.SendMessage(new GeneralException(new DiscoveryException(message), nameof(AddDiscoveryDevice), nameof(DeviceDiscoveryManager)))

@@ -10,12 +10,8 @@ public class ExceptionInformationViewModel : ReactiveObject
     public ExceptionInformationViewModel(Exception exception, string method, string className)
     {
         Exception = exception;
-        Method = method;
-        ClassName = className;
     }
 
     public Exception Exception { get; }
-    public string Method { get; }
-    public string ClassName { get; }
     public string Header { get; set; }
 }

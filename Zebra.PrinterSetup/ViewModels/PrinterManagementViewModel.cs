@@ -11,6 +11,7 @@ namespace Zebra.PrinterSetup.ViewModels;
 /// </summary>
 public class PrinterManagementViewModel : ReactiveObject, IPrinterManagementViewModel
 {
+    private readonly object _gate = new();
     private DiscoveredPrinterInfoViewModel _currentPrinterInfo;
 
     public PrinterManagementViewModel()
@@ -19,12 +20,12 @@ public class PrinterManagementViewModel : ReactiveObject, IPrinterManagementView
         // without one.
         MessageBus.Current.Listen<DiscoveredPrinterInfoViewModel>()
                   .Merge(MessageBus.Current.Listen<DiscoveredPrinterInfoViewModel>(UsbPrinterConnected))
-                  .Subscribe(printer => CurrentPrinterInfo = printer);
+                  .Subscribe(printer => { lock (_gate) CurrentPrinterInfo = printer; });
 
-        // The detached receiver sends the device name; only the printer with that address is cleared.
+        // The detached receiver sends the device name; only the printer with that address is cleared. Messages
+        // come on the senders' threads, so the check and the clear are one step.
         MessageBus.Current.Listen<string>(UsbPrinterDisconnected)
-                  .Where(deviceName => CurrentPrinterInfo?.Address == deviceName)
-                  .Subscribe(_ => CurrentPrinterInfo = null);
+                  .Subscribe(deviceName => { lock (_gate) if (CurrentPrinterInfo?.Address == deviceName) CurrentPrinterInfo = null; });
     }
 
     public DiscoveredPrinterInfoViewModel CurrentPrinterInfo

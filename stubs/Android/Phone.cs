@@ -17,9 +17,9 @@ public static partial class Phone
     static readonly Lazy<Looper> Main = new(StartMain);
     static Thread _mainThread;
 
-    public static Looper MainLooper => Main.Value;
-    public static SynchronizationContext MainContext { get; } = new MainSynchronizationContext();
-    public static bool IsMainThread => Thread.CurrentThread == _mainThread;
+    internal static Looper MainLooper => Main.Value;
+    internal static SynchronizationContext MainContext { get; } = new MainSynchronizationContext();
+    internal static bool IsMainThread => Thread.CurrentThread == _mainThread;
 
     static Looper StartMain()
     {
@@ -36,7 +36,7 @@ public static partial class Phone
         return new Looper();
     }
 
-    public static void Post(Action action)
+    internal static void Post(Action action)
     {
         _ = MainLooper;
         Queue.Add(action);
@@ -73,12 +73,12 @@ public static partial class Phone
     public static Action<string> Output { get; set; } = Console.WriteLine;
 
     static Dictionary<string, Func<Java.Lang.Object>> _services;
-    public static Dictionary<string, Func<Java.Lang.Object>> SystemServices =>
+    internal static Dictionary<string, Func<Java.Lang.Object>> SystemServices =>
         LazyInitializer.EnsureInitialized(ref _services, () => new() { ["input_method"] = () => InputMethods });
     static readonly Android.Views.InputMethods.InputMethodManager InputMethods = new();
 
-    public static int SdkInt { get; set; } = 33;
-    public static HashSet<string> Features { get; } = new() { "android.hardware.bluetooth", PackageManager.FeatureBluetoothLe, "android.hardware.usb.host", "android.hardware.nfc", "android.hardware.wifi" };
+    internal static int SdkInt { get; set; } = 33;
+    internal static HashSet<string> Features { get; } = new() { "android.hardware.bluetooth", PackageManager.FeatureBluetoothLe, "android.hardware.usb.host", "android.hardware.nfc", "android.hardware.wifi" };
     public static PackageManager PackageManager { get; } = new();
 
     // ---- broadcasts ----
@@ -102,7 +102,7 @@ public static partial class Phone
     }
 
     // Delivers on the main thread to every receiver registered for the intent's action.
-    public static void SendBroadcast(Intent intent) => Post(() =>
+    internal static void SendBroadcast(Intent intent) => Post(() =>
     {
         List<(Context Context, BroadcastReceiver Receiver, IntentFilter Filter)> targets;
         lock (Receivers) targets = Receivers.Where(r => r.Filter.HasAction(intent.Action)).ToList();
@@ -193,7 +193,7 @@ public static partial class Phone
     }
 
     static XElement ManifestXml => _manifestXml ??= Manifest == null ? new XElement("manifest") : XElement.Load(Manifest);
-    public static string PackageName => (string)ManifestXml.Attribute("package");
+    internal static string PackageName => (string)ManifestXml.Attribute("package");
 
     static string FullName(XElement e, string attribute = "name")
     {
@@ -241,7 +241,7 @@ public static partial class Phone
     public static event Action<Dialog> DialogShown;
 
     // Puts a dialog on screen; onAnswer runs on the main thread with the button pressed.
-    public static Dialog ShowDialog(string title, string message, string[] buttons, Action<string> onAnswer)
+    internal static Dialog ShowDialog(string title, string message, string[] buttons, Action<string> onAnswer)
     {
         var dialog = new Dialog(title, message, buttons, onAnswer);
         Output(dialog.ToString());
@@ -276,7 +276,7 @@ public static partial class Phone
     };
 
     // Install-time (normal) permissions are granted; runtime ones only once allowed.
-    public static bool IsGranted(string permission)
+    internal static bool IsGranted(string permission)
     {
         lock (GrantedPermissions) return !Runtime.Contains(permission) || GrantedPermissions.Contains(permission);
     }

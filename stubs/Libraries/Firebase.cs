@@ -13,13 +13,7 @@ namespace Firebase.Analytics
 
         public static FirebaseAnalytics GetInstance(Context context) => Instance;
 
-        public string UserId { get; private set; }
-
-        public void SetUserId(string id)
-        {
-            UserId = id;
-            Log.Info("FA", "Setting user id: " + id);
-        }
+        public void SetUserId(string id) => Log.Info("FA", "Setting user id: " + id);
 
         public void LogEvent(string name, Bundle parameters) => Log.Info("FA", $"Logging event: {name}, {parameters?.ToString() ?? "Bundle[{}]"}");
 
@@ -34,12 +28,8 @@ namespace Firebase.Crashlytics
     {
         FirebaseCrashlytics() { }
         public static FirebaseCrashlytics Instance { get; } = new();
-        public bool CollectionEnabled { get; private set; } = true;
 
-        public void SetCrashlyticsCollectionEnabled(bool enabled)
-        {
-            CollectionEnabled = enabled;
+        public void SetCrashlyticsCollectionEnabled(bool enabled) =>
             Log.Info("FirebaseCrashlytics", "Crashlytics collection " + (enabled ? "enabled" : "disabled"));
-        }
     }
 }

@@ -3,6 +3,7 @@ using System.Reflection;
 using Android.App;
 using Android.Content;
 using Android.OS;
+using Android.Util;
 
 namespace NativeMedia
 {
@@ -11,10 +12,9 @@ namespace NativeMedia
         // The request code NativeMedia's pickers start their activities with; only those results are its own.
         public const int RequestCode = 0x4E4D;
 
-        public static Activity Activity { get; private set; }
         public static (Result Result, Intent Data)? LastResult { get; private set; }
 
-        public static void Init(Activity activity, Bundle bundle) => Activity = activity;
+        public static void Init(Activity activity, Bundle bundle) => Log.Info("NativeMedia", "Initialized for " + activity.GetType().Name);
         public static bool CheckCanProcessResult(int requestCode, Result resultCode, Intent intent) => requestCode == RequestCode;
 
         public static void OnActivityResult(int requestCode, Result resultCode, Intent intent)
@@ -52,8 +52,7 @@ namespace BarcodeScanner.Mobile.XamarinForms.Droid
 {
     public static class RendererInitializer
     {
-        public static bool IsInitialized { get; private set; }
-        public static void Init() => IsInitialized = true;
+        public static void Init() => Log.Info("BarcodeScanner", "Renderers initialized");
     }
 }
 
@@ -61,18 +60,12 @@ namespace Aurora
 {
     public static class ComponentLoader
     {
-        public static string AppName { get; private set; }
-        public static void Init(string appName) => AppName = appName;
+        public static void Init(string appName) => Log.Info("Aurora", "Components loaded for " + appName);
     }
 
     public static class EmbeddedResourceLoader
     {
-        static readonly List<Assembly> Loaded = new();
-        public static IReadOnlyList<Assembly> Assemblies { get { lock (Loaded) return Loaded.ToList(); } }
-
-        public static void LoadAssembly(Assembly assembly)
-        {
-            lock (Loaded) if (!Loaded.Contains(assembly)) Loaded.Add(assembly);
-        }
+        public static void LoadAssembly(Assembly assembly) =>
+            Log.Info("Aurora", $"Loaded {assembly.GetManifestResourceNames().Length} embedded resources of {assembly.GetName().Name}");
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Rg.Plugins.Popup: a popup stack shown on the phone (printed through Phone.Output) that gets the back press first.
 using Android.Content;
+using Android.Util;
 using Android.Scene;
 using Rg.Plugins.Popup.Contracts;
 using Rg.Plugins.Popup.Pages;
@@ -10,8 +11,7 @@ namespace Rg.Plugins.Popup
 {
     public static class Popup
     {
-        public static bool IsInitialized { get; private set; }
-        public static void Init(Context context) => IsInitialized = true;
+        public static void Init(Context context) => Log.Info("Popup", "Initialized");
 
         // The top popup gets the back press (closed unless it handles it); with no popup the fallback runs.
         public static bool SendBackPressed(Action backPressedHandler = null)

@@ -92,7 +92,16 @@ public sealed class PrinterDevice : IDisposable
             while (true)
             {
                 var client = listener.AcceptTcpClient();
-                lock (clients) clients.Add(client);
+                lock (clients)
+                {
+                    // Accepted just as the printer went off: dropped like the others.
+                    if (!online)
+                    {
+                        client.Close();
+                        continue;
+                    }
+                    clients.Add(client);
+                }
                 new Thread(() => Serve(client)) { IsBackground = true, Name = "printer connection" }.Start();
             }
         }

@@ -70,6 +70,8 @@ public sealed class AppServiceTests : IDisposable
 
     static string GetSerial(Connection connection)
     {
+        if (connection is BluetoothConnection bluetooth)
+            bluetooth.TimeToWaitBeforeClose = 0; // the printer stand-in needs no time to take in the data
         connection.Open();
         try { return Encoding.UTF8.GetString(connection.SendAndWaitForResponse(Encoding.UTF8.GetBytes("! U1 getvar \"device.unique_id\"\r\n"), 3000, 300, null)).Trim('"'); }
         finally { connection.Close(); }
@@ -182,6 +184,7 @@ public sealed class AppServiceTests : IDisposable
     {
         var decorator = Get<IConnectionDecorator>();
         var link = Get<IConnectionManager>().GetBluetoothConnection(Mac);
+        ((BluetoothConnection)link).TimeToWaitBeforeClose = 0;
         decorator.SetNewConnection(link);
 
         Assert.Equal(Serial, GetSerial(decorator));

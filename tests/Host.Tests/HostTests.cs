@@ -125,6 +125,7 @@ public sealed class HostTests : IDisposable
         scene.Launch();
         scene.Run("plug");
         WaitFor("[Popup closed]");
+        Assert.Equal(Scene.PrinterUsb, CurrentPrinter(Scene.PrinterUsb));
         Idle(); // a detach while a connection is attempted is dropped
         scene.Run("unplug");
         WaitFor("USB device detached: " + Scene.PrinterUsb);
@@ -178,6 +179,8 @@ public sealed class HostTests : IDisposable
         Assert.Equal(ComponentEnabledState.Disabled, Phone.PackageManager.GetComponentEnabledSetting(usbDetect));
         Phone.RunOnMain(activity.EnableUsbListener);
         Assert.Equal(ComponentEnabledState.Enabled, Phone.PackageManager.GetComponentEnabledSetting(usbDetect));
+        Phone.SendActivityResult(NativeMedia.Platform.RequestCode, Android.App.Result.Ok, null);
+        Assert.Equal(Android.App.Result.Ok, NativeMedia.Platform.LastResult?.Result);
         scene.Run("back");
         Assert.Null(Phone.Current);
     }

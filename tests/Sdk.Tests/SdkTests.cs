@@ -69,23 +69,18 @@ public sealed class SdkTests : IDisposable
     [Fact]
     public void K1_BluetoothConnections_ReadThePrintersSerial()
     {
-        var multi = new MultichannelBluetoothConnection(Mac);
-        ((BluetoothConnection)multi.PrintingChannel).TimeToWaitBeforeClose = 0;
         var connections = new Connection[]
         {
             new BluetoothConnection(Mac) { TimeToWaitBeforeClose = 0 },
             new BluetoothConnectionInsecure(Mac) { TimeToWaitBeforeClose = 0 },
             new BluetoothStatusConnection(Mac),
-            multi,
+            new MultichannelBluetoothConnection(Mac),
         };
         foreach (var c in connections)
         {
             Assert.Equal(Quoted, AskSerial(c));
+            Assert.False(c.Connected);
         }
-        multi.Open();
-        Assert.Equal(Quoted, Encoding.UTF8.GetString(multi.StatusChannel.SendAndWaitForResponse(GetSerial, 5000, 300, null)));
-        multi.Close();
-        Assert.False(multi.Connected);
     }
 
     [Fact]
@@ -226,10 +221,10 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
-    public void K6_PrinterThatStopsAnswering_ReestablisherGivesUpPastItsThreshold()
+    public async Task K6_PrinterThatStopsAnswering_ReestablisherGivesUpPastItsThreshold()
     {
         printer.Online = false;
         var reestablisher = new BluetoothConnection(Mac).GetConnectionReestablisher(1000);
-        Assert.Throws<ConnectionException>(() => reestablisher.ReestablishConnection(new Reconnected()));
+        await Assert.ThrowsAsync<ConnectionException>(() => Task.Run(() => reestablisher.ReestablishConnection(new Reconnected())).WaitAsync(TimeSpan.FromSeconds(20)));
     }
 }

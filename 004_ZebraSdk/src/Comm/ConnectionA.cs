@@ -262,6 +262,7 @@ namespace Zebra.Sdk.Comm
 
 		private bool WaitForBytes(int timeout)
 		{
+			CheckOpen();
 			var watch = Stopwatch.StartNew();
 			while (BytesAvailable() <= 0)
 			{

@@ -26,7 +26,7 @@ namespace Zebra.Sdk.Comm
 
 		/// <summary>
 		/// Opens c and asks for the firmware version until the printer answers; returns that version, left open.
-		/// Throws ConnectionException once thresholdTime ms have passed since startTime.
+		/// Throws ConnectionException (c closed) once thresholdTime ms have passed since startTime.
 		/// </summary>
 		protected string WaitForPrinterToComeOnlineViaSgdAndGetFwVer(Connection c)
 		{
@@ -53,7 +53,15 @@ namespace Zebra.Sdk.Comm
 					{
 					}
 				}
-				TimeoutCheck();
+				try
+				{
+					TimeoutCheck();
+				}
+				catch (ConnectionException)
+				{
+					c.Close();
+					throw;
+				}
 				Sleeper.Sleep(RETRY_INTERVAL);
 			}
 		}

@@ -15,10 +15,6 @@ namespace Zebra.Sdk.Comm
 		{
 		}
 
-		public Connection PrintingChannel => raw;
-
-		public StatusConnection StatusChannel => settings;
-
 		public abstract string SimpleConnectionName { get; }
 
 		public bool Connected => raw.Connected || settings.Connected;
@@ -38,13 +34,27 @@ namespace Zebra.Sdk.Comm
 		public virtual void Open()
 		{
 			OpenPrintingChannel();
-			OpenStatusChannel();
+			try
+			{
+				OpenStatusChannel();
+			}
+			catch (ConnectionException)
+			{
+				raw.Close();
+				throw;
+			}
 		}
 
 		public virtual void Close()
 		{
-			settings.Close();
-			raw.Close();
+			try
+			{
+				settings.Close();
+			}
+			finally
+			{
+				raw.Close();
+			}
 		}
 
 		protected void OpenPrintingChannel()

@@ -11,10 +11,10 @@ namespace Android.App
     {
         public Activity() { }
 
-        public Intent Intent { get; set; }
+        public Intent Intent { get; internal set; }
         public Android.Views.Window Window { get; } = new();
         public Android.Views.View CurrentFocus => Window.DecorView.FindFocus();
-        public bool IsFinishing { get; private set; }
+        internal bool IsFinishing { get; private set; }
         public void SetContentView(Android.Views.View view) => ((Android.Views.ViewGroup)Window.DecorView).AddView(view);
         internal bool Resumed;
 
@@ -46,11 +46,10 @@ namespace Android.App
     {
         static readonly Application Instance = new();
         public static Context Context => Instance;
-        public override Context ApplicationContext => this;
     }
 
     public enum Result
     {
-        Canceled = 0, Ok = -1, FirstUser = 1
+        Ok = -1
     }
 }

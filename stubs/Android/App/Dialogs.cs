@@ -5,19 +5,14 @@ using Android.Scene;
 
 namespace Android.App
 {
-    public class Dialog : Java.Lang.Object, IDialogInterface { }
-
-    public class AlertDialog : Dialog
+    public class AlertDialog : Java.Lang.Object
     {
-        public const int ButtonPositive = -1, ButtonNegative = -2;
-
         public class Builder : Java.Lang.Object
         {
             string _title, _message, _positive, _negative;
             EventHandler<DialogClickEventArgs> _onPositive, _onNegative;
 
-            public Builder(Context context) => Context = context;
-            public Context Context { get; }
+            public Builder(Context context) { }
 
             public Builder SetTitle(string title) { _title = title; return this; }
             public Builder SetMessage(string message) { _message = message; return this; }
@@ -41,8 +36,8 @@ namespace Android.App
                 var buttons = new[] { _positive, _negative }.Where(b => b != null).ToArray();
                 Phone.ShowDialog(_title, _message, buttons, answer =>
                 {
-                    if (answer == _positive) _onPositive?.Invoke(dialog, new DialogClickEventArgs(ButtonPositive));
-                    else _onNegative?.Invoke(dialog, new DialogClickEventArgs(ButtonNegative));
+                    if (answer == _positive) _onPositive?.Invoke(dialog, new DialogClickEventArgs());
+                    else _onNegative?.Invoke(dialog, new DialogClickEventArgs());
                 });
                 return dialog;
             }
@@ -52,7 +47,7 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
-        Mutable = 0x2000000, Immutable = 0x4000000, UpdateCurrent = 0x8000000, CancelCurrent = 0x10000000, NoCreate = 0x20000000, OneShot = 0x40000000
+        Mutable = 0x2000000, Immutable = 0x4000000
     }
 
     public sealed class PendingIntent : Java.Lang.Object

@@ -8,7 +8,6 @@ namespace Android.Content
     {
         public const string BluetoothService = "bluetooth";
         public const string UsbService = "usb";
-        public const string WifiService = "wifi";
         public const string InputMethodService = "input_method";
 
         public virtual Java.Lang.Object GetSystemService(string name) =>
@@ -16,7 +15,6 @@ namespace Android.Content
 
         public virtual Context ApplicationContext => Android.App.Application.Context;
         public virtual PM.PackageManager PackageManager => Phone.PackageManager;
-        public virtual string PackageName => Phone.PackageName;
 
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter)
         {
@@ -31,7 +29,6 @@ namespace Android.Content
 
         // As on Android, the activity starts after the caller's current step returns.
         public virtual void StartActivity(Intent intent, Bundle options) => Phone.Post(() => Phone.Deliver(intent));
-        public virtual void StartActivity(Intent intent) => StartActivity(intent, null);
 
         int _theme;
         public virtual void SetTheme(int resid) => _theme = resid;
@@ -40,7 +37,7 @@ namespace Android.Content
     [Flags]
     public enum ActivityFlags
     {
-        FromBackground = 0x4, NewTask = 0x10000000, SingleTop = 0x20000000, ClearTop = 0x4000000
+        FromBackground = 0x4
     }
 
     public class Intent : Java.Lang.Object, IParcelable
@@ -55,33 +52,31 @@ namespace Android.Content
 
         public Intent() { }
         public Intent(string action) => Action = action;
-        public Intent(string action, Android.Net.Uri uri) : this(action) => Data = uri;
+        public Intent(string action, Android.Net.Uri uri) : this(action) => _data = uri;
 
         public Intent(Intent o)
         {
             Action = o.Action;
-            Data = o.Data;
+            _data = o._data;
             Component = o.Component;
-            Package = o.Package;
+            _package = o._package;
             foreach (var e in o._extras) _extras[e.Key] = e.Value;
-            foreach (var c in o.Categories) Categories.Add(c);
+            _categories.AddRange(o._categories);
         }
 
-        public string Action { get; set; }
-        public Android.Net.Uri Data { get; set; }
+        public string Action { get; }
         public ComponentName Component { get; private set; }
-        public string Package { get; private set; }
-        public ICollection<string> Categories { get; } = new List<string>();
+        readonly Android.Net.Uri _data;
+        string _package;
+        readonly List<string> _categories = new();
 
         public Intent SetComponent(ComponentName component) { Component = component; return this; }
-        public Intent SetPackage(string packageName) { Package = packageName; return this; }
-        public Intent AddCategory(string category) { Categories.Add(category); return this; }
+        public Intent SetPackage(string packageName) { _package = packageName; return this; }
+        public Intent AddCategory(string category) { _categories.Add(category); return this; }
 
         public Intent PutExtra(string name, IParcelable value) => Put(name, value);
         public Intent PutExtra(string name, IParcelable[] value) => Put(name, value);
         public Intent PutExtra(string name, bool value) => Put(name, value);
-        public Intent PutExtra(string name, int value) => Put(name, value);
-        public Intent PutExtra(string name, string value) => Put(name, value);
         public Intent PutExtras(Intent src)
         {
             foreach (var e in src._extras) _extras[e.Key] = e.Value;
@@ -96,13 +91,12 @@ namespace Android.Content
         public int GetIntExtra(string name, int defaultValue) => _extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
 
         public override string ToString() =>
-            $"Intent {{ act={Action}{(Data != null ? " dat=" + Data : "")}{(Component != null ? " cmp=" + Component : "")}{(_extras.Count > 0 ? " (has extras)" : "")} }}";
+            $"Intent {{ act={Action}{(_data != null ? " dat=" + _data : "")}{(Component != null ? " cmp=" + Component : "")}{(_extras.Count > 0 ? " (has extras)" : "")} }}";
     }
 
     public class IntentFilter : Java.Lang.Object
     {
         readonly List<string> _actions = new();
-        public IntentFilter() { }
         public IntentFilter(string action) => _actions.Add(action);
         public void AddAction(string action) => _actions.Add(action);
         public bool HasAction(string action) => _actions.Contains(action);
@@ -128,13 +122,7 @@ namespace Android.Content
         public override string ToString() => PackageName + "/" + ClassName;
     }
 
-    public interface IDialogInterface : Android.Runtime.IJavaObject { }
-
-    public class DialogClickEventArgs : EventArgs
-    {
-        public DialogClickEventArgs(int which) => Which = which;
-        public int Which { get; }
-    }
+    public class DialogClickEventArgs : EventArgs { }
 }
 
 namespace Android.Net

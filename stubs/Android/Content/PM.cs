@@ -31,7 +31,7 @@ namespace Android.Content.PM
         }
     }
 
-    public enum ComponentEnabledState { Default = 0, Enabled = 1, Disabled = 2, DisabledUser = 3, DisabledUntilUsed = 4 }
+    public enum ComponentEnabledState { Default = 0, Enabled = 1, Disabled = 2, DisabledUser = 3 }
 
     [Flags]
     public enum ComponentEnableOption { DontKillApp = 1 }
@@ -44,7 +44,7 @@ namespace Android.Content.PM
         Orientation = 0x80, ScreenLayout = 0x100, UiMode = 0x200, ScreenSize = 0x400, SmallestScreenSize = 0x800
     }
 
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+    public enum LaunchMode { SingleTask = 2, SingleInstance = 3 }
 
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
+    public enum ScreenOrientation { Portrait = 1 }
 }

@@ -13,7 +13,7 @@ namespace Android.Bluetooth
 {
     public enum Bond { None = 10, Bonding = 11, Bonded = 12 }
 
-    public enum BluetoothTransports { Auto = 0, Bredr = 1, Le = 2 }
+    public enum BluetoothTransports { Le = 2 }
 
     public sealed class BluetoothManager : Java.Lang.Object
     {

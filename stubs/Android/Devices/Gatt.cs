@@ -11,11 +11,11 @@ using Java.Util;
 
 namespace Android.Bluetooth
 {
-    public enum GattStatus { Success = 0, Failure = 257 }
+    public enum GattStatus { Success = 0 }
 
-    public enum ProfileState { Disconnected = 0, Connecting = 1, Connected = 2, Disconnecting = 3 }
+    public enum ProfileState { Disconnected = 0, Connecting = 1, Connected = 2 }
 
-    public enum GattConnectionPriority { Balanced = 0, High = 1, LowPower = 2 }
+    public enum GattConnectionPriority { Balanced = 0 }
 
     public abstract class BluetoothGattCallback : Java.Lang.Object
     {
@@ -120,6 +120,13 @@ namespace Android.Bluetooth
         }
 
         public bool RequestConnectionPriority(GattConnectionPriority priority) => _connected;
+
+        // Hidden (reached by reflection as "refresh"): drops the cached services, so they are discovered again.
+        bool Refresh()
+        {
+            _discovered = false;
+            return true;
+        }
 
         public bool WriteDescriptor(BluetoothGattDescriptor descriptor)
         {
@@ -236,7 +243,8 @@ namespace Android.Bluetooth
         static Socket Connect(int port)
         {
             var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Connect(IPAddress.Loopback, port);
+            try { s.Connect(IPAddress.Loopback, port); }
+            catch (SocketException) { s.Dispose(); throw; }
             return s;
         }
 

@@ -5,7 +5,7 @@ using Android.Scene;
 
 namespace Android.Bluetooth.LE
 {
-    public enum ScanCallbackType { AllMatches = 1, FirstMatch = 2, MatchLost = 4 }
+    public enum ScanCallbackType { AllMatches = 1 }
 
     public abstract class ScanCallback : Java.Lang.Object
     {

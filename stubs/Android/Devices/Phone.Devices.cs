@@ -30,10 +30,10 @@ public static partial class Phone
         return true;
     }
 
-    public static bool WifiEnabled { get; set; } = true;
+    internal static bool WifiEnabled { get; set; } = true;
 
     /// <summary>A printer reachable over Bluetooth: classic RFCOMM and/or LE, reaching the printer's TCP ports.</summary>
-    public sealed record BluetoothPrinter(string Address, string Name, int PrintingPort, int StatusPort, bool Classic, bool Le);
+    internal sealed record BluetoothPrinter(string Address, string Name, int PrintingPort, int StatusPort, bool Classic, bool Le);
 
     public static class Bluetooth
     {
@@ -57,7 +57,7 @@ public static partial class Phone
             lock (Devices) Devices.RemoveAll(d => d.Address == address);
         }
 
-        public static IReadOnlyList<BluetoothPrinter> InRange { get { lock (Devices) return Devices.ToList(); } }
+        internal static IReadOnlyList<BluetoothPrinter> InRange { get { lock (Devices) return Devices.ToList(); } }
 
         internal static BluetoothPrinter Find(string address) => InRange.FirstOrDefault(d => d.Address == address);
 

@@ -13,9 +13,9 @@ namespace Xamarin.Essentials
         static readonly Dictionary<int, TaskCompletionSource<bool>> Pending = new();
         static int _nextRequestCode = 1000;
 
-        public static Activity CurrentActivity { get; private set; }
+        static Activity _activity;
 
-        public static void Init(Activity activity, Bundle bundle) => CurrentActivity = activity;
+        public static void Init(Activity activity, Bundle bundle) => _activity = activity;
 
         // Completes the permission request with this code (the activity forwards its results here).
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
@@ -28,7 +28,7 @@ namespace Xamarin.Essentials
 
         internal static Task<bool> RequestPermissions(string[] permissions)
         {
-            var activity = CurrentActivity ?? throw new NullReferenceException("The current Activity can not be detected. Ensure that you have called Init in your Activity or Application class.");
+            var activity = _activity ?? throw new NullReferenceException("The current Activity can not be detected. Ensure that you have called Init in your Activity or Application class.");
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             int code;
             lock (Pending) Pending[code = _nextRequestCode++] = tcs;
@@ -39,7 +39,7 @@ namespace Xamarin.Essentials
 
     public static class MainThread
     {
-        public static bool IsMainThread => Phone.IsMainThread;
+        internal static bool IsMainThread => Phone.IsMainThread;
 
         public static Task InvokeOnMainThreadAsync(Action action) =>
             InvokeOnMainThreadAsync<object>(() => { action(); return Task.FromResult<object>(null); });
@@ -60,7 +60,7 @@ namespace Xamarin.Essentials
         }
     }
 
-    public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted }
+    public enum PermissionStatus { Denied = 1, Granted = 3 }
 
     public class PermissionException : UnauthorizedAccessException
     {

@@ -13,12 +13,12 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
+        static bool _initialized;
 
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
-            if (IsInitialized) return;
-            IsInitialized = true;
+            if (_initialized) return;
+            _initialized = true;
             Device.PlatformServices = new PhonePlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, SystemResources>();

@@ -23,14 +23,12 @@ namespace Java.Lang
 
     public class Throwable : System.Exception
     {
-        public Throwable() { }
         public Throwable(string message) : base(message) { }
         public Throwable(string message, System.Exception inner) : base(message, inner) { }
     }
 
     public class Exception : Throwable
     {
-        public Exception() { }
         public Exception(string message) : base(message) { }
         public Exception(string message, System.Exception inner) : base(message, inner) { }
     }
@@ -67,9 +65,8 @@ namespace Java.Lang
                 return Classes.TryGetValue(type, out var c) ? c : Classes[type] = new Class(type);
         }
 
-        public string Name => _type.FullName;
-
-        // Java names are camelCase; the peer's .NET method carries the PascalCase name (public or not).
+        // Java names are camelCase; the peer's .NET method carries the PascalCase name (public or not). As in Java, a
+        // missing method throws (NoSuchMethodException).
         public Reflect.Method GetMethod(string name, params Class[] parameterTypes)
         {
             var count = parameterTypes?.Length ?? 0;
@@ -80,17 +77,14 @@ namespace Java.Lang
                          .FirstOrDefault(x => (x.Name == name || x.Name == pascal) && x.GetParameters().Length == count);
                 if (m != null) return new Reflect.Method(m);
             }
-            return null;
+            throw new Exception($"NoSuchMethodException: {_type.FullName}.{name}");
         }
-
-        public override string ToString() => "class " + Name;
     }
 
     public sealed class String : Object
     {
         readonly string _value;
         public String(byte[] bytes) => _value = Encoding.UTF8.GetString(bytes);
-        public String(string value) => _value = value;
         public override string ToString() => _value;
     }
 
@@ -129,8 +123,6 @@ namespace Java.IO
 {
     public class IOException : Java.Lang.Exception
     {
-        public IOException() { }
         public IOException(string message) : base(message) { }
-        public IOException(string message, System.Exception inner) : base(message, inner) { }
     }
 }

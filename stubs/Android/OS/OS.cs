@@ -38,14 +38,12 @@ namespace Android.OS
         readonly Dictionary<string, object> _values = new();
         public Bundle() { }
         public void PutString(string key, string value) => _values[key] = value;
-        public string GetString(string key) => _values.TryGetValue(key, out var v) ? v as string : null;
         public override string ToString() => "Bundle[{" + string.Join(", ", _values.Select(x => $"{x.Key}={x.Value}")) + "}]";
     }
 
     public enum BuildVersionCodes
     {
-        Base = 1, HoneycombMr1 = 12, IceCreamSandwich = 14, JellyBeanMr2 = 18, Kitkat = 19, Lollipop = 21, M = 23,
-        N = 24, O = 26, P = 28, Q = 29, R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34
+        HoneycombMr1 = 12, S = 31
     }
 
     public class Build : Java.Lang.Object

@@ -8,16 +8,14 @@ namespace Android.Views
 {
     public class View : Java.Lang.Object, Drawable.ICallback
     {
-        public View(Context context) => Context = context;
+        public View(Context context) { }
         public View(Context context, IAttributeSet attrs) : this(context) { }
 
-        public Context Context { get; }
-        public ViewGroup Parent { get; internal set; }
-        public int Width { get; private set; }
-        public int Height { get; private set; }
+        internal ViewGroup Parent { get; set; }
+        int _width, _height;
         public Drawable Background { get => _background; set => _background = Attach(_background, value); }
         Drawable _background;
-        public bool IsFocused { get; private set; }
+        bool _focused;
         public bool IsDirty { get; private set; }
 
         // The window's token while the view is attached to a window.
@@ -39,18 +37,18 @@ namespace Android.Views
         public bool RequestFocus()
         {
             if (Root is Window.DecorRoot root) root.Focused = this;
-            return IsFocused = true;
+            return _focused = true;
         }
 
-        public virtual View FindFocus() => IsFocused ? this : null;
+        public virtual View FindFocus() => _focused ? this : null;
 
         // Lays the view out at w x h, as the window does (OnSizeChanged when the size changes).
         public void Layout(int l, int t, int r, int b)
         {
-            int oldw = Width, oldh = Height;
-            Width = r - l;
-            Height = b - t;
-            if (Width != oldw || Height != oldh) OnSizeChanged(Width, Height, oldw, oldh);
+            int oldw = _width, oldh = _height;
+            _width = r - l;
+            _height = b - t;
+            if (_width != oldw || _height != oldh) OnSizeChanged(_width, _height, oldw, oldh);
         }
 
         protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
@@ -63,7 +61,6 @@ namespace Android.Views
         }
 
         public virtual bool OnTouchEvent(MotionEvent e) => false;
-        public bool DispatchTouchEvent(MotionEvent e) => OnTouchEvent(e);
     }
 
     public class ViewGroup : View
@@ -90,7 +87,7 @@ namespace Android.Views
         public override View FindFocus() => base.FindFocus() ?? _children.Select(c => c.FindFocus()).FirstOrDefault(f => f != null);
     }
 
-    public enum MotionEventActions { Down = 0, Up = 1, Move = 2, Cancel = 3 }
+    public enum MotionEventActions { Down = 0, Up = 1, Move = 2 }
 
     public sealed class MotionEvent : Java.Lang.Object
     {
@@ -104,12 +101,11 @@ namespace Android.Views
 
         public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) => new(action, x, y);
         public MotionEventActions ActionMasked { get; }
-        public MotionEventActions Action => ActionMasked;
         public float GetX() => _x;
         public float GetY() => _y;
     }
 
-    public enum WindowFeatures { ActionBar = 8, NoTitle = 1 }
+    public enum WindowFeatures { ActionBar = 8 }
 
     [Flags]
     public enum WindowManagerFlags { TranslucentStatus = 0x4000000, DrawsSystemBarBackgrounds = unchecked((int)0x80000000) }
@@ -120,17 +116,17 @@ namespace Android.Views
 
         internal IBinder Token { get; } = new Binder();
         public View DecorView { get; }
-        public WindowManagerFlags Flags { get; private set; }
-        public WindowFeatures Features { get; private set; }
+        WindowManagerFlags _flags;
+        WindowFeatures _features;
 
         public bool RequestFeature(WindowFeatures featureId)
         {
-            Features |= featureId;
+            _features |= featureId;
             return true;
         }
 
-        public void AddFlags(WindowManagerFlags flags) => Flags |= flags;
-        public void ClearFlags(WindowManagerFlags flags) => Flags &= ~flags;
+        public void AddFlags(WindowManagerFlags flags) => _flags |= flags;
+        public void ClearFlags(WindowManagerFlags flags) => _flags &= ~flags;
 
         internal sealed class DecorRoot : ViewGroup
         {
@@ -145,7 +141,7 @@ namespace Android.Views
 namespace Android.Views.InputMethods
 {
     [Flags]
-    public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1, NotAlways = 2 }
+    public enum HideSoftInputFlags { NotAlways = 2 }
 
     // The soft keyboard: shown for one window at a time.
     public class InputMethodManager : Java.Lang.Object

@@ -46,7 +46,15 @@ namespace Zebra.Sdk.Comm.Internal
 		public void Connect()
 		{
 			socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-			socket.Connect(address, port);
+			try
+			{
+				socket.Connect(address, port);
+			}
+			catch
+			{
+				socket.Dispose();
+				throw;
+			}
 			stream = new NetworkInputStream(socket);
 		}
 

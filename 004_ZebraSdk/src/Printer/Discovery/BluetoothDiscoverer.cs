@@ -32,8 +32,13 @@ namespace Zebra.Sdk.Printer.Discovery
 				}
 				var filter = new IntentFilter(BluetoothDevice.ActionFound);
 				filter.AddAction(BluetoothAdapter.ActionDiscoveryFinished);
-				context.RegisterReceiver(new DiscoveryReceiver(context, discoveryHandler), filter);
-				adapter.StartDiscovery();
+				var receiver = new DiscoveryReceiver(context, discoveryHandler);
+				context.RegisterReceiver(receiver, filter);
+				if (!adapter.StartDiscovery())
+				{
+					context.UnregisterReceiver(receiver);
+					discoveryHandler.DiscoveryError("Bluetooth discovery could not start");
+				}
 			}
 		}
 

@@ -15,7 +15,7 @@ namespace Zebra.Sdk.Printer.Discovery
 			}
 		}
 
-		public int Port => int.TryParse(discoSettings.GetValueOrDefault("PORT_NUMBER"), out var port) ? port : TcpConnection.DEFAULT_ZPL_TCP_PORT;
+		private int Port => int.TryParse(discoSettings.GetValueOrDefault("PORT_NUMBER"), out var port) ? port : TcpConnection.DEFAULT_ZPL_TCP_PORT;
 
 		public override Connection GetConnection()
 		{

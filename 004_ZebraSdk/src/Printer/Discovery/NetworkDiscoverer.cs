@@ -53,7 +53,7 @@ namespace Zebra.Sdk.Printer.Discovery
 					}
 				}
 			}
-			catch (Exception e) when (e is SocketException || e is FormatException || e is ArgumentException)
+			catch (Exception e)
 			{
 				discoveryHandler.DiscoveryError(e.Message);
 				return;
