@@ -53,16 +53,11 @@ namespace Android.Bluetooth
         {
             if (!IsEnabled) return false;
             _discovering = true;
-            new Thread(() =>
-            {
-                foreach (var d in Phone.Bluetooth.InRange.Where(d => d.Classic))
-                {
-                    if (!_discovering) break;
-                    Phone.SendBroadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(d.Address)));
-                }
-                _discovering = false;
-                Phone.SendBroadcast(new Intent(ActionDiscoveryFinished));
-            }) { IsBackground = true, Name = "bt discovery" }.Start();
+            // The devices in range answer the inquiry at once, so a later cancel does not lose them.
+            foreach (var d in Phone.Bluetooth.InRange.Where(d => d.Classic))
+                Phone.SendBroadcast(new Intent(BluetoothDevice.ActionFound).PutExtra(BluetoothDevice.ExtraDevice, new BluetoothDevice(d.Address)));
+            Phone.Post(() => _discovering = false);
+            Phone.SendBroadcast(new Intent(ActionDiscoveryFinished));
             return true;
         }
 
