@@ -17,7 +17,7 @@ namespace Sdk.Tests;
 /// <summary>The SDK against the printer stand-in, reached over the phone stand-in's Bluetooth, LE, USB and loopback.</summary>
 public sealed class SdkTests : IDisposable
 {
-    const string Mac = "AC:3F:A4:1B:2C:5D";
+    const string Mac = "00:11:22:33:44:55";
     const string UsbName = "/dev/bus/usb/001/002";
     static readonly byte[] GetSerial = Encoding.UTF8.GetBytes("! U1 getvar \"device.unique_id\"\r\n");
 
@@ -96,6 +96,18 @@ public sealed class SdkTests : IDisposable
         {
             Assert.Equal(Quoted, AskSerial(c));
         }
+
+        // 003's printing and status channels open together, each waiting on its own written characteristic.
+        var together = new Connection[] { new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context) };
+        foreach (var c in together) c.Open();
+        try
+        {
+            Assert.All(together, c => Assert.Equal(Quoted, Encoding.UTF8.GetString(c.SendAndWaitForResponse(GetSerial, 5000, 300, null))));
+        }
+        finally
+        {
+            foreach (var c in together) c.Close();
+        }
     }
 
     [Fact]
@@ -108,6 +120,17 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
+    public void K3_UsbConnectionMadeBeforeThePermission_TalksToThePrinterOnceAllowed()
+    {
+        var device = Phone.Usb.Plug(UsbName, 0x0120, "MFG:Label maker;CMD:ZPL;MDL:LP4;", printer.PrintingPort);
+        var connection = new UsbConnection(UsbManager(), device);
+        UsbManager().RequestPermission(device, PendingIntent.GetBroadcast(context, 0, new Intent("test.USB_PERMISSION"), PendingIntentFlags.Mutable));
+        Phone.Answer("Allow");
+
+        Assert.Equal(Quoted, AskSerial(connection));
+    }
+
+    [Fact]
     public void K4_ConnectionBuilder_BuildsEachDescribedConnection()
     {
         var built = new[]
@@ -116,8 +139,9 @@ public sealed class SdkTests : IDisposable
             ConnectionBuilder.Build("TCP_STATUS:127.0.0.1:" + printer.StatusPort),
             ConnectionBuilder.Build($"TCP_MULTI:127.0.0.1:{printer.PrintingPort}:{printer.StatusPort}"),
             ConnectionBuilder.Build("BT:" + Mac),
+            ConnectionBuilder.Build(Mac.Replace(":", "")),
         };
-        Assert.Equal(new[] { typeof(TcpConnection), typeof(TcpStatusConnection), typeof(MultichannelTcpConnection), typeof(BluetoothConnectionInsecure) },
+        Assert.Equal(new[] { typeof(TcpConnection), typeof(TcpStatusConnection), typeof(MultichannelTcpConnection), typeof(BluetoothConnectionInsecure), typeof(MultichannelBluetoothConnection) },
             built.Select(c => c.GetType()));
         ((BluetoothConnection)built[3]).TimeToWaitBeforeClose = 0;
         foreach (var c in built)
@@ -177,7 +201,7 @@ public sealed class SdkTests : IDisposable
         Assert.Equal(serial, network.DiscoveryDataMap["SERIAL_NUMBER"]);
         Assert.Equal(Quoted, AskSerial(network.GetConnection()));
 
-        var url = "http://labelprinter.example/apps/r/nfc?mB=AC3FA41B2C5D&mW=001122334456&mE=000000000000";
+        var url = "http://labelprinter.example/apps/r/nfc?mB=001122334455&mW=001122334456&mE=000000000000";
         Assert.Equal(new[] { typeof(DiscoveredPrinterBluetooth), typeof(DiscoveredPrinterNetwork) },
             Discover(h => UrlPrinterDiscoverer.FindPrinters(url, h, context)).Select(p => p.GetType()));
     }

@@ -1,6 +1,5 @@
 namespace Zebra.Sdk.Comm
 {
-	using System.Net;
 	using System.Text.RegularExpressions;
 	using Zebra.Sdk.Comm.Internal;
 
@@ -35,14 +34,14 @@ namespace Zebra.Sdk.Comm
 
 		/// <summary>
 		/// Reads "[PREFIX:]address[:port[:port2]]": group 2 is the address, groups 3 and 4 the ports. Without the
-		/// prefix the address must look like a network address (an IP address or a dotted name), so Bluetooth
-		/// descriptions are left to their own classes.
+		/// prefix the address must be dotted (an IPv4 address or a dotted name), so Bluetooth descriptions,
+		/// bare MAC addresses among them, are left to their own classes.
 		/// </summary>
 		internal static Match ParseDescription(string prefix, ConnectionInfo connectionInfo, bool twoPorts = false)
 		{
 			string data = connectionInfo.GetMyData() ?? "";
 			var m = Regex.Match(data, "^\\s*(" + prefix + ":)?([^:\\s]+)(?::(\\d+))?" + (twoPorts ? "(?::(\\d+))?" : "") + "\\s*$");
-			if (!m.Success || (!m.Groups[1].Success && !IPAddress.TryParse(m.Groups[2].Value, out _) && !m.Groups[2].Value.Contains('.')))
+			if (!m.Success || (!m.Groups[1].Success && !m.Groups[2].Value.Contains('.')))
 			{
 				throw new NotMyConnectionDataException(prefix + " connection doesn't understand " + data);
 			}

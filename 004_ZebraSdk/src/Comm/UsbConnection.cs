@@ -84,14 +84,13 @@ namespace Zebra.Sdk.Comm
             this.timeToWaitForMoreData = timeToWaitForMoreData;
             try
             {
-                // Failure to open the device here is swallowed, so ConnectionAttributes may stay
-                // null and SerialNumber empty; later card-printer checks then dereference a null
-                // map.
+                // Failure to open the device here (no permission yet) is swallowed: SerialNumber
+                // stays empty and the map empty, so the connection still works once it can open.
                 LoadDeviceMap();
             }
             catch (ConnectionException)
             {
-                // ignore it if an exception is thrown
+                ConnectionAttributes = new Dictionary<String, String>();
             }
         }
 

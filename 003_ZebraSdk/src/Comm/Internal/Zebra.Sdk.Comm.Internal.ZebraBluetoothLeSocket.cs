@@ -292,7 +292,7 @@ namespace Zebra.Sdk.Comm.Internal {
             public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status) {
                 BluetoothLeDeviceConnectionData connectionData = BluetoothLeDeviceCollection.FindConnectionData(socket.macAddress);
                 var channelWroteFinished = connectionData.ChannelWriteFinishedMap;
-                channelWroteFinished[socket.PARSER_DATA_TO_PRINTER_CHAR_UUID] = true;
+                channelWroteFinished[characteristic.Uuid] = true;
                 base.OnCharacteristicWrite(gatt, characteristic, status);
             }
 

@@ -17,7 +17,8 @@ namespace Zebra.Sdk.Printer.Discovery
 		/// <summary>Where the discovery datagram goes; runs and tests keep it on 127.0.0.1.</summary>
 		public static string DiscoveryAddress { get; set; } = "127.0.0.1";
 
-		public static int DiscoveryPort { get; set; }
+		/// <summary>The printers' UDP discovery port.</summary>
+		public static int DiscoveryPort { get; set; } = 4201;
 
 		public static int DiscoveryTimeout { get; set; } = 2000;
 
