@@ -1,12 +1,13 @@
 using System.Reactive;
 using System.Reactive.Linq;
 
-namespace JalmeTra.BigBang;
-
-public static class Observables
+namespace JalmeTra.BigBang
 {
-    /// <summary>
-    /// A cold observable that gives one Unit and completes, so each await or subscription starts a chain once.
-    /// </summary>
-    public static IObservable<Unit> UnitDefault => Observable.Return(Unit.Default);
+    public static class Observables
+    {
+        /// <summary>
+        /// A cold observable that gives one Unit and completes, so each await or subscription starts a chain once.
+        /// </summary>
+        public static IObservable<Unit> UnitDefault => Observable.Return(Unit.Default);
+    }
 }

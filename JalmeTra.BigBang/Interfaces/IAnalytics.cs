@@ -1,6 +1,7 @@
-namespace JalmeTra.BigBang.Interfaces;
-
-public interface IAnalytics
+namespace JalmeTra.BigBang.Interfaces
 {
-    void LogEvent(string action, string category, string eventName, string eventData);
+    public interface IAnalytics
+    {
+        void LogEvent(string action, string category, string eventName, string eventData);
+    }
 }

@@ -1,5 +1,6 @@
-namespace JalmeTra.BigBang.Interfaces;
-
-public interface IDataCache
+namespace JalmeTra.BigBang.Interfaces
 {
+    public interface IDataCache
+    {
+    }
 }

@@ -1,5 +1,6 @@
-namespace JalmeTra.BigBang.Interfaces;
-
-public interface IDeviceInfo
+namespace JalmeTra.BigBang.Interfaces
 {
+    public interface IDeviceInfo
+    {
+    }
 }

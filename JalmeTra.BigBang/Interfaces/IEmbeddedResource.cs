@@ -1,5 +1,6 @@
-namespace JalmeTra.BigBang.Interfaces;
-
-public interface IEmbeddedResource
+namespace JalmeTra.BigBang.Interfaces
 {
+    public interface IEmbeddedResource
+    {
+    }
 }

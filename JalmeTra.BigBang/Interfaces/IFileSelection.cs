@@ -1,5 +1,6 @@
-namespace JalmeTra.BigBang.Interfaces;
-
-public interface IFileSelection
+namespace JalmeTra.BigBang.Interfaces
 {
+    public interface IFileSelection
+    {
+    }
 }

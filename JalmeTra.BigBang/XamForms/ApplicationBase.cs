@@ -1,11 +1,12 @@
 using Xamarin.Forms;
 
-namespace JalmeTra.BigBang.XamForms;
-
-/// <summary>
-/// Base of the app's Forms Application; Current gives the running one with its MainPage.
-/// </summary>
-public abstract class ApplicationBase : Application
+namespace JalmeTra.BigBang.XamForms
 {
-    public static new ApplicationBase Current => Application.Current as ApplicationBase;
+    /// <summary>
+    /// Base of the app's Forms Application; Current gives the running one with its MainPage.
+    /// </summary>
+    public abstract class ApplicationBase : Application
+    {
+        public static new ApplicationBase Current => Application.Current as ApplicationBase;
+    }
 }

@@ -216,7 +216,7 @@ public sealed class SdkTests : IDisposable
             if (c == usb) PlugUsbPrinter();
             await waiting.WaitAsync(TimeSpan.FromSeconds(45));
             Assert.Equal("V7.7.7", reconnected.Firmware);
-            reconnected.Printer.Connection.Close();
+            Assert.NotNull(reconnected.Printer);
         }
     }
 

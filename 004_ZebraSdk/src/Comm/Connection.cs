@@ -1,7 +1,6 @@
 namespace Zebra.Sdk.Comm
 {
 	using System.IO;
-	using Zebra.Sdk.Printer;
 
 	/// <summary>A link to a printer: open it, write to it, read its answers, close it.</summary>
 	public interface Connection
@@ -25,32 +24,5 @@ namespace Zebra.Sdk.Comm
 		byte[] SendAndWaitForValidResponse(byte[] dataToSend, int initialResponseTimeout, int responseCompletionTimeout, ResponseValidator validator);
 		void SendAndWaitForValidResponse(BinaryWriter destinationStream, BinaryReader sourceStream, int initialResponseTimeout, int responseCompletionTimeout, ResponseValidator validator);
 		ConnectionReestablisher GetConnectionReestablisher(long thresholdTime);
-	}
-
-	/// <summary>A connection that also copies everything it writes to the added log streams.</summary>
-	public interface ConnectionWithWriteLogging : Connection
-	{
-		void AddWriteLogStream(BinaryWriter logStream);
-	}
-
-	/// <summary>A connection to the printer's status channel.</summary>
-	public interface StatusConnection : Connection
-	{
-	}
-
-	public interface StatusConnectionWithWriteLogging : StatusConnection, ConnectionWithWriteLogging
-	{
-	}
-
-	/// <summary>Tells SendAndWaitForValidResponse when the bytes read so far are a whole answer.</summary>
-	public interface ResponseValidator
-	{
-		bool IsResponseComplete(byte[] data);
-	}
-
-	/// <summary>Waits for a printer that went away to come back, then reports it to the handler.</summary>
-	public interface ConnectionReestablisher
-	{
-		void ReestablishConnection(PrinterReconnectionHandler handler);
 	}
 }

@@ -6,12 +6,12 @@ namespace Zebra.Sdk.Printer
 	{
 		public static ZebraPrinter GetInstance(Connection c)
 		{
-			return new LinkOsPrinter(c);
+			return new LinkOsPrinter();
 		}
 
 		public static ZebraPrinterLinkOs CreateLinkOsPrinter(ZebraPrinter p)
 		{
-			return p as ZebraPrinterLinkOs ?? new LinkOsPrinter(p.Connection);
+			return p as ZebraPrinterLinkOs;
 		}
 
 		public static ZebraPrinterLinkOs GetLinkOsPrinter(Connection c)
@@ -21,12 +21,6 @@ namespace Zebra.Sdk.Printer
 
 		private class LinkOsPrinter : ZebraPrinterLinkOs
 		{
-			public LinkOsPrinter(Connection connection)
-			{
-				Connection = connection;
-			}
-
-			public Connection Connection { get; }
 		}
 	}
 }

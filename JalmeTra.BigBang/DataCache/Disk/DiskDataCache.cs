@@ -1,17 +1,18 @@
 using JalmeTra.BigBang.Interfaces;
 
-namespace JalmeTra.BigBang.DataCache.Disk;
-
-public class DiskDataCache : IDataCache
+namespace JalmeTra.BigBang.DataCache.Disk
 {
-    private readonly IDeviceInfo _deviceInfo;
-    private readonly string _cacheName;
-    private readonly int _version;
-
-    public DiskDataCache(IDeviceInfo deviceInfo, string cacheName, int version)
+    public class DiskDataCache : IDataCache
     {
-        _deviceInfo = deviceInfo;
-        _cacheName = cacheName;
-        _version = version;
+        private readonly IDeviceInfo _deviceInfo;
+        private readonly string _cacheName;
+        private readonly int _version;
+
+        public DiskDataCache(IDeviceInfo deviceInfo, string cacheName, int version)
+        {
+            _deviceInfo = deviceInfo;
+            _cacheName = cacheName;
+            _version = version;
+        }
     }
 }

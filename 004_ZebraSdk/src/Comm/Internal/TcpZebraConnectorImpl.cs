@@ -1,86 +1,31 @@
 namespace Zebra.Sdk.Comm.Internal
 {
-	using System.IO;
-	using System.Net.Sockets;
+    using System.Net.Sockets;
 
-	/// <summary>Opens a TCP socket to a printer port.</summary>
-	internal class TcpZebraConnectorImpl : ZebraConnector
-	{
-		private readonly string address;
-		private readonly int port;
+    /// <summary>Opens a TCP socket to a printer port.</summary>
+    internal class TcpZebraConnectorImpl : ZebraConnector
+    {
+        private readonly string address;
+        private readonly int port;
 
-		public TcpZebraConnectorImpl(string address, int port)
-		{
-			this.address = address;
-			this.port = port;
-		}
+        public TcpZebraConnectorImpl(string address, int port)
+        {
+            this.address = address;
+            this.port = port;
+        }
 
-		public ZebraSocket Open()
-		{
-			var socket = new ZebraNetworkSocket(address, port);
-			try
-			{
-				socket.Connect();
-			}
-			catch (SocketException e)
-			{
-				throw new ConnectionException("Could not connect to " + address + ":" + port + ": " + e.Message, e);
-			}
-			return socket;
-		}
-	}
-
-	internal class ZebraNetworkSocket : ZebraSocket
-	{
-		private readonly string address;
-		private readonly int port;
-		private Socket socket;
-		private NetworkInputStream stream;
-
-		public ZebraNetworkSocket(string address, int port)
-		{
-			this.address = address;
-			this.port = port;
-		}
-
-		public void Connect()
-		{
-			socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
-			try
-			{
-				socket.Connect(address, port);
-			}
-			catch
-			{
-				socket.Dispose();
-				throw;
-			}
-			stream = new NetworkInputStream(socket);
-		}
-
-		public void Close()
-		{
-			stream.Dispose();
-		}
-
-		public BinaryReader GetInputStream()
-		{
-			return new BinaryReader(stream);
-		}
-
-		public BinaryWriter GetOutputStream()
-		{
-			return new BinaryWriter(stream);
-		}
-
-		/// <summary>Its Length is the count of bytes that can be read now, as the other platform streams give it.</summary>
-		private class NetworkInputStream : NetworkStream
-		{
-			public NetworkInputStream(Socket socket) : base(socket, true)
-			{
-			}
-
-			public override long Length => Socket.Available;
-		}
-	}
+        public ZebraSocket Open()
+        {
+            var socket = new ZebraNetworkSocket(address, port);
+            try
+            {
+                socket.Connect();
+            }
+            catch (SocketException e)
+            {
+                throw new ConnectionException("Could not connect to " + address + ":" + port + ": " + e.Message, e);
+            }
+            return socket;
+        }
+    }
 }

@@ -41,7 +41,11 @@ namespace Zebra.Sdk.Graphics.Internal
                     }
                     bitmap.SetPixel(j, i, b ? AndroidColor.Black : AndroidColor.White);
                 }
-                if (curBit != 0) { curBit = 0; curByte = (byte)grfData.ReadByte(); }
+                if (curBit != 0)
+                {
+                    curBit = 0;
+                    curByte = (byte)grfData.ReadByte();
+                }
             }
 
             return bitmap;

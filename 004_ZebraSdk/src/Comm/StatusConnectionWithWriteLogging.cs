@@ -1,0 +1,6 @@
+namespace Zebra.Sdk.Comm
+{
+	public interface StatusConnectionWithWriteLogging : StatusConnection, ConnectionWithWriteLogging
+	{
+	}
+}
