@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
+using Android.Hardware.Usb;
 using Android.OS;
 
 namespace Android.Scene;
@@ -127,10 +128,11 @@ public static partial class Phone
     public static void BackPressed() => RunOnMain(() => Stack.LastOrDefault()?.OnBackPressed());
 
     // What Android does with an intent aimed at the app: the component it names, else the manifest's matching
-    // activity or enabled activity-alias. A running single-instance activity gets OnNewIntent; otherwise one is started.
+    // activity or enabled activity-alias (for a USB attach, one whose device filter lists the device). A running
+    // single-instance activity gets OnNewIntent; otherwise one is started.
     public static void Deliver(Intent intent) => RunOnMain(() =>
     {
-        var name = intent.Component?.ClassName ?? Resolve(intent.Action);
+        var name = intent.Component?.ClassName ?? Resolve(intent);
         var type = name == null ? null : FindActivityType(name);
         if (type == null)
         {
@@ -171,7 +173,8 @@ public static partial class Phone
         var wasTop = Stack.LastOrDefault() == activity;
         if (activity.Resumed) activity.PerformPause();
         Stack.Remove(activity);
-        if (wasTop && Stack.LastOrDefault() is { Resumed: false } next) next.PerformResume();
+        if (Stack.Count == 0) Output("[Home] The app closed."); // the phone shows its home screen
+        else if (wasTop && Stack.LastOrDefault() is { Resumed: false } next) next.PerformResume();
     }
 
     static Type FindActivityType(string name) =>
@@ -206,11 +209,12 @@ public static partial class Phone
 
     internal static bool Declares(ComponentName c) => c.PackageName == PackageName && Components.Any(e => FullName(e) == c.ClassName);
 
-    static string Resolve(string action)
+    static string Resolve(Intent intent)
     {
         foreach (var e in Components.Where(e => e.Name.LocalName is "activity" or "activity-alias"))
         {
-            if (!e.Elements("intent-filter").Elements("action").Any(a => (string)a.Attribute(A + "name") == action)) continue;
+            if (!e.Elements("intent-filter").Elements("action").Any(a => (string)a.Attribute(A + "name") == intent.Action)) continue;
+            if (intent.Action == UsbManager.ActionUsbDeviceAttached && !Usb.Filters(e, intent.GetParcelableExtra(UsbManager.ExtraDevice) as UsbDevice)) continue;
             var state = PackageManager.GetComponentEnabledSetting(new ComponentName(PackageName, FullName(e)));
             var enabled = state == ComponentEnabledState.Enabled || state == ComponentEnabledState.Default && (string)e.Attribute(A + "enabled") != "false";
             if (enabled) return e.Name.LocalName == "activity" ? FullName(e) : FullName(e, "targetActivity");

@@ -17,7 +17,7 @@ public sealed class PrinterDevice : IDisposable
     readonly UdpClient discovery = new(new IPEndPoint(IPAddress.Loopback, 0));
     readonly List<TcpClient> clients = new();
     readonly MemoryStream received = new();
-    bool online = true, disposed;
+    volatile bool online = true, disposed;
 
     public Dictionary<string, string> Settings { get; } = new()
     {
@@ -178,6 +178,7 @@ public sealed class PrinterDevice : IDisposable
                 discovery.Send(bytes, bytes.Length, from);
             }
         }
-        catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+        // Closed by Dispose: Receive may then throw anything (even NullReferenceException); the loop ends quietly.
+        catch (Exception e) when (disposed || e is SocketException or ObjectDisposedException) { }
     }
 }

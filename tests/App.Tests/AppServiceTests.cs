@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using Android.Scene;
+using Android.Views.InputMethods;
 using Host;
 using JalmeTra.BigBang.XamForms;
 using Splat;
@@ -42,6 +43,7 @@ public sealed class AppServiceTests : IDisposable
         scene.Dispose();
     }
 
+    static readonly TimeSpan Limit = TimeSpan.FromSeconds(30); // a job that never ends fails the test
     static T Get<T>() => Locator.Current.GetService<T>();
     static IDeviceDiscoverer Discoverer => Get<IDeviceDiscoverer>();
     string Mac => scene.Printer.Settings["bluetooth.address"];
@@ -138,7 +140,7 @@ public sealed class AppServiceTests : IDisposable
 
         foreach (var (type, address) in new[] { (ConnectionType.Bluetooth, Mac), (ConnectionType.BluetoothLE, Mac), (ConnectionType.USB, Scene.PrinterUsb),
                                                 (ConnectionType.TCP, $"127.0.0.1:{scene.Printer.PrintingPort}") })
-            Assert.Equal(Serial, GetSerial(await Discoverer.BuildConnection(type, address)));
+            Assert.Equal(Serial, GetSerial(await Discoverer.BuildConnection(type, address).WaitAsync(Limit)));
     }
 
     [Fact]
@@ -147,7 +149,7 @@ public sealed class AppServiceTests : IDisposable
         Plug();
         Answer("USB", "Deny");
 
-        var e = await Assert.ThrowsAsync<ConnectionException>(() => Discoverer.BuildConnection(ConnectionType.USB, Scene.PrinterUsb));
+        var e = await Assert.ThrowsAsync<ConnectionException>(() => Discoverer.BuildConnection(ConnectionType.USB, Scene.PrinterUsb).WaitAsync(Limit));
         Assert.Equal(Strings.ConnectionManager_CannotConnectToUSB, e.Message);
     }
 
@@ -157,7 +159,7 @@ public sealed class AppServiceTests : IDisposable
         Phone.Bluetooth.Enabled = false;
         Answer(Strings.BluetoothHelpers_BluetoothNeeded, Strings.BluetoothHelpers_Deny);
 
-        Assert.Null(await Discoverer.BuildConnection(ConnectionType.Bluetooth, Mac));
+        Assert.Null(await Discoverer.BuildConnection(ConnectionType.Bluetooth, Mac).WaitAsync(Limit));
         Assert.False(Phone.Bluetooth.Enabled);
     }
 
@@ -166,7 +168,7 @@ public sealed class AppServiceTests : IDisposable
     {
         var manager = Get<IConnectionManager>();
 
-        var channels = await manager.BuildBluetoothConnectionChannelsString(Mac);
+        var channels = await manager.BuildBluetoothConnectionChannelsString(Mac).WaitAsync(Limit);
 
         Assert.Contains(nameof(ConnectionChannel.SINGLE_CHANNEL_STATUS), channels);
         Assert.Throws<NotSupportedException>(() => manager.GetZebraUsbDriverPrinters());
@@ -175,7 +177,7 @@ public sealed class AppServiceTests : IDisposable
     [Fact]
     public async Task S4_UsbDeviceNotFound_Throws()
     {
-        var e = await Assert.ThrowsAsync<ConnectionException>(() => Get<IConnectionManager>().GetUsbConnection("USB:/dev/bus/usb/009/009"));
+        var e = await Assert.ThrowsAsync<ConnectionException>(() => Get<IConnectionManager>().GetUsbConnection("USB:/dev/bus/usb/009/009").WaitAsync(Limit));
         Assert.Equal(string.Format(Strings.ConnectionManager_USBDeviceNotFound, "/dev/bus/usb/009/009"), e.Message);
     }
 
@@ -214,7 +216,10 @@ public sealed class AppServiceTests : IDisposable
 
         Logger.Current.LogEvent("Discovering", "Printer", "TapToPair", "Printer:TapToPair");
         Get<IFirebaseCrashlytics>().EnableCrashlytics(true);
+        var keyboard = InputMethodManager.FromContext(Phone.Current);
+        keyboard.ShowSoftInput(Phone.Current.Window.DecorView, 0);
         Get<IKeyboardManager>().DismissKeyboard();
+        Assert.Null(keyboard.ShownFor);
 
         lock (output)
         {
@@ -230,9 +235,9 @@ public sealed class AppServiceTests : IDisposable
         Answer(Strings.BluetoothHelpers_BluetoothNeeded, Strings.BluetoothHelpers_Allow);
         Answer("Alert", "No");
 
-        Assert.True(await BluetoothHelpers.EnableBluetooth(Phone.Current));
+        Assert.True(await BluetoothHelpers.EnableBluetooth(Phone.Current).WaitAsync(Limit));
         Assert.True(Phone.Bluetooth.Enabled);
-        Assert.False(await Phone.Current.AlertAsync("Alert", "Continue?", "Yes", "No"));
+        Assert.False(await Phone.Current.AlertAsync("Alert", "Continue?", "Yes", "No").WaitAsync(Limit));
         Assert.Equal("AA:BB:CC:DD:EE:FF", new ZebraUrlParser().GetVariables("http://x/?mB=AABBCCDDEEFF&bad")["mB"].FormatBluetoothAddress());
     }
 }

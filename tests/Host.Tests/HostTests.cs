@@ -54,8 +54,8 @@ public sealed class HostTests : IDisposable
 
     static void Idle()
     {
-        while (Locator.Current.GetService<DeviceManagementViewModel>().IsAttemptingConnection)
-            Thread.Sleep(50);
+        for (var end = DateTime.UtcNow.AddSeconds(30); Locator.Current.GetService<DeviceManagementViewModel>().IsAttemptingConnection; Thread.Sleep(50))
+            Assert.True(DateTime.UtcNow < end, "The app is still attempting a connection.");
     }
 
     [Fact]
@@ -88,12 +88,18 @@ public sealed class HostTests : IDisposable
     }
 
     [Fact]
-    public void A2_UsbPlugged_LaunchesTheAppAndKeepsThePrinter()
+    public void A2_UsbPlugged_LaunchesTheAppForThePrinterOnly()
     {
         Grant("ACCESS_COARSE_LOCATION");
         scene.Launch("plug");
         WaitFor($"[Popup] {Strings.title_searching_for_printer} | {Strings.Connectivity_ConnectingUSB}");
         Assert.Equal(Scene.PrinterUsb, CurrentPrinter(Scene.PrinterUsb));
+        Idle();
+        scene.Run("back");
+        WaitFor("[Home]");
+        Phone.Usb.Plug("/dev/bus/usb/001/009", 1, "", 0, vendorId: 0x1234); // a keyboard: not in the app's device filter
+        Phone.Usb.Unplug("/dev/bus/usb/001/009");
+        Assert.Null(Phone.Current); // no UsbActivity started, so no MainActivity and no popup
     }
 
     [Fact]
@@ -102,7 +108,8 @@ public sealed class HostTests : IDisposable
         Grant("ACCESS_COARSE_LOCATION");
         scene.Launch();
         scene.Run("plug second");
-        CurrentPrinter(Scene.SecondUsb);
+        WaitFor("[Popup closed]");
+        Idle();
         scene.Run("plug");
         WaitFor(Strings.title_multiple_usb_devices);
     }
@@ -112,10 +119,10 @@ public sealed class HostTests : IDisposable
     {
         Grant("ACCESS_COARSE_LOCATION");
         scene.Launch();
-        Phone.Deliver(new Intent(UsbManager.ActionUsbDeviceAttached));
-        Thread.Sleep(500);
+        Phone.Deliver(new Intent(UsbManager.ActionUsbDeviceAttached).SetComponent(new ComponentName("com.zebra.printersetup", "com.zebra.printersetup.UsbActivity")));
+        WaitFor("IsAttemptingConnection = False");
+        Idle();
         lock (output) Assert.DoesNotContain(output, l => l.StartsWith("[Popup]") || l.StartsWith("[Dialog]"));
-        Assert.False(Locator.Current.GetService<DeviceManagementViewModel>().IsAttemptingConnection);
     }
 
     [Fact]
@@ -152,9 +159,12 @@ public sealed class HostTests : IDisposable
     {
         Grant("ACCESS_COARSE_LOCATION");
         scene.Launch();
+        scene.Run("plug");
+        WaitFor("[Popup closed]");
+        Idle();
         scene.Run(line);
         WaitFor(message);
-        Assert.Null(CurrentPrinter(null, 0));
+        Assert.Equal(Scene.PrinterUsb, CurrentPrinter(Scene.PrinterUsb, 0));
     }
 
     [Fact]
@@ -182,6 +192,7 @@ public sealed class HostTests : IDisposable
         Phone.SendActivityResult(NativeMedia.Platform.RequestCode, Android.App.Result.Ok, null);
         Assert.Equal(Android.App.Result.Ok, NativeMedia.Platform.LastResult?.Result);
         scene.Run("back");
+        WaitFor("[Home]");
         Assert.Null(Phone.Current);
     }
 

@@ -144,8 +144,8 @@ public class ViewHelpersTests
     [Fact] // V4
     public void RemoveAndDisposeChildren_tears_the_tree_down()
     {
-        var root = new FrameLayoutLike(Context);
-        var inner = new FrameLayoutLike(Context);
+        var root = new ViewGroup(Context);
+        var inner = new ViewGroup(Context);
         var progress = new ProgressBar(Context) { IndeterminateDrawable = new Drawable(), ProgressDrawable = new Drawable() };
         var button = new ImageButton(Context);
         var image = new Drawable();
@@ -170,7 +170,7 @@ public class ViewHelpersTests
     [Fact]
     public void RemoveAndDisposeChildren_stops_at_a_zero_handle()
     {
-        var root = new FrameLayoutLike(Context);
+        var root = new ViewGroup(Context);
         var child = new View(Context);
         root.AddView(child);
         root.Dispose();
@@ -180,6 +180,4 @@ public class ViewHelpersTests
         Assert.Equal(1, root.ChildCount);
         Assert.NotEqual(IntPtr.Zero, child.Handle);
     }
-
-    sealed class FrameLayoutLike(Android.Content.Context context) : ViewGroup(context);
 }

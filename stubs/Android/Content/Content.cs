@@ -1,4 +1,5 @@
-// Stand-in for Android.Content: Context, Intent, IntentFilter, BroadcastReceiver, ComponentName.
+// Stand-in for Android.Content (Context, Intent, ActivityFlags, IntentFilter, BroadcastReceiver, ComponentName,
+// DialogClickEventArgs) and Android.Net.Uri.
 using Android.OS;
 using Android.Scene;
 

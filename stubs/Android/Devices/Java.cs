@@ -1,5 +1,6 @@
-// Stand-in for the Java peers the device code uses: java.util.UUID, java.io.InputStream, java.net.InetAddress,
-// android.os.ParcelUuid and Xamarin's InputStreamInvoker (a Stream over a Java InputStream).
+// Stand-in for the Java peers the device code uses: java.util.UUID, java.lang.SecurityException, java.io.InputStream,
+// java.net.InetAddress and UnknownHostException, android.os.ParcelUuid and Xamarin's InputStreamInvoker (a Stream over
+// a Java InputStream).
 using System.Net;
 using System.Net.Sockets;
 

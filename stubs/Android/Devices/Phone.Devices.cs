@@ -2,6 +2,7 @@
 // Wi-Fi state. Registers the "bluetooth", "usb" and "wifi" system services.
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
 using Android.Bluetooth;
 using Android.Content;
 using Android.Hardware.Usb;
@@ -79,7 +80,8 @@ public static partial class Phone
 
         /// <summary>
         /// Plugs a device in: the attached broadcast goes out, then the attach intent goes to the activity whose
-        /// manifest filter takes it (when that component is enabled), as Android does.
+        /// manifest filter takes it and whose device filter lists the device (when that component is enabled), as
+        /// Android does.
         /// </summary>
         public static UsbDevice Plug(string deviceName, int productId, string deviceIdString, int printingPort, int vendorId = 0x0A5F)
         {
@@ -107,6 +109,19 @@ public static partial class Phone
             }
             Phone.SendBroadcast(new Intent(UsbManager.ActionUsbDeviceDetached).PutExtra(UsbManager.ExtraDevice, device));
         }
+
+        // The component's device filter (its USB_DEVICE_ATTACHED meta-data, an @xml resource beside the manifest)
+        // lists the device when one usb-device entry matches it; an attribute left out matches any value.
+        internal static bool Filters(XElement component, UsbDevice device) =>
+            component.Elements("meta-data").Where(m => (string)m.Attribute(A + "name") == UsbManager.ActionUsbDeviceAttached)
+                     .SelectMany(m => XElement.Load(Path.Combine(Path.GetDirectoryName(Manifest), "Resources",
+                                                                 ((string)m.Attribute(A + "resource")).TrimStart('@') + ".xml")).Elements("usb-device"))
+                     .Any(f => f.Attributes().All(a => a.Name.LocalName switch
+                     {
+                         "vendor-id" => int.Parse(a.Value) == device?.VendorId,
+                         "product-id" => int.Parse(a.Value) == device?.ProductId,
+                         _ => false
+                     }));
 
         internal static IReadOnlyList<UsbDevice> Attached { get { lock (Devices) return Devices.ToList(); } }
 

@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms' Android platform (Forms.Init, FormsAppCompatActivity) on the real Xamarin.Forms package:
-// the main thread is the phone's main looper, DisplayAlert/DisplayActionSheet become phone dialogs.
+// the main thread is the phone's main looper, DisplayAlert/DisplayActionSheet become phone dialogs. As the platform
+// layer does, Init also sets ReactiveUI's main-thread scheduler (the main looper) and the Splat logger (the phone's log).
 using System.Reactive.Concurrency;
 using System.Reflection;
 using System.Security.Cryptography;

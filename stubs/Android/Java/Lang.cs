@@ -1,4 +1,5 @@
-// Stand-in for the Java runtime's java.lang peers (Java.Lang.Object, Throwable, Class, String, JavaSystem).
+// Stand-in for the Java runtime's java.lang peers (Java.Lang.Object, Throwable and the runtime exceptions, Class,
+// String, JavaSystem), Java.Lang.Reflect.Method and Java.IO.IOException.
 using System.Reflection;
 using System.Text;
 
@@ -46,11 +47,6 @@ namespace Java.Lang
     public class IllegalStateException : RuntimeException
     {
         public IllegalStateException(string message) : base(message) { }
-    }
-
-    public class UnsupportedOperationException : RuntimeException
-    {
-        public UnsupportedOperationException(string message) : base(message) { }
     }
 
     public sealed class Class : Object

@@ -78,7 +78,7 @@ namespace Android.Views
             child.Parent = this;
         }
 
-        public virtual void RemoveAllViews()
+        public void RemoveAllViews()
         {
             foreach (var c in _children) c.Parent = null;
             _children.Clear();

@@ -7,11 +7,9 @@ namespace Android.Widget
 {
     public interface IListAdapter : Android.Runtime.IJavaObject { }
 
-    // Its children come from its adapter; RemoveAllViews is not supported (as on Android).
     public abstract class AdapterView : ViewGroup
     {
         protected AdapterView(Context context) : base(context) { }
-        public override void RemoveAllViews() => throw new Java.Lang.UnsupportedOperationException("removeAllViews() is not supported in AdapterView");
     }
 
     public class ListView : AdapterView
