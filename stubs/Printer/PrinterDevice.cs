@@ -13,7 +13,7 @@ public sealed class PrinterDevice : IDisposable
     static readonly Regex GetVar = new("^! U1 getvar \"([^\"]*)\"\\s*$");
     static readonly Regex SetVar = new("^! U1 setvar \"([^\"]*)\" \"([^\"]*)\"\\s*$");
 
-    TcpListener printing = new(IPAddress.Loopback, 0), status = new(IPAddress.Loopback, 0);
+    readonly TcpListener printing = new(IPAddress.Loopback, 0), status = new(IPAddress.Loopback, 0);
     readonly UdpClient discovery = new(new IPEndPoint(IPAddress.Loopback, 0));
     readonly List<TcpClient> clients = new();
     readonly MemoryStream received = new();
@@ -47,7 +47,7 @@ public sealed class PrinterDevice : IDisposable
         new Thread(AnswerDiscovery) { IsBackground = true, Name = "printer discovery" }.Start();
     }
 
-    /// <summary>Off: the TCP ports refuse connections, open ones are dropped, discovery goes unanswered.</summary>
+    /// <summary>Off: the TCP ports reset each connection at once, open ones are dropped, discovery goes unanswered.</summary>
     public bool Online
     {
         get => online;
@@ -57,24 +57,22 @@ public sealed class PrinterDevice : IDisposable
             {
                 if (value == online || disposed) return;
                 online = value;
-                if (value)
-                {
-                    Start(printing = new TcpListener(IPAddress.Loopback, PrintingPort));
-                    Start(status = new TcpListener(IPAddress.Loopback, StatusPort));
-                    return;
-                }
-                printing.Stop();
-                status.Stop();
+                if (value) return;
                 foreach (var c in clients) c.Close();
                 clients.Clear();
             }
         }
     }
 
+    /// <summary>Connections reset while the printer was off.</summary>
+    public int Refused { get; private set; }
+
     public void Dispose()
     {
         Online = false;
         disposed = true;
+        printing.Stop();
+        status.Stop();
         discovery.Close();
     }
 
@@ -94,9 +92,10 @@ public sealed class PrinterDevice : IDisposable
                 var client = listener.AcceptTcpClient();
                 lock (clients)
                 {
-                    // Accepted just as the printer went off: dropped like the others.
                     if (!online)
                     {
+                        Refused++;
+                        client.Client.LingerState = new LingerOption(true, 0);
                         client.Close();
                         continue;
                     }

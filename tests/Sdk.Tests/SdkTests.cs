@@ -56,13 +56,21 @@ public sealed class SdkTests : IDisposable
 
     string Quoted => "\"" + serial + "\"";
 
-    UsbDevice PlugUsbPrinter()
+    UsbDevice PlugUsbPrinter(bool allow = true)
     {
         var device = Phone.Usb.Plug(UsbName, 0x0120, "MFG:Label maker;CMD:ZPL;MDL:LP4;", printer.PrintingPort);
-        UsbManager().RequestPermission(device, PendingIntent.GetBroadcast(context, 0, new Intent("test.USB_PERMISSION"), PendingIntentFlags.Mutable));
-        Phone.Answer("Allow");
+        if (allow)
+        {
+            RequestPermission(device);
+            Phone.Answer("Allow");
+        }
         return device;
     }
+
+    void RequestPermission(UsbDevice device) =>
+        UsbManager().RequestPermission(device, PendingIntent.GetBroadcast(context, 0, new Intent("test.USB_PERMISSION"), PendingIntentFlags.Mutable));
+
+    static void Until(Func<bool> done) => Assert.True(SpinWait.SpinUntil(done, TimeSpan.FromSeconds(30)));
 
     UsbManager UsbManager() => (UsbManager)context.GetSystemService(Context.UsbService);
 
@@ -122,9 +130,9 @@ public sealed class SdkTests : IDisposable
     [Fact]
     public void K3_UsbConnectionMadeBeforeThePermission_TalksToThePrinterOnceAllowed()
     {
-        var device = Phone.Usb.Plug(UsbName, 0x0120, "MFG:Label maker;CMD:ZPL;MDL:LP4;", printer.PrintingPort);
+        var device = PlugUsbPrinter(allow: false);
         var connection = new UsbConnection(UsbManager(), device);
-        UsbManager().RequestPermission(device, PendingIntent.GetBroadcast(context, 0, new Intent("test.USB_PERMISSION"), PendingIntentFlags.Mutable));
+        RequestPermission(device);
         Phone.Answer("Allow");
 
         Assert.Equal(Quoted, AskSerial(connection));
@@ -223,21 +231,33 @@ public sealed class SdkTests : IDisposable
         public void PrinterOnline(ZebraPrinterLinkOs printer, string firmwareVersion) => (Printer, Firmware) = (printer, firmwareVersion);
     }
 
+    sealed class Requestor(Action<UsbDevice> request) : UsbPermissionRequestor
+    {
+        public void RequestUsbPermission(UsbDevice usbDevice) => request(usbDevice);
+    }
+
     [Fact]
     public async Task K6_Reestablishers_ReportThePrinterBackOnlineWithItsFirmware()
     {
         printer.Settings["appl.name"] = "V7.7.7";
-        var usb = new UsbConnection(UsbManager(), PlugUsbPrinter());
+        var usb = new UsbConnection(UsbManager(), PlugUsbPrinter()) { PermissionRequestor = new Requestor(RequestPermission) };
         var connections = new Connection[] { new BluetoothConnection(Mac), new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context), new BtleConnection(Mac, context), usb };
         foreach (var c in connections)
         {
             printer.Online = false;
             if (c == usb) Phone.Usb.Unplug(UsbName);
             var reconnected = new Reconnected();
+            var refused = printer.Refused;
             var waiting = Task.Run(() => c.GetConnectionReestablisher(60000).ReestablishConnection(reconnected));
-            await Task.Delay(1000);
+            if (c != usb) Until(() => printer.Refused > refused);
             printer.Online = true;
-            if (c == usb) PlugUsbPrinter();
+            if (c == usb)
+            {
+                // Plugged back in without the permission: the reestablisher asks for it through the requestor.
+                PlugUsbPrinter(allow: false);
+                Until(() => Phone.Dialogs.Any(d => d.Title == "USB"));
+                Phone.Answer("Allow");
+            }
             await waiting.WaitAsync(TimeSpan.FromSeconds(45));
             Assert.Equal("V7.7.7", reconnected.Firmware);
             Assert.NotNull(reconnected.Printer);
