@@ -6,6 +6,7 @@ using Android.Scene;
 using Stubs.Printer;
 using Xunit;
 using Zebra.Sdk.Comm;
+using Zebra.Sdk.Comm.Internal;
 using Zebra.Sdk.Printer;
 using Zebra.Sdk.Printer.Discovery;
 using BtleConnection = Zebra.Sdk.Comm.Btle.BluetoothLeConnection;
@@ -119,6 +120,24 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
+    public void K2_LeConnection_ReadsAnAnswerOfMoreThan4096BytesWhole()
+    {
+        var answer = "\"" + (printer.Settings["test.long"] = new string('x', 10000)) + "\"";
+        var c = new BluetoothLeConnection(Mac, context);
+        c.Open();
+        try
+        {
+            c.Write(Encoding.UTF8.GetBytes("! U1 getvar \"test.long\"\r\n"));
+            Until(() => BluetoothLeDeviceCollection.FindConnectionData(Mac).ChannelReadOutputStreamMap.Values.Sum(w => w.BaseStream.Length) == answer.Length);
+            Assert.Equal(answer, Encoding.UTF8.GetString(c.Read()));
+        }
+        finally
+        {
+            c.Close();
+        }
+    }
+
+    [Fact]
     public void K3_UsbConnection_ReadsTheSerialAtCreation_AndTalksToThePrinter()
     {
         var connection = new UsbConnection(UsbManager(), PlugUsbPrinter());
@@ -212,6 +231,20 @@ public sealed class SdkTests : IDisposable
         var url = "http://labelprinter.example/apps/r/nfc?mB=001122334455&mW=001122334456&mE=000000000000";
         Assert.Equal(new[] { typeof(DiscoveredPrinterBluetooth), typeof(DiscoveredPrinterNetwork) },
             Discover(h => UrlPrinterDiscoverer.FindPrinters(url, h, context)).Select(p => p.GetType()));
+    }
+
+    [Fact]
+    public void K5_LeDiscovery_FinishesWhenBluetoothIsTurnedOffDuringTheScan()
+    {
+        BluetoothLeDiscoverer.SetDiscoveryTimeoutInterval(500);
+        try
+        {
+            Discover(h => { BluetoothLeDiscoverer.FindPrinters(context, h); Phone.Bluetooth.Enabled = false; });
+        }
+        finally
+        {
+            Phone.Bluetooth.Enabled = true;
+        }
     }
 
     [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for Android.Bluetooth.LE: the scanner reports each LE printer in range (they advertise the printer
-// service UUID) to the scan callback on the main thread, until StopScan.
+// service UUID) to the scan callback on the main thread, until StopScan (which throws while the radio is off, as Android).
 using Android.OS;
 using Android.Scene;
 
@@ -60,6 +60,7 @@ namespace Android.Bluetooth.LE
 
         public void StopScan(ScanCallback callback)
         {
+            if (!Phone.Bluetooth.Enabled) throw new Java.Lang.IllegalStateException("BT Adapter is not turned ON");
             lock (_scanning) _scanning.Remove(callback);
         }
     }

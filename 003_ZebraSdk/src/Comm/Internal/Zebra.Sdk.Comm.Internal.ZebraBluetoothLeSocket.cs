@@ -166,10 +166,12 @@ namespace Zebra.Sdk.Comm.Internal {
 
                 // The shared buffer is drained completely and then emptied. Any bytes beyond the
                 // first one stay in tempBufferedData for the following reads.
-                if (binaryWriter.BaseStream.Length > 0) {
-                    tempBufferedData = ((MemoryStream)binaryWriter.BaseStream).ToArray();
-                    byteCount = tempBufferedData.Length;
-                    binaryWriter.BaseStream.SetLength(0);
+                lock (binaryWriter) {
+                    if (binaryWriter.BaseStream.Length > 0) {
+                        tempBufferedData = ((MemoryStream)binaryWriter.BaseStream).ToArray();
+                        byteCount = tempBufferedData.Length;
+                        binaryWriter.BaseStream.SetLength(0);
+                    }
                 }
 
                 if (byteCount <= 0) {
@@ -183,8 +185,8 @@ namespace Zebra.Sdk.Comm.Internal {
             }
 
             /// <summary>
-            /// Length is not a stored size. It pulls up to 4096 pending bytes into tempBufferedData
-            /// so that a later Read returns them, and it reports 0 when nothing has arrived.
+            /// Length is not a stored size. It pulls the pending bytes into tempBufferedData so that
+            /// later Reads return them, reports at most 4096 of them, and 0 when nothing has arrived.
             /// </summary>
             public override long Length {
                 get {
@@ -196,7 +198,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     var amountRead = Read(tempData);
 
                     if (amountRead > 0) {
-                        tempBufferedData = Arrays.CopyOfRange(tempData, 0, amountRead);
+                        tempBufferedData = Arrays.CopyOfRange(tempData, 0, amountRead).Concat(tempBufferedData ?? new byte[0]).ToArray();
                     }
 
                     return amountRead >= 0 ? amountRead : 0;
@@ -234,8 +236,12 @@ namespace Zebra.Sdk.Comm.Internal {
 
                 BluetoothLeDeviceConnectionData connectionData = BluetoothLeDeviceCollection.FindConnectionData(socket.macAddress);
                 var binaryWriter = connectionData.ChannelReadOutputStreamMap[socket.PARSER_DATA_FROM_PRINTER_CHAR_UUID.ToString()];
-                var byteArray = ((MemoryStream)binaryWriter.BaseStream).ToArray();
-                binaryWriter.BaseStream.SetLength(0);
+                byte[] byteArray;
+
+                lock (binaryWriter) {
+                    byteArray = ((MemoryStream)binaryWriter.BaseStream).ToArray();
+                    binaryWriter.BaseStream.SetLength(0);
+                }
 
                 int byteCount = byteArray.Length;
 
@@ -390,7 +396,10 @@ namespace Zebra.Sdk.Comm.Internal {
                         if (connectionData != null) {
                             if (connectionData.ChannelReadOutputStreamMap.ContainsKey(characteristic.Uuid.ToString())) {
                                 var binaryWriter = connectionData.ChannelReadOutputStreamMap[characteristic.Uuid.ToString()];
-                                binaryWriter.Write(temp);
+
+                                lock (binaryWriter) {
+                                    binaryWriter.Write(temp);
+                                }
                             }
                         }
                     }
@@ -494,6 +503,10 @@ namespace Zebra.Sdk.Comm.Internal {
                 throw new System.IO.IOException("Context is null. Set the context prior to calling Open.");
             }
 
+            if (this.bluetoothAdapter == null || this.macAddress == null) {
+                throw new System.IO.IOException("Invalid Bluetooth Configuration");
+            }
+
             lock (connectLock) {
                 // The characteristic UUIDs are copied into statics under connectLock because the
                 // GATT callback reads them when services are discovered. The last Connect to run
@@ -532,10 +545,6 @@ namespace Zebra.Sdk.Comm.Internal {
                 // A fresh read buffer is created on every Connect, so any unread bytes from an
                 // earlier session are thrown away.
                 connectionData.ChannelReadOutputStreamMap[CURRENT_DATA_FROM_PRINTER_UUID.ToString()] = new BinaryWriter(new MemoryStream());
-
-                if (this.bluetoothAdapter == null || this.macAddress == null) {
-                    throw new System.IO.IOException("Invalid Bluetooth Configuration");
-                }
 
                 var previouslyConnectedGatt = connectionData.Gatt;
 

@@ -105,7 +105,14 @@ namespace Zebra.Sdk.Printer.Discovery
         /// </summary>
         private void StopBluetoothLeDiscovery()
         {
-            mBluetoothLeScanner.StopScan(mBluetoothLeScanCallback);
+            try
+            {
+                mBluetoothLeScanner.StopScan(mBluetoothLeScanCallback);
+            }
+            catch (Java.Lang.IllegalStateException)
+            {
+                // Bluetooth was turned off during the scan, which ended the scan with it.
+            }
             if (mDiscoveryHandler != null)
             {
                 mDiscoveryHandler.DiscoveryFinished();
