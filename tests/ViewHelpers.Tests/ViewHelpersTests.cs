@@ -101,7 +101,7 @@ public class ViewHelpersTests
         pagerBinder.Dispose();
 
         Assert.Null(listAdapter.AdapterAtDispose);   // detached, then disposed
-        Assert.Same(gridAdapter, gridAdapter.AdapterAtDispose); // disposed, then detached
+        Assert.Null(gridAdapter.AdapterAtDispose);
         Assert.Null(pages.AdapterAtDispose);
         Assert.Null(list.Adapter);
         Assert.Null(grid.Adapter);

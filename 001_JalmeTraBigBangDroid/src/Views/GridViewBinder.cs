@@ -5,7 +5,7 @@ using Android.Widget;
 namespace JalmeTra.BigBang.Droid.Views
 {
     /// <summary>
-    /// The binder owns the adapter. Dispose disposes it and then detaches it from the grid.
+    /// The binder owns the adapter. Dispose detaches it from the grid and then disposes it.
     /// </summary>
     public class GridViewBinder : IDisposable
     {
@@ -31,15 +31,15 @@ namespace JalmeTra.BigBang.Droid.Views
                 return;
             }
 
-            if (this._adapter != null)
-            {
-                this._adapter.Dispose ();
-            }
-
 			if (this._gridView != null)
 			{
 				this._gridView.Adapter = null;				
 			}
+
+            if (this._adapter != null)
+            {
+                this._adapter.Dispose ();
+            }
         }
     }
 }

@@ -76,6 +76,7 @@ namespace JalmeTra.BigBang.Droid.Views
             // bitmap.
             if (w > 0 && h > 0)
             {
+                mBitmap?.Dispose();
                 mBitmap = Bitmap.CreateBitmap(w, h, Bitmap.Config.Argb8888);
             }
         }
