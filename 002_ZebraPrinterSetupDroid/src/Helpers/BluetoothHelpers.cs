@@ -30,14 +30,9 @@ namespace Zebra.PrinterSetup.Droid.Helpers
                 var confirm = await MainThread.InvokeOnMainThreadAsync(() => 
                     ApplicationBase.Current.MainPage.DisplayAlert(Strings.BluetoothHelpers_BluetoothNeeded, Strings.BluetoothHelpers_PrinterSetupTurnOn, Strings.BluetoothHelpers_Allow, Strings.BluetoothHelpers_Deny));
 
-                if (confirm)
-                {
-                    btAdapter.Enable();
-                    // Enable() returns before the adapter is on, so the fixed wait gives it time
-                    // before it is used.
-                    await Task.Delay(Durations.BluetoothEnableWait);
-                    enabled = true;
-                }
+                // The adapter is turned on after the permission step below: on API 31 and up
+                // Enable() throws without the connect permission.
+                enabled = confirm;
             }
 
             if (enabled)
@@ -70,6 +65,14 @@ namespace Zebra.PrinterSetup.Droid.Helpers
                     }
                 });
 
+            }
+
+            if (enabled && !btAdapter.IsEnabled)
+            {
+                // Enable() returns false when the system refuses. It returns before the adapter is
+                // on, so the fixed wait gives it time before it is used.
+                enabled = btAdapter.Enable();
+                await Task.Delay(Durations.BluetoothEnableWait);
             }
 
             return enabled;
