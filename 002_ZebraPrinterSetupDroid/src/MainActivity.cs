@@ -344,6 +344,14 @@ namespace Zebra.PrinterSetup.Droid
                         await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                         MessageBus.Current.SendMessage(new DiscoveredPrinterInfoViewModel(ConnectionType.USB, discoveryPrinter.Address, discoveryPrinter.DiscoveryDataMap), MessageBusKeys.UsbPrinterConnected);
                     }
+                    else
+                    {
+                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
+                        MessageBus.Current.SendMessage(new ExceptionInformationViewModel(new DiscoveryException(Strings.DeviceManagement_CheckYourSettings), "HandleUsb", "MainActivity")
+                        {
+                            Header = Strings.title_printer_not_found
+                        });
+                    }
                 }
                 catch (Exception e)
                 {

@@ -126,6 +126,22 @@ public sealed class HostTests : IDisposable
     }
 
     [Fact]
+    public void A2_PrinterGoneBeforeItIsFound_ClosesThePopupAndSaysNotFound()
+    {
+        Grant("ACCESS_COARSE_LOCATION");
+        scene.Launch();
+        scene.Run("plug");
+        WaitFor("[Popup closed]");
+        Idle();
+        var device = ((UsbManager)Phone.Current.GetSystemService(Context.UsbService)).DeviceList[Scene.PrinterUsb];
+        scene.Run("unplug");
+        Phone.Deliver(new Intent(UsbManager.ActionUsbDeviceAttached).PutExtra(UsbManager.ExtraDevice, device)
+                          .SetComponent(new ComponentName("com.zebra.printersetup", "com.zebra.printersetup.UsbActivity")));
+        WaitFor("[Popup closed]");
+        WaitFor($"[Dialog] {Strings.title_printer_not_found}: {Strings.DeviceManagement_CheckYourSettings}");
+    }
+
+    [Fact]
     public void A3_UsbUnplugged_ClearsThePrinter()
     {
         Grant("ACCESS_COARSE_LOCATION");
