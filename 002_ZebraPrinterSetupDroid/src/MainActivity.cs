@@ -533,8 +533,9 @@ namespace Zebra.PrinterSetup.Droid
                             // This updates the LoadingNotification registered in the locator with
                             // the connection type being tried.
                             infoPopup.ViewModel.Message = string.Format(Strings.Android_NfcAttemptingConnection, Translations.Translate(printer.ConnectionType));
-                            // Each attempt is limited to Durations.DiscoveryAttemptDuration. The
-                            // first non-null result is reported and ends the loop.
+                            // Each attempt searches for Durations.DiscoveryAttemptDuration, then
+                            // asks the address directly. The first non-null result is reported and
+                            // ends the loop.
                             var discoveredPrinter = await deviceDiscoverer.TryDiscoveringDevice(printer, Durations.DiscoveryAttemptDuration);
 
                             if (discoveredPrinter != null)

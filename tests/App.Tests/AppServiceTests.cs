@@ -97,15 +97,17 @@ public sealed class AppServiceTests : IDisposable
         Assert.Equal(Mac, printer.Address);
     }
 
-    [Fact]
-    public async Task S2_NetworkPrinterNotDiscovered_IsBuiltFromTheDataItAnswersAtItsAddress()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task S2_NetworkPrinterNotDiscovered_IsBuiltFromTheDataItAnswersAtItsAddress(bool manual)
     {
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         NetworkDiscoverer.DiscoveryPort = ((IPEndPoint)silent.Client.LocalEndPoint!).Port;
         NetworkDiscoverer.DiscoveryTimeout = 200;
 
         var printer = await Discoverer.TryDiscoveringDevice(new PrinterDiscoveryRequestPacket($"127.0.0.1:{scene.Printer.PrintingPort}", ConnectionType.TCP),
-            TimeSpan.FromMilliseconds(100), isManualDiscovery: true);
+            TimeSpan.FromSeconds(2), isManualDiscovery: manual);
 
         Assert.IsType<DiscoveredPrinterNetwork>(printer);
         Assert.Equal(("127.0.0.1", Serial), (printer.Address, printer.DiscoveryDataMap["SERIAL_NUMBER"]));

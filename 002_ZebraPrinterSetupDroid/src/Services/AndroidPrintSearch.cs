@@ -127,15 +127,11 @@ namespace Zebra.PrinterSetup.Droid.Services
             var startOfAttempt = DateTime.UtcNow;
 
             // Manual discovery sets no timeout here, so the task completes only when discovery
-            // finds the printer, reports an error, or exhausts its retries and fallbacks.
-            if (!isManualDiscovery)
-            {
-                // This token source is never disposed and is created again on each retry. Each one
-                // completes the shared tcs with null once its own timeout passes, even if a later
-                // pass is still searching.
-                var cts = new CancellationTokenSource(timeout);
-                cts.Token.Register(() => { tcs.TrySetResult(null); });
-            }
+            // finds the printer, reports an error, or exhausts its retries and fallbacks. Otherwise
+            // a pass still running after timeout completes the shared tcs with null; a pass that
+            // finishes disposes its timer, so its retry or fallback decides the result.
+            var cts = isManualDiscovery ? null : new CancellationTokenSource(timeout);
+            cts?.Token.Register(() => { tcs.TrySetResult(null); });
 
             try
             {
@@ -161,6 +157,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                         },
                         async () =>
                         {
+                            cts?.Dispose();
                             this.Log().Debug($"FINISHED - Android bluetooth LE [{(found ? "FOUND" : "NOT FOUND")}], time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
                             this.Log().Debug($"time since start of attempt: {(DateTime.UtcNow - startOfAttempt).ToSecondsDisplay()}");
 
@@ -180,7 +177,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                                 else if (DateTime.UtcNow < startTime.Add(timeout))
                                 {
                                     this.Log().Debug($"RETRY - Android bluetooth LE, time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
-                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs).ConfigureAwait(false);
+                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs, isManualDiscovery).ConfigureAwait(false);
                                 }
                                 else
                                 {
@@ -234,6 +231,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                         },
                         async () =>
                         {
+                            cts?.Dispose();
                             this.Log().Debug($"FINISHED - Android bluetooth [{(found ? "FOUND" : "NOT FOUND")}], time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
                             this.Log().Debug($"time since start of attempt: {(DateTime.UtcNow - startOfAttempt).ToSecondsDisplay()}");
 
@@ -249,7 +247,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                                 else if (DateTime.UtcNow < startTime.Add(timeout))
                                 {
                                     this.Log().Debug($"RETRY - Android bluetooth, time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
-                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs).ConfigureAwait(false);
+                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs, isManualDiscovery).ConfigureAwait(false);
                                 }
                                 else
                                 {
@@ -330,6 +328,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                         },
                         async () =>
                         {
+                            cts?.Dispose();
                             this.Log().Debug($"FINISHED - Android network [{(found ? "FOUND" : "NOT FOUND")}]");
                             this.Log().Debug($"Time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
                             this.Log().Debug($"time since start of attempt: {(DateTime.UtcNow - startOfAttempt).ToSecondsDisplay()}");
@@ -348,7 +347,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                                 else if (DateTime.UtcNow < startTime.Add(timeout))
                                 {
                                     this.Log().Debug($"RETRY - Android network, time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
-                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs).ConfigureAwait(false);
+                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs, isManualDiscovery).ConfigureAwait(false);
                                 }
                                 else
                                 {
@@ -402,6 +401,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                         },
                         async () =>
                         {
+                            cts?.Dispose();
                             this.Log().Debug($"FINISHED - Android usb [{(found ? "FOUND" : "NOT FOUND")}]");
                             this.Log().Debug($"Time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
                             this.Log().Debug($"time since start of attempt: {(DateTime.UtcNow - startOfAttempt).ToSecondsDisplay()}");
@@ -464,7 +464,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                                     potentialDps.Clear();
 
                                     this.Log().Debug($"RETRY - Android usb, time elapsed: {(DateTime.UtcNow - startTime).TotalSeconds:0.##} seconds");
-                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs).ConfigureAwait(false);
+                                    await TryDiscoveringDevice(discoveryInfo, timeout, startTime, waitForFinish, verifyUsb, tcs, isManualDiscovery).ConfigureAwait(false);
                                 }
                                 else if (!found)
                                 {
