@@ -5,12 +5,14 @@ using System.Text;
 using Android.Scene;
 using Android.Views.InputMethods;
 using Host;
+using JalmeTra.BigBang.Interfaces;
 using JalmeTra.BigBang.XamForms;
 using Splat;
 using Xunit;
 using Zebra.PrinterSetup.Droid;
 using Zebra.PrinterSetup.Droid.Extensions;
 using Zebra.PrinterSetup.Droid.Helpers;
+using Zebra.PrinterSetup.Droid.Services;
 using Zebra.PrinterSetup.Interfaces;
 using Zebra.PrinterSetup.Services;
 using Zebra.PrinterSetup.Values;
@@ -217,6 +219,11 @@ public sealed class AppServiceTests : IDisposable
         Assert.True(connectivity.IsConnectedToBluetooth() && connectivity.IsConnectedToWifi() && !connectivity.IsConnectedToUsb());
 
         Logger.Current.LogEvent("Discovering", "Printer", "TapToPair", "Printer:TapToPair");
+        var values = new Dictionary<string, string> { ["Page"] = "Main" };
+        var analytics = (AndroidFirebaseAnalytics)Get<IAnalytics>();
+        analytics.LogPerformance("Load", TimeSpan.FromSeconds(1), values);
+        analytics.LogPerformance("Load", TimeSpan.FromSeconds(2), values);
+        Assert.Equal("Main", Assert.Single(values).Value);
         Get<IFirebaseCrashlytics>().EnableCrashlytics(true);
         var keyboard = InputMethodManager.FromContext(Phone.Current);
         keyboard.ShowSoftInput(Phone.Current.Window.DecorView, 0);
@@ -226,6 +233,7 @@ public sealed class AppServiceTests : IDisposable
         lock (output)
         {
             Assert.Contains(output, l => l.Contains("Logging event: TapToPair"));
+            Assert.Contains(output, l => l.Contains("Logging event: Load") && l.Contains("LoadTime=2000"));
             Assert.Contains(output, l => l.Contains("Crashlytics collection enabled"));
         }
     }

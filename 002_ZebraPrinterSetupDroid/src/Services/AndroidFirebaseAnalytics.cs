@@ -111,13 +111,12 @@ public class AndroidFirebaseAnalytics : IAnalytics
     {
         if (Enabled && _firebaseAnalytics != null)
         {
-            // Writes into the caller's dictionary. Add throws if it already holds "Category" or
-            // "LoadTime".
-            var parameters = values ?? new Dictionary<string, string>();
+            // A copy of the caller's values; "Category" and "LoadTime" replace any it holds.
+            var parameters = values != null ? new Dictionary<string, string>(values) : new Dictionary<string, string>();
 
-            parameters.Add("Category", category);
+            parameters["Category"] = category;
             // Whole milliseconds, truncated: 1.5009 s becomes "1500".
-            parameters.Add("LoadTime", $"{(long)performanceCounter.TotalMilliseconds}");
+            parameters["LoadTime"] = $"{(long)performanceCounter.TotalMilliseconds}";
             LogEvent(category, parameters);
         }
         else
