@@ -186,7 +186,7 @@ public sealed class AppServiceTests : IDisposable
     }
 
     [Fact]
-    public void S5_Decorator_DefersTheBluetoothCloseAndCloseImmediatelyClosesTheLink()
+    public void S5_Decorator_DefersTheBluetoothCloseAndANewConnectionClosesTheOldLink()
     {
         var decorator = Get<IConnectionDecorator>();
         var link = Get<IConnectionManager>().GetBluetoothConnection(Mac);
@@ -196,7 +196,7 @@ public sealed class AppServiceTests : IDisposable
         Assert.Equal(Serial, GetSerial(decorator));
         Assert.True(link.Connected && !decorator.Connected);
         Assert.Equal(Serial, GetSerial(decorator));
-        decorator.CloseImmediately();
+        decorator.SetNewConnection(Get<IConnectionManager>().GetBluetoothConnection(Mac));
         Assert.False(link.Connected);
     }
 
