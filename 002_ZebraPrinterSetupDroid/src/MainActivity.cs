@@ -480,6 +480,9 @@ namespace Zebra.PrinterSetup.Droid
                               .ObserveOn(RxApp.MainThreadScheduler)
                               .ShowLoadingNotification(ApplicationBase.Current.MainPage);
                         var discoverNfcPrinters = await TryBroadcastingNfc(ndefData.ToString());
+                        // Null follows a discovery error that TryBroadcastingNfc has already reported.
+                        if (discoverNfcPrinters == null)
+                            return;
 
                         if (!discoverNfcPrinters.Any()) // If we didn't find any devices, report that no printer address was found
                         {
@@ -587,7 +590,6 @@ namespace Zebra.PrinterSetup.Droid
             if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Bluetooth) == Permission.Granted
                 && ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothAdmin) == Permission.Granted)
             {
-                ActivityCompat.RequestPermissions(this, new[] {Android.Manifest.Permission.Bluetooth, Android.Manifest.Permission.BluetoothAdmin}, AccessCoarseLocationPermissionRequestCode);
                 return true;
             }
 

@@ -62,11 +62,11 @@ namespace Zebra.PrinterSetup.Droid.Extensions
                     {
                         var variableValue = queryStringPart.Split('=');
 
-                        // Parts without exactly one '=' are skipped. A repeated key makes Add
-                        // throw.
+                        // Parts without exactly one '=' are skipped. A repeated key keeps its
+                        // last value.
                         if (variableValue.Length == 2)
                         {
-                            dict.Add(variableValue[0], variableValue[1]);
+                            dict[variableValue[0]] = variableValue[1];
                         }
                     }
                 }
