@@ -242,7 +242,9 @@ public sealed class AppServiceTests : IDisposable
     public async Task S7_EnableBluetooth_TurnsTheRadioOnWhenAllowed()
     {
         Phone.Bluetooth.Enabled = false;
+        Phone.GrantedPermissions.Remove("android.permission.BLUETOOTH_CONNECT");
         Answer(Strings.BluetoothHelpers_BluetoothNeeded, Strings.BluetoothHelpers_Allow);
+        Answer("Permission", "Allow");
         Answer("Alert", "No");
 
         Assert.True(await BluetoothHelpers.EnableBluetooth(Phone.Current).WaitAsync(Limit));

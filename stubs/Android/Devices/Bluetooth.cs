@@ -40,6 +40,9 @@ namespace Android.Bluetooth
 
         public bool Enable()
         {
+            // From API 31 turning the radio on needs the connect permission, as on Android.
+            if (Phone.SdkInt >= 31 && !Phone.IsGranted("android.permission.BLUETOOTH_CONNECT"))
+                throw new Java.Lang.SecurityException("Need android.permission.BLUETOOTH_CONNECT permission");
             Phone.Bluetooth.Enabled = true;
             return true;
         }
