@@ -344,6 +344,14 @@ namespace Zebra.PrinterSetup.Droid
                         await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                         MessageBus.Current.SendMessage(new DiscoveredPrinterInfoViewModel(ConnectionType.USB, discoveryPrinter.Address, discoveryPrinter.DiscoveryDataMap), MessageBusKeys.UsbPrinterConnected);
                     }
+                    else
+                    {
+                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
+                        MessageBus.Current.SendMessage(new ExceptionInformationViewModel(new DiscoveryException(Strings.DeviceManagement_CheckYourSettings), "HandleUsb", "MainActivity")
+                        {
+                            Header = Strings.title_printer_not_found
+                        });
+                    }
                 }
                 catch (Exception e)
                 {
@@ -472,6 +480,9 @@ namespace Zebra.PrinterSetup.Droid
                               .ObserveOn(RxApp.MainThreadScheduler)
                               .ShowLoadingNotification(ApplicationBase.Current.MainPage);
                         var discoverNfcPrinters = await TryBroadcastingNfc(ndefData.ToString());
+                        // Null follows a discovery error that TryBroadcastingNfc has already reported.
+                        if (discoverNfcPrinters == null)
+                            return;
 
                         if (!discoverNfcPrinters.Any()) // If we didn't find any devices, report that no printer address was found
                         {
@@ -525,8 +536,9 @@ namespace Zebra.PrinterSetup.Droid
                             // This updates the LoadingNotification registered in the locator with
                             // the connection type being tried.
                             infoPopup.ViewModel.Message = string.Format(Strings.Android_NfcAttemptingConnection, Translations.Translate(printer.ConnectionType));
-                            // Each attempt is limited to Durations.DiscoveryAttemptDuration. The
-                            // first non-null result is reported and ends the loop.
+                            // Each attempt searches for Durations.DiscoveryAttemptDuration, then
+                            // asks the address directly. The first non-null result is reported and
+                            // ends the loop.
                             var discoveredPrinter = await deviceDiscoverer.TryDiscoveringDevice(printer, Durations.DiscoveryAttemptDuration);
 
                             if (discoveredPrinter != null)
@@ -578,7 +590,6 @@ namespace Zebra.PrinterSetup.Droid
             if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Bluetooth) == Permission.Granted
                 && ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothAdmin) == Permission.Granted)
             {
-                ActivityCompat.RequestPermissions(this, new[] {Android.Manifest.Permission.Bluetooth, Android.Manifest.Permission.BluetoothAdmin}, AccessCoarseLocationPermissionRequestCode);
                 return true;
             }
 

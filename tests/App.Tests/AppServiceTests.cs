@@ -5,12 +5,14 @@ using System.Text;
 using Android.Scene;
 using Android.Views.InputMethods;
 using Host;
+using JalmeTra.BigBang.Interfaces;
 using JalmeTra.BigBang.XamForms;
 using Splat;
 using Xunit;
 using Zebra.PrinterSetup.Droid;
 using Zebra.PrinterSetup.Droid.Extensions;
 using Zebra.PrinterSetup.Droid.Helpers;
+using Zebra.PrinterSetup.Droid.Services;
 using Zebra.PrinterSetup.Interfaces;
 using Zebra.PrinterSetup.Services;
 using Zebra.PrinterSetup.Values;
@@ -97,15 +99,17 @@ public sealed class AppServiceTests : IDisposable
         Assert.Equal(Mac, printer.Address);
     }
 
-    [Fact]
-    public async Task S2_NetworkPrinterNotDiscovered_IsBuiltFromTheDataItAnswersAtItsAddress()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task S2_NetworkPrinterNotDiscovered_IsBuiltFromTheDataItAnswersAtItsAddress(bool manual)
     {
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         NetworkDiscoverer.DiscoveryPort = ((IPEndPoint)silent.Client.LocalEndPoint!).Port;
         NetworkDiscoverer.DiscoveryTimeout = 200;
 
         var printer = await Discoverer.TryDiscoveringDevice(new PrinterDiscoveryRequestPacket($"127.0.0.1:{scene.Printer.PrintingPort}", ConnectionType.TCP),
-            TimeSpan.FromMilliseconds(100), isManualDiscovery: true);
+            TimeSpan.FromSeconds(2), isManualDiscovery: manual);
 
         Assert.IsType<DiscoveredPrinterNetwork>(printer);
         Assert.Equal(("127.0.0.1", Serial), (printer.Address, printer.DiscoveryDataMap["SERIAL_NUMBER"]));
@@ -182,7 +186,7 @@ public sealed class AppServiceTests : IDisposable
     }
 
     [Fact]
-    public void S5_Decorator_DefersTheBluetoothCloseAndCloseImmediatelyClosesTheLink()
+    public void S5_Decorator_DefersTheBluetoothCloseAndANewConnectionClosesTheOldLink()
     {
         var decorator = Get<IConnectionDecorator>();
         var link = Get<IConnectionManager>().GetBluetoothConnection(Mac);
@@ -192,7 +196,7 @@ public sealed class AppServiceTests : IDisposable
         Assert.Equal(Serial, GetSerial(decorator));
         Assert.True(link.Connected && !decorator.Connected);
         Assert.Equal(Serial, GetSerial(decorator));
-        decorator.CloseImmediately();
+        decorator.SetNewConnection(Get<IConnectionManager>().GetBluetoothConnection(Mac));
         Assert.False(link.Connected);
     }
 
@@ -215,6 +219,11 @@ public sealed class AppServiceTests : IDisposable
         Assert.True(connectivity.IsConnectedToBluetooth() && connectivity.IsConnectedToWifi() && !connectivity.IsConnectedToUsb());
 
         Logger.Current.LogEvent("Discovering", "Printer", "TapToPair", "Printer:TapToPair");
+        var values = new Dictionary<string, string> { ["Page"] = "Main" };
+        var analytics = (AndroidFirebaseAnalytics)Get<IAnalytics>();
+        analytics.LogPerformance("Load", TimeSpan.FromSeconds(1), values);
+        analytics.LogPerformance("Load", TimeSpan.FromSeconds(2), values);
+        Assert.Equal("Main", Assert.Single(values).Value);
         Get<IFirebaseCrashlytics>().EnableCrashlytics(true);
         var keyboard = InputMethodManager.FromContext(Phone.Current);
         keyboard.ShowSoftInput(Phone.Current.Window.DecorView, 0);
@@ -224,6 +233,7 @@ public sealed class AppServiceTests : IDisposable
         lock (output)
         {
             Assert.Contains(output, l => l.Contains("Logging event: TapToPair"));
+            Assert.Contains(output, l => l.Contains("Logging event: Load") && l.Contains("LoadTime=2000"));
             Assert.Contains(output, l => l.Contains("Crashlytics collection enabled"));
         }
     }
@@ -232,7 +242,9 @@ public sealed class AppServiceTests : IDisposable
     public async Task S7_EnableBluetooth_TurnsTheRadioOnWhenAllowed()
     {
         Phone.Bluetooth.Enabled = false;
+        Phone.GrantedPermissions.Remove("android.permission.BLUETOOTH_CONNECT");
         Answer(Strings.BluetoothHelpers_BluetoothNeeded, Strings.BluetoothHelpers_Allow);
+        Answer("Permission", "Allow");
         Answer("Alert", "No");
 
         Assert.True(await BluetoothHelpers.EnableBluetooth(Phone.Current).WaitAsync(Limit));
