@@ -119,6 +119,25 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
+    public void K2_LeConnection_ReadsALongAnswerWhole()
+    {
+        // The answer comes in many notifications, more than 1024 bytes of them ahead of the reads.
+        var value = string.Concat(Enumerable.Range(0, 4000).Select(i => i.ToString("D5")));
+        printer.Settings["test.long"] = value;
+        var c = new BtleConnection(Mac, context);
+        c.Open();
+        try
+        {
+            var answer = c.SendAndWaitForResponse(Encoding.UTF8.GetBytes("! U1 getvar \"test.long\"\r\n"), 5000, 5000, "99\"");
+            Assert.Equal("\"" + value + "\"", Encoding.UTF8.GetString(answer));
+        }
+        finally
+        {
+            c.Close();
+        }
+    }
+
+    [Fact]
     public void K3_UsbConnection_ReadsTheSerialAtCreation_AndTalksToThePrinter()
     {
         var connection = new UsbConnection(UsbManager(), PlugUsbPrinter());

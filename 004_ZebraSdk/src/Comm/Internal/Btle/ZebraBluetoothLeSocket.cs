@@ -175,12 +175,15 @@ namespace Zebra.Sdk.Comm.Internal.Btle
                 }
                 BluetoothLeDeviceConnectionData connection = BluetoothLeDeviceCollection.FindConnectionData(this.socket.macAddress);
                 var writer = connection.ChannelReadOutputStreamMap[this.socket.PARSER_DATA_FROM_PRINTER_CHAR_UUID];
-                // The shared buffer is snapshotted and then emptied. Notifications that arrive
-                // between ToArray and SetLength(0) are lost.
-                tempBufferedData = ((MemoryStream)writer.BaseStream).ToArray();
+                // The shared buffer is snapshotted and then emptied under the writer's lock, which
+                // OnCharacteristicChanged also takes, so no notification lands in between.
+                lock (writer)
+                {
+                    tempBufferedData = ((MemoryStream)writer.BaseStream).ToArray();
+                    writer.BaseStream.Position = 0;
+                    writer.BaseStream.SetLength(0);
+                }
                 var bytesRead = tempBufferedData.Length;
-                writer.BaseStream.Position = 0;
-                writer.BaseStream.SetLength(0);
                 if (bytesRead <= 0)
                 {
                     return -1;
@@ -191,8 +194,9 @@ namespace Zebra.Sdk.Comm.Internal.Btle
             }
 
             /// <summary>
-            /// Length peeks by reading up to 1024 bytes into tempBufferedData. It reports what is
-            /// available now, not a total stream length, and it never returns a negative value.
+            /// Length peeks by reading up to 1024 bytes into tempBufferedData, ahead of any bytes
+            /// the read kept back. It reports what is available now, not a total stream length,
+            /// and it never returns a negative value.
             /// </summary>
             public override long Length
             {
@@ -206,7 +210,7 @@ namespace Zebra.Sdk.Comm.Internal.Btle
                     var amountRead = this.Read(destination);
                     if (amountRead > 0)
                     {
-                        tempBufferedData = Arrays.CopyOfRange(destination, 0, amountRead);
+                        tempBufferedData = Arrays.CopyOfRange(destination, 0, amountRead).Concat(tempBufferedData ?? new byte[0]).ToArray();
                     }
                     return amountRead >= 0 ? amountRead : 0;
                 }
@@ -242,10 +246,14 @@ namespace Zebra.Sdk.Comm.Internal.Btle
 
                 BluetoothLeDeviceConnectionData connection = BluetoothLeDeviceCollection.FindConnectionData(this.socket.macAddress);
                 var writer = connection.ChannelReadOutputStreamMap[this.socket.PARSER_DATA_FROM_PRINTER_CHAR_UUID];
-                var buff = ((MemoryStream)writer.BaseStream).ToArray();
+                byte[] buff;
+                lock (writer)
+                {
+                    buff = ((MemoryStream)writer.BaseStream).ToArray();
+                    writer.BaseStream.Position = 0;
+                    writer.BaseStream.SetLength(0);
+                }
                 var bytesRead = buff.Length;
-                writer.BaseStream.Position = 0;
-                writer.BaseStream.SetLength(0);
                 if (bytesRead == -1)
                 {
                     return -1;
@@ -680,7 +688,10 @@ namespace Zebra.Sdk.Comm.Internal.Btle
                     if (connection != null && connection.ChannelReadOutputStreamMap.ContainsKey(characteristic.Uuid))
                     {
                         var writer = connection.ChannelReadOutputStreamMap[characteristic.Uuid];
-                        writer.Write(characteristic.GetValue());
+                        lock (writer)
+                        {
+                            writer.Write(characteristic.GetValue());
+                        }
                      }
                 }
                 catch
