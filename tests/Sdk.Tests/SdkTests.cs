@@ -144,6 +144,13 @@ public sealed class SdkTests : IDisposable
 
         Assert.Equal(serial, connection.SerialNumber);
         Assert.Equal(Quoted, AskSerial(connection));
+
+        // A read of more bytes than the printer sends returns just the bytes sent.
+        connection.Open();
+        connection.Write(GetSerial);
+        connection.WaitForData(5000);
+        Assert.Equal(Quoted, Encoding.UTF8.GetString(connection.Read(64)));
+        connection.Close();
     }
 
     [Fact]

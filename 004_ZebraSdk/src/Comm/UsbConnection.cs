@@ -251,14 +251,14 @@ namespace Zebra.Sdk.Comm
             byte[] bytes = null;
 
             // Requests above one byte read straight from the USB input stream into a buffer of the
-            // full requested size; the byte count read is not used, so unfilled trailing bytes
-            // stay zero.
+            // full requested size, which is then cut to the byte count read.
             if (maxBytesToRead > 1)
             {
                 bytes = new Byte[maxBytesToRead];
                 try
                 {
-                    ((ZebraUsbSocket)commLink).GetInputStream().BaseStream.Read(bytes, 0, bytes.Length);
+                    var read = ((ZebraUsbSocket)commLink).GetInputStream().BaseStream.Read(bytes, 0, bytes.Length);
+                    Array.Resize(ref bytes, Math.Max(read, 0));
                 }
                 catch (System.IO.IOException e)
                 {
