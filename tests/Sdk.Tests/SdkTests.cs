@@ -182,6 +182,12 @@ public sealed class SdkTests : IDisposable
         {
             Assert.Equal(Quoted, AskSerial(c));
         }
+
+        // A BT: description builds an insecure connection, which reaches a printer that takes no pairing.
+        Phone.Bluetooth.Add(Mac, "Label printer", printer.PrintingPort, printer.StatusPort, pairs: false);
+        var insecure = (BluetoothConnection)ConnectionBuilder.Build("BT:" + Mac);
+        insecure.TimeToWaitBeforeClose = 0;
+        Assert.Equal(Quoted, AskSerial(insecure));
     }
 
     [Fact]

@@ -53,8 +53,8 @@ namespace Zebra.Sdk.Comm
 				}
 			}
 			string ma = BluetoothHelper.FormatMacAddress(results[2]);
-			// Description-built connections use the secure connector on the printing channel,
-			// whatever subclass is being built.
+			// Description-built connections use the secure connector on the printing channel; the
+			// insecure subclass replaces it with its own.
 			this.zebraConnector = new BluetoothZebraConnectorImpl(ma, ConnectionChannel.MULTI_CHANNEL_PRINTER);
 
 			this.macAddress = ma;

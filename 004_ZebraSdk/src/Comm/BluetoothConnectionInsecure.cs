@@ -9,13 +9,13 @@ namespace Zebra.Sdk.Comm
 	public class BluetoothConnectionInsecure : BluetoothConnection
 	{
 		/// <summary>
-		/// Built from a description, this runs the base parsing, which uses the BT prefix and
-		/// creates the secure BluetoothZebraConnectorImpl. The insecure connector comes only from
-		/// the MAC-address constructors, which also default to DEFAULT_MAX_TIMEOUT_FOR_READ rather
-		/// than 10000.
+		/// Built from a description, this runs the base parsing, which uses the BT prefix, and
+		/// then puts the insecure connector in place of the secure one the base created. The
+		/// MAC-address constructors default to DEFAULT_MAX_TIMEOUT_FOR_READ rather than 10000.
 		/// </summary>
 		protected BluetoothConnectionInsecure(ConnectionInfo connectionInfo) : base(connectionInfo)
 		{
+			this.zebraConnector = new BluetoothInsecureZebraConnectorImpl(macAddress, ConnectionChannel.MULTI_CHANNEL_PRINTER);
 		}
 
 		/// <summary>

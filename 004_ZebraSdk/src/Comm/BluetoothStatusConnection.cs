@@ -43,8 +43,8 @@ namespace Zebra.Sdk.Comm
 				}
 			}
 			string ma = BluetoothHelper.FormatMacAddress(results[2]);
-			// This is always the secure connector on the status channel, with
-			// DEFAULT_MAX_TIMEOUT_FOR_READ rather than BluetoothConnection's 10000.
+			// This is the secure connector on the status channel (the insecure subclass replaces
+			// it), with DEFAULT_MAX_TIMEOUT_FOR_READ rather than BluetoothConnection's 10000.
 			this.zebraConnector = new BluetoothZebraConnectorImpl(ma, ConnectionChannel.SINGLE_CHANNEL_STATUS);
 
 			this.macAddress = ma;

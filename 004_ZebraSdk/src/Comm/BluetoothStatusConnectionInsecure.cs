@@ -10,12 +10,13 @@ namespace Zebra.Sdk.Comm
 	{
 
 		/// <summary>
-		/// Built from a description, this runs the base parsing with the BT_STATUS prefix, which
-		/// creates the secure BluetoothZebraConnectorImpl on the status channel. The insecure
-		/// connector is used only by the MAC-address constructors.
+		/// Built from a description, this runs the base parsing with the BT_STATUS prefix, and
+		/// then puts the insecure connector on the status channel in place of the secure one the
+		/// base created.
 		/// </summary>
 		protected BluetoothStatusConnectionInsecure(ConnectionInfo connectionInfo) : base(connectionInfo)
 		{
+			this.zebraConnector = new BluetoothInsecureZebraConnectorImpl(macAddress, ConnectionChannel.SINGLE_CHANNEL_STATUS);
 		}
 
 		/// <summary>

@@ -82,11 +82,11 @@ namespace Android.Bluetooth
         public string Address { get; }
         public string Name => Phone.Bluetooth.Find(Address)?.Name;
 
-        /// <summary>The scene's printers are paired with this phone.</summary>
-        public Bond BondState => Phone.Bluetooth.Find(Address) != null ? Bond.Bonded : Bond.None;
+        /// <summary>The scene's printers are paired with this phone, but for one that takes no pairing.</summary>
+        public Bond BondState => Phone.Bluetooth.Find(Address) is { Pairs: true } ? Bond.Bonded : Bond.None;
 
-        public BluetoothSocket CreateRfcommSocketToServiceRecord(UUID uuid) => new(this, uuid);
-        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(UUID uuid) => new(this, uuid);
+        public BluetoothSocket CreateRfcommSocketToServiceRecord(UUID uuid) => new(this, uuid, true);
+        public BluetoothSocket CreateInsecureRfcommSocketToServiceRecord(UUID uuid) => new(this, uuid, false);
 
         public BluetoothGatt ConnectGatt(Context context, bool autoConnect, BluetoothGattCallback callback) =>
             new(this, callback);
@@ -111,16 +111,21 @@ namespace Android.Bluetooth
         public override string ToString() => Address;
     }
 
-    /// <summary>An RFCOMM socket: the SPP service reaches the printing port, the status service the status port.</summary>
+    /// <summary>
+    /// An RFCOMM socket: the SPP service reaches the printing port, the status service the status port. A secure one
+    /// fails to connect to a printer that takes no pairing.
+    /// </summary>
     public sealed class BluetoothSocket : Java.Lang.Object
     {
         readonly UUID _uuid;
+        readonly bool _secure;
         readonly Socket _socket = new(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-        internal BluetoothSocket(BluetoothDevice device, UUID uuid)
+        internal BluetoothSocket(BluetoothDevice device, UUID uuid, bool secure)
         {
             RemoteDevice = device;
             _uuid = uuid;
+            _secure = secure;
         }
 
         public BluetoothDevice RemoteDevice { get; }
@@ -130,7 +135,7 @@ namespace Android.Bluetooth
         public void Connect()
         {
             var d = Phone.Bluetooth.Enabled ? Phone.Bluetooth.Find(RemoteDevice.Address) : null;
-            if (d is not { Classic: true }) throw new Java.IO.IOException("read failed, socket might closed or timeout, read ret: -1");
+            if (d is not { Classic: true } || (_secure && !d.Pairs)) throw new Java.IO.IOException("read failed, socket might closed or timeout, read ret: -1");
             var port = _uuid.Equals(Phone.Bluetooth.StatusUuid) ? d.StatusPort : _uuid.Equals(Phone.Bluetooth.PrintingUuid) ? d.PrintingPort : 0;
             if (port == 0) throw new Java.IO.IOException("Service discovery failed");
             try

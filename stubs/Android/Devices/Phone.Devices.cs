@@ -33,8 +33,11 @@ public static partial class Phone
 
     internal static bool WifiEnabled { get; set; } = true;
 
-    /// <summary>A printer reachable over Bluetooth: classic RFCOMM and/or LE, reaching the printer's TCP ports.</summary>
-    internal sealed record BluetoothPrinter(string Address, string Name, int PrintingPort, int StatusPort, bool Classic, bool Le);
+    /// <summary>
+    /// A printer reachable over Bluetooth: classic RFCOMM and/or LE, reaching the printer's TCP ports. One that takes no
+    /// pairing (Pairs false) is not bonded and refuses secure RFCOMM links, taking insecure ones only.
+    /// </summary>
+    internal sealed record BluetoothPrinter(string Address, string Name, int PrintingPort, int StatusPort, bool Classic, bool Le, bool Pairs);
 
     public static class Bluetooth
     {
@@ -44,12 +47,12 @@ public static partial class Phone
         public static bool Enabled { get; set; } = true;
 
         /// <summary>Puts a printer in range (replacing one with the same address).</summary>
-        public static void Add(string address, string name, int printingPort, int statusPort, bool classic = true, bool le = true)
+        public static void Add(string address, string name, int printingPort, int statusPort, bool classic = true, bool le = true, bool pairs = true)
         {
             lock (Devices)
             {
                 Devices.RemoveAll(d => d.Address == address);
-                Devices.Add(new BluetoothPrinter(address, name, printingPort, statusPort, classic, le));
+                Devices.Add(new BluetoothPrinter(address, name, printingPort, statusPort, classic, le, pairs));
             }
         }
 
