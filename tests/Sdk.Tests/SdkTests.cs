@@ -9,6 +9,8 @@ using Zebra.Sdk.Comm;
 using Zebra.Sdk.Printer;
 using Zebra.Sdk.Printer.Discovery;
 using BtleConnection = Zebra.Sdk.Comm.Btle.BluetoothLeConnection;
+using BtleConnector = Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl;
+using BtleSocket = Zebra.Sdk.Comm.Internal.Btle.ZebraBluetoothLeSocket;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -104,6 +106,11 @@ public sealed class SdkTests : IDisposable
         {
             Assert.Equal(Quoted, AskSerial(c));
         }
+
+        // The same LE socket connected again while its link is up stays connected.
+        var socket = (BtleSocket)new BtleConnector(Mac, context).Open();
+        socket.Connect();
+        socket.Close();
 
         // 003's printing and status channels open together, each waiting on its own written characteristic.
         var together = new Connection[] { new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context) };

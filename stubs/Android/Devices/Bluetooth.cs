@@ -15,9 +15,15 @@ namespace Android.Bluetooth
 
     public enum BluetoothTransports { Le = 2 }
 
+    public enum ProfileType { Gatt = 7 }
+
     public sealed class BluetoothManager : Java.Lang.Object
     {
         public BluetoothAdapter Adapter => BluetoothAdapter.DefaultAdapter;
+
+        /// <summary>The GATT link state to the device (the GATT client itself does not answer this, as on Android).</summary>
+        public ProfileState GetConnectionState(BluetoothDevice device, ProfileType profile) =>
+            BluetoothGatt.ConnectedTo(device.Address) ? ProfileState.Connected : ProfileState.Disconnected;
     }
 
     public sealed class BluetoothAdapter : Java.Lang.Object

@@ -72,6 +72,7 @@ namespace Android.Bluetooth
     {
         const int DeviceMaxMtu = 247;
         static readonly UUID Cccd = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
+        static readonly ConcurrentDictionary<BluetoothGatt, bool> Clients = new();
         readonly BluetoothGattCallback _callback;
         readonly BlockingCollection<Action> _callbacks = new();
         readonly Dictionary<UUID, (Socket Socket, BluetoothGattCharacteristic From)> _channels = new();
@@ -87,13 +88,18 @@ namespace Android.Bluetooth
             BluetoothGattCharacteristic From(UUID u) => new(u, new BluetoothGattDescriptor(Cccd));
             var b = Phone.Bluetooth.Le;
             _service = new BluetoothGattService(b.Service, From(b.PrintingFrom), new(b.PrintingTo), From(b.StatusFrom), new(b.StatusTo));
+            Clients[this] = true;
             new Thread(Callbacks) { IsBackground = true, Name = "gatt callbacks" }.Start();
             Queue(Open);
         }
 
         public BluetoothDevice Device { get; }
 
-        public ProfileState GetConnectionState(BluetoothDevice device) => _connected ? ProfileState.Connected : ProfileState.Disconnected;
+        /// <summary>As on Android, the GATT client does not answer this: BluetoothManager.GetConnectionState does.</summary>
+        public ProfileState GetConnectionState(BluetoothDevice device) =>
+            throw new Java.Lang.UnsupportedOperationException("Use BluetoothManager#getConnectionState instead.");
+
+        internal static bool ConnectedTo(string address) => Clients.Keys.Any(g => g._connected && g.Device.Address == address);
 
         public bool DiscoverServices()
         {
@@ -178,6 +184,7 @@ namespace Android.Bluetooth
         public void Close()
         {
             _stopped = true;
+            Clients.TryRemove(this, out _);
             Drop();
             _callbacks.CompleteAdding();
         }

@@ -49,6 +49,11 @@ namespace Java.Lang
         public IllegalStateException(string message) : base(message) { }
     }
 
+    public class UnsupportedOperationException : RuntimeException
+    {
+        public UnsupportedOperationException(string message) : base(message) { }
+    }
+
     public sealed class Class : Object
     {
         static readonly Dictionary<Type, Class> Classes = new();

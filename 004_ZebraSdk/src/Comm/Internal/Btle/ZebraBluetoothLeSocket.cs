@@ -393,7 +393,7 @@ namespace Zebra.Sdk.Comm.Internal.Btle
 
                     // If this socket already has a device that is still connected, there is
                     // nothing to do.
-                    if (bluetoothDevice != null && gatt.GetConnectionState(bluetoothDevice) == ProfileState.Connected)
+                    if (bluetoothDevice != null && ((BluetoothManager)context.GetSystemService(Context.BluetoothService)).GetConnectionState(bluetoothDevice, ProfileType.Gatt) == ProfileState.Connected)
                     {
                         return;
                     }
