@@ -6,6 +6,7 @@ using Android.Scene;
 using Stubs.Printer;
 using Xunit;
 using Zebra.Sdk.Comm;
+using Zebra.Sdk.Comm.Internal;
 using Zebra.Sdk.Printer;
 using Zebra.Sdk.Printer.Discovery;
 using BtleConnection = Zebra.Sdk.Comm.Btle.BluetoothLeConnection;
@@ -94,9 +95,10 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
-    public void K1_BadMacAddress_FailsToOpenWithConnectionException()
+    public void K1_BadMacAddressOrPrinterOutOfRange_FailsToOpenWithConnectionException()
     {
         Assert.Throws<ConnectionException>(() => new BluetoothConnection("AC:3F:A4:1B:2C").Open());
+        Assert.Throws<ConnectionException>(() => new BluetoothInsecureZebraConnectorImpl("AC:3F:A4:1B:2C:5D", ConnectionChannel.MULTI_CHANNEL_PRINTER).Open());
     }
 
     [Fact]

@@ -1,6 +1,5 @@
 namespace Zebra.Sdk.Comm.Internal
 {
-    using System.IO;
     using Android.Bluetooth;
     using Java.Util;
     using Zebra.Sdk.Comm;
@@ -34,10 +33,9 @@ namespace Zebra.Sdk.Comm.Internal
                 rfcomm.Connect();
                 return rfcomm;
             }
-            catch (IOException e)
+            catch (Java.IO.IOException e)
             {
-                // Only System.IO.IOException is caught here; Java.IO.IOException from Connect is
-                // not.
+                // Java-side I/O errors become ConnectionException with the cause kept.
                 throw new ConnectionException(e.Message, e);
             }
         }
