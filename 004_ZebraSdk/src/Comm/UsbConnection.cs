@@ -38,8 +38,8 @@ namespace Zebra.Sdk.Comm
 
                 if (ConnectionAttributes != null && ConnectionAttributes.Count > 0)
                 {
-                    // Throws KeyNotFoundException if the map has entries but no MFG key.
-                    manufacturer = ConnectionAttributes["MFG"];
+                    // Stays empty too when the map has entries but no MFG key.
+                    manufacturer = ConnectionAttributes.GetValueOrDefault("MFG", "");
                 }
 
                 return manufacturer;

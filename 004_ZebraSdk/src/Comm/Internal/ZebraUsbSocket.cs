@@ -53,6 +53,7 @@ namespace Zebra.Sdk.Comm.Internal
             // it. Without a claim, bulk transfers on its endpoints are refused.
             if (!connection.ClaimInterface(usbInterface, true))
             {
+                connection.Close();
                 throw new IOException("Failed to claim USB interface");
             }
             
@@ -62,11 +63,11 @@ namespace Zebra.Sdk.Comm.Internal
 
         public void Close()
         {
-            connection.Close();
             if (!connection.ReleaseInterface(usbInterface))
             {
                 // This should never fail. Not sure what we're supposed to do here.
             }
+            connection.Close();
         }
 
         public BinaryWriter GetOutputStream()
@@ -242,15 +243,16 @@ namespace Zebra.Sdk.Comm.Internal
         }
 
         /// <summary>
-        /// One retry is made if the transfer is short or fails, and the whole buffer is sent again.
-        /// After a second short write, an exception is thrown.
+        /// One retry is made if the transfer is short or fails, and the bytes not yet sent are
+        /// sent again. After a second short write, an exception is thrown.
         /// </summary>
         public void Write(byte[] buffer)
         {
             var result = connection.BulkTransfer(outEndpoint, buffer, buffer.Length, 500);
             if (result != buffer.Length)
             {
-                result = connection.BulkTransfer(outEndpoint, buffer, buffer.Length, 500);
+                var sent = Math.Max(result, 0);
+                result = sent + connection.BulkTransfer(outEndpoint, buffer.Skip(sent).ToArray(), buffer.Length - sent, 500);
                 if (result != buffer.Length)
                 {
                     throw new ConnectionException("Error writing to connection: Failed to write all of the data.");

@@ -14,7 +14,7 @@ namespace Zebra.Sdk.Graphics.Internal
     {
         public static byte[] GrfToPng(Stream grfData, int width, int height)
         {
-            AndroidBitmap bitmap = GetImage(grfData, width, height);
+            using AndroidBitmap bitmap = GetImage(grfData, width, height);
             return ImageToByteArray(bitmap);
         }
 

@@ -27,9 +27,8 @@ namespace Zebra.Sdk.Printer.Discovery
                         // not URL-decoded.
                         if (keyvalue.Count() == 2)
                         {
-                            // A key repeated in the query makes Add throw, so such a URL fails
-                            // instead of keeping either value.
-                            result.Add(keyvalue[0], keyvalue[1]);
+                            // A key repeated in the query keeps its last value.
+                            result[keyvalue[0]] = keyvalue[1];
                         }
                     }
                 }

@@ -92,7 +92,7 @@ namespace Zebra.Sdk.Graphics.Internal.Android
 
                 // create an image after removing the padding
                 int widthInBytes = (Width / 8) + (Width % 8 == 0 ? 0 : 1);
-                AndroidBitmap newImage = AndroidBitmap.CreateBitmap(this.Width, this.Height, AndroidBitmapConfig.Rgb565);
+                using AndroidBitmap newImage = AndroidBitmap.CreateBitmap(this.Width, this.Height, AndroidBitmapConfig.Rgb565);
                 RemovePixelPaddingFromRaster(this.Width, this.Height, copy, newImage, widthInBytes);
                 newImage.Compress(AndroidBitmap.CompressFormat.Png, 100, pngDataStream);
             }
