@@ -10,6 +10,8 @@ using Zebra.Sdk.Comm.Internal;
 using Zebra.Sdk.Printer;
 using Zebra.Sdk.Printer.Discovery;
 using BtleConnection = Zebra.Sdk.Comm.Btle.BluetoothLeConnection;
+using BtleConnector = Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl;
+using BtleSocket = Zebra.Sdk.Comm.Internal.Btle.ZebraBluetoothLeSocket;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -93,9 +95,10 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
-    public void K1_BadMacAddress_FailsToOpenWithConnectionException()
+    public void K1_BadMacAddressOrPrinterOutOfRange_FailsToOpenWithConnectionException()
     {
         Assert.Throws<ConnectionException>(() => new BluetoothConnection("AC:3F:A4:1B:2C").Open());
+        Assert.Throws<ConnectionException>(() => new BluetoothInsecureZebraConnectorImpl("AC:3F:A4:1B:2C:5D", ConnectionChannel.MULTI_CHANNEL_PRINTER).Open());
     }
 
     [Fact]
@@ -105,6 +108,11 @@ public sealed class SdkTests : IDisposable
         {
             Assert.Equal(Quoted, AskSerial(c));
         }
+
+        // The same LE socket connected again while its link is up stays connected.
+        var socket = (BtleSocket)new BtleConnector(Mac, context).Open();
+        socket.Connect();
+        socket.Close();
 
         // 003's printing and status channels open together, each waiting on its own written characteristic.
         var together = new Connection[] { new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context) };
@@ -138,12 +146,38 @@ public sealed class SdkTests : IDisposable
     }
 
     [Fact]
+    public void K2_BtleConnection_ReadsALongAnswerWhole()
+    {
+        // The answer comes in many notifications, more than 1024 bytes of them ahead of the reads.
+        var value = string.Concat(Enumerable.Range(0, 4000).Select(i => i.ToString("D5")));
+        printer.Settings["test.long"] = value;
+        var c = new BtleConnection(Mac, context);
+        c.Open();
+        try
+        {
+            var answer = c.SendAndWaitForResponse(Encoding.UTF8.GetBytes("! U1 getvar \"test.long\"\r\n"), 5000, 5000, "99\"");
+            Assert.Equal("\"" + value + "\"", Encoding.UTF8.GetString(answer));
+        }
+        finally
+        {
+            c.Close();
+        }
+    }
+
+    [Fact]
     public void K3_UsbConnection_ReadsTheSerialAtCreation_AndTalksToThePrinter()
     {
         var connection = new UsbConnection(UsbManager(), PlugUsbPrinter());
 
         Assert.Equal(serial, connection.SerialNumber);
         Assert.Equal(Quoted, AskSerial(connection));
+
+        // A read of more bytes than the printer sends returns just the bytes sent.
+        connection.Open();
+        connection.Write(GetSerial);
+        connection.WaitForData(5000);
+        Assert.Equal(Quoted, Encoding.UTF8.GetString(connection.Read(64)));
+        connection.Close();
     }
 
     [Fact]
@@ -175,6 +209,12 @@ public sealed class SdkTests : IDisposable
         {
             Assert.Equal(Quoted, AskSerial(c));
         }
+
+        // A BT: description builds an insecure connection, which reaches a printer that takes no pairing.
+        Phone.Bluetooth.Add(Mac, "Label printer", printer.PrintingPort, printer.StatusPort, pairs: false);
+        var insecure = (BluetoothConnection)ConnectionBuilder.Build("BT:" + Mac);
+        insecure.TimeToWaitBeforeClose = 0;
+        Assert.Equal(Quoted, AskSerial(insecure));
     }
 
     [Fact]

@@ -534,7 +534,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     }
                     else {
                         if (this.bluetoothDevice != null) {
-                            if (successfulGatt.GetConnectionState(this.bluetoothDevice) == ProfileState.Connected) {
+                            if (((BluetoothManager)this.context.GetSystemService(Context.BluetoothService)).GetConnectionState(this.bluetoothDevice, ProfileType.Gatt) == ProfileState.Connected) {
                                 return;
                             }
                         }
