@@ -316,6 +316,7 @@ namespace Zebra.PrinterSetup.Droid
 
                     // Attempt Connection
                     var tcs = new TaskCompletionSource<DiscoveredPrinter>();
+                    var failed = false;
 
                     // The first discovered printer whose Address equals the USB device name wins.
                     // Finishing without a match, or any error, completes with null. Later
@@ -330,6 +331,7 @@ namespace Zebra.PrinterSetup.Droid
                                  () => tcs.TrySetResult(null),
                                  message =>
                                  {
+                                     failed = true;
                                      MessageBus.Current.SendMessage(new GeneralException(new DiscoveryException(message), "HandleUsb", "MainActivity"));
                                      tcs.TrySetResult(null);
                                  }
@@ -338,15 +340,14 @@ namespace Zebra.PrinterSetup.Droid
                     UsbDiscoverer.FindPrinters(this, dp);
                     // This completes only through the handler callbacks above.
                     var discoveryPrinter = await tcs.Task;
+                    await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
 
                     if (discoveryPrinter != null)
                     {
-                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                         MessageBus.Current.SendMessage(new DiscoveredPrinterInfoViewModel(ConnectionType.USB, discoveryPrinter.Address, discoveryPrinter.DiscoveryDataMap), MessageBusKeys.UsbPrinterConnected);
                     }
-                    else
+                    else if (!failed) // an error has already been reported by the handler above
                     {
-                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                         MessageBus.Current.SendMessage(new ExceptionInformationViewModel(new DiscoveryException(Strings.DeviceManagement_CheckYourSettings), "HandleUsb", "MainActivity")
                         {
                             Header = Strings.title_printer_not_found
