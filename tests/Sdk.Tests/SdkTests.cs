@@ -114,7 +114,7 @@ public sealed class SdkTests : IDisposable
         socket.Connect();
         socket.Close();
 
-        // 003's printing and status channels open together, each waiting on its own written characteristic.
+        // The LE printing and status channels open together, each waiting on its own written characteristic.
         var together = new Connection[] { new BluetoothLeConnection(Mac, context), new BluetoothLeStatusConnection(Mac, context) };
         foreach (var c in together) c.Open();
         try
