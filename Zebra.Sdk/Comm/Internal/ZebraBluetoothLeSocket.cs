@@ -77,12 +77,12 @@ namespace Zebra.Sdk.Comm.Internal {
                         if (connectionData.FirstWriteForThisChannel) {
                             connectionData.FirstWriteForThisChannel = false;
                             socket.RequestLargerMtu(gatt);                            
-                            var t = 100;
+                            var checkCount = 100;
 
                             // This waits at most 100 polls of 100 ms. If the MTU callback never
                             // arrives, writing goes ahead with whatever Mtu connectionData already
                             // holds.
-                            while (connectionData.WaitingForMtuToChange && t-- > 0) {
+                            while (connectionData.WaitingForMtuToChange && checkCount-- > 0) {
                                 Sleeper.Sleep(100);
                             }
                         }
@@ -101,13 +101,13 @@ namespace Zebra.Sdk.Comm.Internal {
                                 end = data.Length;
                             }
 
-                            var temp = Arrays.CopyOfRange(data, index, end);
-                            amountWritten += temp.Length;
+                            var chunk = Arrays.CopyOfRange(data, index, end);
+                            amountWritten += chunk.Length;
                             var channelWriteFinished = connectionData.ChannelWriteFinishedMap;
                             // The flag is reset before each write so that the wait below only ends
                             // on the OnCharacteristicWrite callback for this chunk.
                             channelWriteFinished[socket.PARSER_DATA_TO_PRINTER_CHAR_UUID] = false;
-                            socket.sendDataCharacteristic.SetValue(temp);
+                            socket.sendDataCharacteristic.SetValue(chunk);
                             var success = gatt.WriteCharacteristic(socket.sendDataCharacteristic);
 
                             if (!success) {
@@ -388,9 +388,9 @@ namespace Zebra.Sdk.Comm.Internal {
             /// </summary>
             public override void OnCharacteristicChanged(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic) {
                 if (characteristic != null) {
-                    var temp = characteristic.GetValue();
+                    var value = characteristic.GetValue();
 
-                    if (temp.Length != 0) {
+                    if (value.Length != 0) {
                         BluetoothLeDeviceConnectionData connectionData = BluetoothLeDeviceCollection.FindConnectionData(socket.macAddress);
 
                         if (connectionData != null) {
@@ -398,7 +398,7 @@ namespace Zebra.Sdk.Comm.Internal {
                                 var binaryWriter = connectionData.ChannelReadOutputStreamMap[characteristic.Uuid.ToString()];
 
                                 lock (binaryWriter) {
-                                    binaryWriter.Write(temp);
+                                    binaryWriter.Write(value);
                                 }
                             }
                         }
@@ -567,7 +567,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     previouslyConnectedGatt.DiscoverServices();
                 }
                 else {// no gatt exists, thus this will be the first connection
-                    var first = JavaSystem.CurrentTimeMillis();
+                    var connectStart = JavaSystem.CurrentTimeMillis();
                     this.bluetoothDevice = bluetoothAdapter.GetRemoteDevice(macAddress);
 
 #pragma warning disable 253
@@ -603,7 +603,7 @@ namespace Zebra.Sdk.Comm.Internal {
                             throw new System.IO.IOException("Bluetooth LE Gatt failed to Connect");
                         }
 
-                        if (JavaSystem.CurrentTimeMillis() >= first + DEFAULT_CONNECTION_TIMEOUT_INTERVAL) {
+                        if (JavaSystem.CurrentTimeMillis() >= connectStart + DEFAULT_CONNECTION_TIMEOUT_INTERVAL) {
                             this.Close();
                             throw new System.IO.IOException("Bluetooth LE Gatt failed to Connect");
                         }
