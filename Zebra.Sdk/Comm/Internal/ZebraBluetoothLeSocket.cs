@@ -297,8 +297,7 @@ namespace Zebra.Sdk.Comm.Internal {
             /// </summary>
             public override void OnCharacteristicWrite(BluetoothGatt gatt, BluetoothGattCharacteristic characteristic, [GeneratedEnum] GattStatus status) {
                 BluetoothLeDeviceConnectionData connectionData = BluetoothLeDeviceCollection.FindConnectionData(socket.macAddress);
-                var channelWroteFinished = connectionData.ChannelWriteFinishedMap;
-                channelWroteFinished[characteristic.Uuid] = true;
+                connectionData.ChannelWriteFinishedMap[characteristic.Uuid] = true;
                 base.OnCharacteristicWrite(gatt, characteristic, status);
             }
 
@@ -528,8 +527,7 @@ namespace Zebra.Sdk.Comm.Internal {
                     connectionData = BluetoothLeDeviceCollection.FindConnectionData(this.macAddress);
                 }
                 else {
-                    BluetoothGatt successfulGatt = connectionData.Gatt;
-                    if (successfulGatt == null) {
+                    if (connectionData.Gatt == null) {
                         throw new System.IO.IOException("No bluetoothGatt found for connection.");
                     }
                     else {
