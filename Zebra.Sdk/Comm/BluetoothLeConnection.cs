@@ -92,14 +92,14 @@ namespace Zebra.Sdk.Comm
 		public override void Open()
 		{
 			// A running classic Bluetooth inquiry is cancelled before the GATT link is opened.
-			CancelBluetoothleDiscovery();
+			CancelBluetoothDiscovery();
 
 			base.Open();
 			// The name is read after the base open, so it is blank until the connection succeeds.
 			FriendlyName = GetFriendlyNameFromDevice();
 		}
 
-		private void CancelBluetoothleDiscovery()
+		private void CancelBluetoothDiscovery()
 		{
 			BluetoothAdapter? mBluetoothAdapter = BluetoothAdapter.DefaultAdapter;
 			if (mBluetoothAdapter != null)

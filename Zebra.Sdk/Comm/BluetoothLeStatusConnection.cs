@@ -88,13 +88,13 @@ namespace Zebra.Sdk.Comm
 		public override void Open()
 		{
 			// A running classic Bluetooth inquiry is cancelled before the GATT link is opened.
-			CancelBluetoothleDiscovery();
+			CancelBluetoothDiscovery();
 
 			base.Open();
 			FriendlyName = GetFriendlyNameFromDevice();
 		}
 
-		private void CancelBluetoothleDiscovery()
+		private void CancelBluetoothDiscovery()
 		{
 			BluetoothAdapter? mBluetoothAdapter = BluetoothAdapter.DefaultAdapter;
 			if (mBluetoothAdapter != null)
