@@ -24,10 +24,10 @@ namespace Zebra.Sdk.Comm.Internal
             BluetoothLeConnection bluetoothLeConnection = new BluetoothLeConnection(macAddress, mSecMaxTimeoutForRead, mSecTimeToWaitForMoreData, context);
             // Blocks until the printer answers again; its returned text is passed on to the
             // handler.
-            String currentZPLConfig = WaitForPrinterToComeOnlineViaSgdAndGetFwVer(bluetoothLeConnection);
+            String fwVer = WaitForPrinterToComeOnlineViaSgdAndGetFwVer(bluetoothLeConnection);
 
             ZebraPrinterLinkOs zebraPrinterLinkOs = ZebraPrinterFactory.CreateLinkOsPrinter(ZebraPrinterFactory.GetInstance(bluetoothLeConnection));
-            handler.PrinterOnline(zebraPrinterLinkOs, currentZPLConfig);
+            handler.PrinterOnline(zebraPrinterLinkOs, fwVer);
         }
     }
 }
