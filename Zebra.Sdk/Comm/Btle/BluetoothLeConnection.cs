@@ -88,33 +88,33 @@ namespace Zebra.Sdk.Comm.Btle
         }
         internal BluetoothLeConnection(ConnectionInfo connectionInfo, Context context)
         {
-            String dat = connectionInfo.GetMyData();
+            String connectionData = connectionInfo.GetMyData();
             // Capture groups: [0] whole match, [1] optional prefix, [2] MAC, so a match gives 3
             // entries.
             String macRegex = "^\\s*(" + GetConnectionBuilderPrefix() + ":)?([a-fA-F0-9]{2}:[a-fA-F0-9]{2}:[a-fA-F0-9]{2}:[a-fA-F0-9]{2}:[a-fA-F0-9]{2}:[a-fA-F0-9]{2})\\s*$";
-            List<String> matches = RegexUtil.GetMatches(macRegex, dat);
+            List<String> matches = RegexUtil.GetMatches(macRegex, connectionData);
             if (matches.Count != 3)
             {
                 // Second form, where the MAC follows "mBL=" in a query-like string; group 2 holds
                 // it.
                 String btleRegex = "(.*)mBL=(.*?)&(.*)";
-                matches = RegexUtil.GetMatches(btleRegex, dat);
+                matches = RegexUtil.GetMatches(btleRegex, connectionData);
                 if (matches.Count <= 0)
                 {
                     // Last fallback takes any colon-free text as the address; a 12-digit string
                     // gets colons added by FormatMacAddress.
                     String justMyTypeRegex = "^\\s*(" + GetConnectionBuilderPrefix() + ":)?([^:]+)\\s*$";
-                    matches = RegexUtil.GetMatches(justMyTypeRegex, dat);
+                    matches = RegexUtil.GetMatches(justMyTypeRegex, connectionData);
                     if (matches.Count <= 0)
                     {
-                        throw new Zebra.Sdk.Comm.NotMyConnectionDataException("BTLE Connection doesn't understand " + dat);
+                        throw new Zebra.Sdk.Comm.NotMyConnectionDataException("BTLE Connection doesn't understand " + connectionData);
                     }
                 }
             }
-            String mc = Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(matches[2]);
+            String macAddress = Zebra.Sdk.Comm.Internal.BluetoothHelper.FormatMacAddress(matches[2]);
             this.context = context;
-            this.zebraConnector = new Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl(mc, this.context);
-            MACAddress = mc;
+            this.zebraConnector = new Zebra.Sdk.Comm.Internal.Btle.BluetoothLeZebraConnectorImpl(macAddress, this.context);
+            MACAddress = macAddress;
             maxTimeoutForRead = ConnectionA.DEFAULT_MAX_TIMEOUT_FOR_READ;
             timeToWaitForMoreData = ConnectionA.DEFAULT_TIME_TO_WAIT_FOR_MORE_DATA;
         }
