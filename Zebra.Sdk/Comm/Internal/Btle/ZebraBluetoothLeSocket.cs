@@ -115,8 +115,8 @@ namespace Zebra.Sdk.Comm.Internal.Btle
                             // Android allows only one outstanding GATT operation. Each chunk must
                             // therefore be acknowledged through the callback before the next one
                             // is sent.
-                            var writeListened = gatt.WriteCharacteristic(this.socket.sendDataCharacteristic);
-                            if (writeListened == false)
+                            var writeStarted = gatt.WriteCharacteristic(this.socket.sendDataCharacteristic);
+                            if (writeStarted == false)
                             {
                                 throw new IOException("Bluetooth LE Write failed");
                             }
@@ -225,23 +225,23 @@ namespace Zebra.Sdk.Comm.Internal.Btle
             {
                 if (tempBufferedData != null && tempBufferedData.Length > 0)
                 {
-                    int i = 0;
+                    int bytesCopied = 0;
                     // The copy is bounded by the requested count, by the room left in the
                     // destination, and by the bytes held.
                     for (int k = 0; k < count && (offset + k) < buffer.Length && k < tempBufferedData.Length; k++)
                     {
                         buffer[offset + k] = tempBufferedData[k];
-                        i++;
+                        bytesCopied++;
                     }
-                    if (i < tempBufferedData.Length)
+                    if (bytesCopied < tempBufferedData.Length)
                     {
-                        tempBufferedData = Arrays.CopyOfRange(tempBufferedData, i, tempBufferedData.Length);
+                        tempBufferedData = Arrays.CopyOfRange(tempBufferedData, bytesCopied, tempBufferedData.Length);
                     }
                     else
                     {
                         tempBufferedData = null;
                     }
-                    return i;
+                    return bytesCopied;
                 }
 
                 BluetoothLeDeviceConnectionData connection = BluetoothLeDeviceCollection.FindConnectionData(this.socket.macAddress);
@@ -409,13 +409,13 @@ namespace Zebra.Sdk.Comm.Internal.Btle
                     throw new IOException("Invalid Bluetooth Configuration");
                 }
 
-                var g = connectionData.Gatt;
+                var existingGatt = connectionData.Gatt;
                 // An existing GATT is shared: the reference count is raised and services are
                 // rediscovered to pick up this socket's characteristics.
-                if (g != null)
+                if (existingGatt != null)
                 {
                     BluetoothLeDeviceCollection.IncrementReferenceCount(this.macAddress);
-                    g.DiscoverServices();
+                    existingGatt.DiscoverServices();
                 }
                 else
                 {
