@@ -704,7 +704,7 @@ namespace Zebra.Sdk.Comm.Internal.Btle
             {
                 BluetoothLeDeviceConnectionData connection = BluetoothLeDeviceCollection.FindConnectionData(this.socket.macAddress);
                 // Subtracts the 3-byte ATT header: an MTU of 185 leaves 182 bytes per write.
-                connection.Mtu = mtu - 3;
+                connection.Mtu = mtu - MTU_OFFSET;
                 connection.WaitingForMtuToChange = false;
             }
         }
