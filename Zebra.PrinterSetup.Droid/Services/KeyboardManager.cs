@@ -15,7 +15,7 @@ public class KeyboardManager : IKeyboardManager
 
     public void DismissKeyboard()
     {
-        InputMethodManager inputMethodManager = InputMethodManager.FromContext(_activity);
+        InputMethodManager inputMethodManager = _activity.GetSystemService(Android.Content.Context.InputMethodService) as InputMethodManager;
         // The decor view's token works whichever view has focus. NotAlways leaves a keyboard open
         // if it was forced open.
         inputMethodManager.HideSoftInputFromWindow(_activity.Window.DecorView.WindowToken, HideSoftInputFlags.NotAlways);

@@ -225,7 +225,7 @@ public sealed class AppServiceTests : IDisposable
         analytics.LogPerformance("Load", TimeSpan.FromSeconds(2), values);
         Assert.Equal("Main", Assert.Single(values).Value);
         Get<IFirebaseCrashlytics>().EnableCrashlytics(true);
-        var keyboard = InputMethodManager.FromContext(Phone.Current);
+        var keyboard = (InputMethodManager)Phone.Current.GetSystemService(Android.Content.Context.InputMethodService);
         keyboard.ShowSoftInput(Phone.Current.Window.DecorView, 0);
         Get<IKeyboardManager>().DismissKeyboard();
         Assert.Null(keyboard.ShownFor);

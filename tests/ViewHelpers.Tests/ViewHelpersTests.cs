@@ -129,7 +129,7 @@ public class ViewHelpersTests
         var activity = Phone.Launch<Activity>();
         var field = new View(activity);
         Phone.RunOnMain(() => activity.SetContentView(field));
-        var keyboard = InputMethodManager.FromContext(activity);
+        var keyboard = (InputMethodManager)activity.GetSystemService(Android.Content.Context.InputMethodService);
         keyboard.ShowSoftInput(field, 0);
 
         activity.DismissKeyboard(); // nothing focused: left as is

@@ -146,8 +146,6 @@ namespace Android.Views.InputMethods
     // The soft keyboard: shown for one window at a time.
     public class InputMethodManager : Java.Lang.Object
     {
-        public static InputMethodManager FromContext(Context context) => context.GetSystemService(Context.InputMethodService) as InputMethodManager;
-
         public IBinder ShownFor { get; private set; }
 
         public bool ShowSoftInput(View view, int flags)
