@@ -148,11 +148,11 @@ namespace Zebra.PrinterSetup.Droid
             // use the two-argument form.
             if ((int)Build.VERSION.SdkInt >= 33)
             {
-                RegisterReceiver(_usbPermissionReceiver, new IntentFilter("com.zebra.printersetup.USB_PERMISSION"), ActivityFlags.FromBackground);
+                RegisterReceiver(_usbPermissionReceiver, new IntentFilter(ConnectionManager.ActionUsbPermission), ActivityFlags.FromBackground);
             }
             else
             {
-                RegisterReceiver(_usbPermissionReceiver, new IntentFilter("com.zebra.printersetup.USB_PERMISSION"));
+                RegisterReceiver(_usbPermissionReceiver, new IntentFilter(ConnectionManager.ActionUsbPermission));
             }
             RegisterReceiver(new UsbDeviceAttachedReceiver(this), new IntentFilter(UsbManager.ActionUsbDeviceAttached));
 
