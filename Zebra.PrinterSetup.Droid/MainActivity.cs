@@ -286,7 +286,7 @@ namespace Zebra.PrinterSetup.Droid
                     return;
                 }
 
-                var usbManager = ((Context)this).ApplicationContext.GetSystemService(UsbService) as UsbManager;
+                var usbManager = ApplicationContext.GetSystemService(UsbService) as UsbManager;
 
                 // Attached devices with vendor id 2655 are counted. With more than one, only
                 // MultipleUsbDevicesConnected is sent, carrying this intent's device name, and no
@@ -379,7 +379,7 @@ namespace Zebra.PrinterSetup.Droid
         /// </summary>
         public void EnableUsbListener()
         {
-            var pm = ((Context)this).ApplicationContext.PackageManager;
+            var pm = ApplicationContext.PackageManager;
 
             var status = pm.GetComponentEnabledSetting(_usbDetectComponent);
 
@@ -394,7 +394,7 @@ namespace Zebra.PrinterSetup.Droid
 
         public void DisableUsbListener()
         {
-            var pm = ((Context)this).ApplicationContext.PackageManager;
+            var pm = ApplicationContext.PackageManager;
 
             var status = pm.GetComponentEnabledSetting(_usbDetectComponent);
 
