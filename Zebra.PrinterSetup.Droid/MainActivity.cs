@@ -321,7 +321,7 @@ namespace Zebra.PrinterSetup.Droid
                     // The first discovered printer whose Address equals the USB device name wins.
                     // Finishing without a match, or any error, completes with null. Later
                     // callbacks are ignored because of TrySetResult.
-                    var dp = new DeviceDiscoveryHandler
+                    var discoveryHandler = new DeviceDiscoveryHandler
                              (
                                  x =>
                                  {
@@ -337,7 +337,7 @@ namespace Zebra.PrinterSetup.Droid
                                  }
                              );
 
-                    UsbDiscoverer.FindPrinters(this, dp);
+                    UsbDiscoverer.FindPrinters(this, discoveryHandler);
                     // This completes only through the handler callbacks above.
                     var discoveryPrinter = await tcs.Task;
                     await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
