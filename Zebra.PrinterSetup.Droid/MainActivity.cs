@@ -563,10 +563,7 @@ namespace Zebra.PrinterSetup.Droid
                     {
                         // This runs on every exit from the search, including early returns and
                         // exceptions, so the loading notification is always dismissed.
-                        var dismiss = UnitDefault
-                                                .ObserveOn(RxApp.MainThreadScheduler);
-
-                        await dismiss.DismissLoadingNotification(ApplicationBase.Current.MainPage);
+                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                     }
                 }
                 catch (Exception e)

@@ -525,8 +525,7 @@ namespace Zebra.PrinterSetup.Droid.Services
                     default:
                         // Building any other connection type runs on the thread pool so the
                         // calling thread is not blocked while it builds.
-                        var conn = await Task.Run(() => ConnectionBuilder.Build(descriptionString)).ConfigureAwait(false);
-                        return conn;
+                        return await Task.Run(() => ConnectionBuilder.Build(descriptionString)).ConfigureAwait(false);
                 }
             }
             finally
