@@ -134,7 +134,7 @@ public class ConnectionManager : IConnectionManager
                         var flag = default(PendingIntentFlags);
                         // From API 31 a PendingIntent must state its mutability. Mutable lets the
                         // system add the device and grant extras that UsbReceiver reads.
-                        if ((int)Build.VERSION.SdkInt >= 31)
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
                         {
                             flag = PendingIntentFlags.Mutable;
                         }
