@@ -153,9 +153,9 @@ public class AndroidFirebaseAnalytics : IAnalytics
         else
         {
             var bundle = new Bundle();
-            foreach (var dic in parameters)
+            foreach (var parameter in parameters)
             {
-                bundle.PutString(dic.Key, dic.Value);
+                bundle.PutString(parameter.Key, parameter.Value);
             }
 
             analytics.LogEvent(eventId, bundle);
