@@ -28,18 +28,18 @@ namespace Zebra.PrinterSetup.Droid.Extensions
         /// </summary>
         public static string GetAddress(this string key, Dictionary<string, string> variables)
         {
-            string s = null;
+            string address = null;
             if (variables.ContainsKey(key))
             {
                 var bluetoothAddress = variables[key];
 
                 if (!bluetoothAddress.Equals("000000000000"))
                 {
-                    s = bluetoothAddress.ToUpper();
+                    address = bluetoothAddress.ToUpper();
                 }
             }
 
-            return s;
+            return address;
         }
 
         public static Dictionary<string, string> GetVariables(this string url)
