@@ -12,9 +12,9 @@ namespace JalmeTra.BigBang.Droid.Views
         private GridView _gridView;
         private IListAdapter _adapter;
 
-        public GridViewBinder(GridView listView, IListAdapter adapter)
+        public GridViewBinder(GridView gridView, IListAdapter adapter)
         {
-            this._gridView = listView;
+            this._gridView = gridView;
             this._gridView.Adapter = this._adapter = adapter;
         }
 
