@@ -148,11 +148,11 @@ namespace Zebra.PrinterSetup.Droid
             // use the two-argument form.
             if ((int)Build.VERSION.SdkInt >= 33)
             {
-                RegisterReceiver(_usbPermissionReceiver, new IntentFilter("com.zebra.printersetup.USB_PERMISSION"), ActivityFlags.FromBackground);
+                RegisterReceiver(_usbPermissionReceiver, new IntentFilter(ConnectionManager.ActionUsbPermission), ActivityFlags.FromBackground);
             }
             else
             {
-                RegisterReceiver(_usbPermissionReceiver, new IntentFilter("com.zebra.printersetup.USB_PERMISSION"));
+                RegisterReceiver(_usbPermissionReceiver, new IntentFilter(ConnectionManager.ActionUsbPermission));
             }
             RegisterReceiver(new UsbDeviceAttachedReceiver(this), new IntentFilter(UsbManager.ActionUsbDeviceAttached));
 
@@ -286,7 +286,7 @@ namespace Zebra.PrinterSetup.Droid
                     return;
                 }
 
-                var usbManager = ((Context)this).ApplicationContext.GetSystemService(UsbService) as UsbManager;
+                var usbManager = ApplicationContext.GetSystemService(UsbService) as UsbManager;
 
                 // Attached devices with vendor id 2655 are counted. With more than one, only
                 // MultipleUsbDevicesConnected is sent, carrying this intent's device name, and no
@@ -321,7 +321,7 @@ namespace Zebra.PrinterSetup.Droid
                     // The first discovered printer whose Address equals the USB device name wins.
                     // Finishing without a match, or any error, completes with null. Later
                     // callbacks are ignored because of TrySetResult.
-                    var dp = new DeviceDiscoveryHandler
+                    var discoveryHandler = new DeviceDiscoveryHandler
                              (
                                  x =>
                                  {
@@ -337,7 +337,7 @@ namespace Zebra.PrinterSetup.Droid
                                  }
                              );
 
-                    UsbDiscoverer.FindPrinters(this, dp);
+                    UsbDiscoverer.FindPrinters(this, discoveryHandler);
                     // This completes only through the handler callbacks above.
                     var discoveryPrinter = await tcs.Task;
                     await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
@@ -379,7 +379,7 @@ namespace Zebra.PrinterSetup.Droid
         /// </summary>
         public void EnableUsbListener()
         {
-            var pm = ((Context)this).ApplicationContext.PackageManager;
+            var pm = ApplicationContext.PackageManager;
 
             var status = pm.GetComponentEnabledSetting(_usbDetectComponent);
 
@@ -394,7 +394,7 @@ namespace Zebra.PrinterSetup.Droid
 
         public void DisableUsbListener()
         {
-            var pm = ((Context)this).ApplicationContext.PackageManager;
+            var pm = ApplicationContext.PackageManager;
 
             var status = pm.GetComponentEnabledSetting(_usbDetectComponent);
 
@@ -563,10 +563,7 @@ namespace Zebra.PrinterSetup.Droid
                     {
                         // This runs on every exit from the search, including early returns and
                         // exceptions, so the loading notification is always dismissed.
-                        var dismiss = UnitDefault
-                                                .ObserveOn(RxApp.MainThreadScheduler);
-
-                        await dismiss.DismissLoadingNotification(ApplicationBase.Current.MainPage);
+                        await UnitDefault.ObserveOn(RxApp.MainThreadScheduler).DismissLoadingNotification(ApplicationBase.Current.MainPage);
                     }
                 }
                 catch (Exception e)
