@@ -193,8 +193,8 @@ namespace Zebra.Sdk.Comm
 		{
 			// Available() is the Java stream's count of bytes readable without blocking; this
 			// relies on the stream being an InputStreamInvoker.
-			var a = inputStream.BaseStream as Android.Runtime.InputStreamInvoker;
-			return a.BaseInputStream.Available();
+			var invoker = inputStream.BaseStream as Android.Runtime.InputStreamInvoker;
+			return invoker.BaseInputStream.Available();
 		}
 
 		public int TimeToWaitBeforeClose

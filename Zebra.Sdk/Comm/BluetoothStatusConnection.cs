@@ -182,10 +182,10 @@ namespace Zebra.Sdk.Comm
 
 		public override int BytesAvailable()
 		{
-			var a = inputStream.BaseStream as Android.Runtime.InputStreamInvoker;
+			var invoker = inputStream.BaseStream as Android.Runtime.InputStreamInvoker;
 			// Relies on the input stream being an InputStreamInvoker; returns the Java stream's
 			// count of bytes readable without blocking.
-			return a.BaseInputStream.Available();
+			return invoker.BaseInputStream.Available();
 		}
 	}
 }
