@@ -49,8 +49,8 @@ namespace Zebra.Sdk.Printer.Discovery
 			{
 				// Without a default adapter no Bluetooth printer is reported, and the network step
 				// still runs.
-				BluetoothAdapter b = BluetoothAdapter.DefaultAdapter;
-				if (b != null)
+				BluetoothAdapter adapter = BluetoothAdapter.DefaultAdapter;
+				if (adapter != null)
 				{
 					// Example: AC3FA41B2C5D becomes AC:3F:A4:1B:2C:5D. Values of another length
 					// pass through unchanged, and if the address check rejects them no printer is
@@ -58,7 +58,7 @@ namespace Zebra.Sdk.Printer.Discovery
 					string macAddress = FormatBluetoothAddress(bluetoothMacAddress);
 					if (BluetoothAdapter.CheckBluetoothAddress(macAddress))
 					{
-						BluetoothDevice device = b.GetRemoteDevice(FormatBluetoothAddress(bluetoothMacAddress));
+						BluetoothDevice device = adapter.GetRemoteDevice(FormatBluetoothAddress(bluetoothMacAddress));
 						discoveryHandler.FoundPrinter(new DiscoveredPrinterBluetooth(device.Address, device.Name));
 					}
 				}
@@ -66,13 +66,13 @@ namespace Zebra.Sdk.Printer.Discovery
 
 			else if (bluetoothLEMacAddress != null)
 			{
-				BluetoothAdapter b = BluetoothAdapter.DefaultAdapter;
-				if (b != null)
+				BluetoothAdapter adapter = BluetoothAdapter.DefaultAdapter;
+				if (adapter != null)
 				{
 					string macAddress = FormatBluetoothAddress(bluetoothLEMacAddress);
 					if (BluetoothAdapter.CheckBluetoothAddress(macAddress))
 					{
-						BluetoothDevice device = b.GetRemoteDevice(FormatBluetoothAddress(bluetoothLEMacAddress));
+						BluetoothDevice device = adapter.GetRemoteDevice(FormatBluetoothAddress(bluetoothLEMacAddress));
 					}
 				}
 			}
