@@ -23,12 +23,12 @@ namespace Zebra.Sdk.Printer.Discovery
 			// is still always called.
 			if (usbService != null && Build.VERSION.SdkInt >= BuildVersionCodes.HoneycombMr1)
 			{
-				IDictionary<string, UsbDevice> d = usbService.DeviceList;
-				foreach (UsbDevice u in d.Values)
+				IDictionary<string, UsbDevice> devices = usbService.DeviceList;
+				foreach (UsbDevice device in devices.Values)
 				{
-					if (IsZebraUsbDevice(u))
+					if (IsZebraUsbDevice(device))
 					{
-						discoveryHandler.FoundPrinter(new DiscoveredPrinterUsb(u.DeviceName, usbService, u));
+						discoveryHandler.FoundPrinter(new DiscoveredPrinterUsb(device.DeviceName, usbService, device));
 					}
 				}
 			}
