@@ -30,7 +30,7 @@ namespace Zebra.Sdk.Graphics.Internal
             {
                 for (int j = 0; j < width; j++)
                 {
-                    bool b = GetBit(curByte, curBit);
+                    bool isBlack = GetBit(curByte, curBit);
                     curBit++;
                     if (curBit > 7)
                     {
@@ -39,7 +39,7 @@ namespace Zebra.Sdk.Graphics.Internal
                         // any missing data is drawn black.
                         curByte = (byte)grfData.ReadByte();
                     }
-                    bitmap.SetPixel(j, i, b ? AndroidColor.Black : AndroidColor.White);
+                    bitmap.SetPixel(j, i, isBlack ? AndroidColor.Black : AndroidColor.White);
                 }
                 if (curBit != 0)
                 {
