@@ -25,7 +25,7 @@ namespace Zebra.Sdk.Comm.Internal
             // Keeps scanning until a USB printer is found; TimeoutCheck is the only other way out.
             while (true)
             {
-                UsbDiscoveyHandler handle = new UsbDiscoveyHandler();
+                UsbDiscoveryHandler handle = new UsbDiscoveryHandler();
 
                 UsbDiscoverer.FindPrinters(oldConnection.Manager, handle);
                 // FindPrinters reports through the handler; this polls every 10 ms until it says
@@ -66,7 +66,7 @@ namespace Zebra.Sdk.Comm.Internal
             }
         }
 
-        private class UsbDiscoveyHandler : DiscoveryHandler
+        private class UsbDiscoveryHandler : DiscoveryHandler
         {
             public bool DiscoveryComplete { get; private set; } = false;
                 public UsbDevice Device { get; private set; } = null;
