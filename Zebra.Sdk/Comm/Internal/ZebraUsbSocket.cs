@@ -82,7 +82,7 @@ namespace Zebra.Sdk.Comm.Internal
 
         internal string GetDeviceIdString()
         {
-            var VENDOR_SPECIFIC_INTERFACE = 0xA1;
+            var CLASS_SPECIFIC_INTERFACE = 0xA1;
             var CONNECTION_INTERFACE = 0;
             var CONNECTION_ALTERNATE_SETTING = 0;
             var GET_DEVICE_ID_COMMAND = 0;
@@ -91,7 +91,7 @@ namespace Zebra.Sdk.Comm.Internal
             var buffer = new byte[256];
             // Class-specific device-to-host request 0 on interface 0, alternate setting 0, with a
             // 2000 ms timeout and at most 256 bytes returned.
-            var size = connection.ControlTransfer((UsbAddressing)VENDOR_SPECIFIC_INTERFACE, GET_DEVICE_ID_COMMAND, CONNECTION_ALTERNATE_SETTING, CONNECTION_INTERFACE, buffer, buffer.Length, timeout);
+            var size = connection.ControlTransfer((UsbAddressing)CLASS_SPECIFIC_INTERFACE, GET_DEVICE_ID_COMMAND, CONNECTION_ALTERNATE_SETTING, CONNECTION_INTERFACE, buffer, buffer.Length, timeout);
 
             if (size <= 0)
             {
