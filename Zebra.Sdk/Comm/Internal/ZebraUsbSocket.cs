@@ -38,11 +38,11 @@ namespace Zebra.Sdk.Comm.Internal
             for (int i = 0; i < usbInterface.EndpointCount; i++)
             {
                 var endpoint = usbInterface.GetEndpoint(i);
-                if ((int)endpoint.Direction == 0 && endpoint.Type == UsbAddressing.XferBulk)
+                if (endpoint.Direction == UsbAddressing.Out && endpoint.Type == UsbAddressing.XferBulk)
                 {
                     outEndpoint = endpoint;
                 }
-                else if ((int)endpoint.Direction == 128 && endpoint.Type == UsbAddressing.XferBulk)
+                else if (endpoint.Direction == UsbAddressing.In && endpoint.Type == UsbAddressing.XferBulk)
                 {
                     inEndpoint = endpoint;
                 }
