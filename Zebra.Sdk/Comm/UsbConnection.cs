@@ -56,7 +56,7 @@ namespace Zebra.Sdk.Comm
         /// <param name = "manager">The USB manager.</param>
         /// <param name = "device">The USB device.</param>
         public UsbConnection(UsbManager manager, UsbDevice device)
-        : this(manager, device, 5000, 500)
+        : this(manager, device, DEFAULT_MAX_TIMEOUT_FOR_READ, DEFAULT_TIME_TO_WAIT_FOR_MORE_DATA)
         {
         }
 
