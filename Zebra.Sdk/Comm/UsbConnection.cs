@@ -185,11 +185,11 @@ namespace Zebra.Sdk.Comm
 
                     if (map.Contains("SERIAL_NUMBER"))
                     {
-                        map["SERIAL_NUMBER"] = (Object)serialNumber;
+                        map["SERIAL_NUMBER"] = serialNumber;
                     }
                     else
                     {
-                        map.Add("SERIAL_NUMBER", (Object)serialNumber);
+                        map.Add("SERIAL_NUMBER", serialNumber);
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace Zebra.Sdk.Comm
             String serialNumber = "";
 
             // Card printers are not sent the getvar command; they keep an empty serial here.
-            if (!UsbUtils.IsCardPrinter((ConnectionAttributes)))
+            if (!UsbUtils.IsCardPrinter(ConnectionAttributes))
             {
                 try
                 {

@@ -52,7 +52,7 @@ namespace Zebra.Sdk.Comm.Internal
 
             if (connectionAttributes.Contains("MFG"))
             {
-                String mfg = ((String)connectionAttributes["MFG"]).ToString();
+                String mfg = (String)connectionAttributes["MFG"];
                 // Narrower than IsCardPrinter: the whole maker name must match exactly, ignoring
                 // case and surrounding spaces.
                 if (mfg.Trim().Equals("zebra digital card printer", StringComparison.OrdinalIgnoreCase) ||
@@ -75,20 +75,20 @@ namespace Zebra.Sdk.Comm.Internal
             // The map keeps one entry per key: existing keys are overwritten, new ones added.
             if (map.Contains("SERIAL_NUMBER"))
             {
-                map["SERIAL_NUMBER"] = (Object)serialNumber;
+                map["SERIAL_NUMBER"] = serialNumber;
             }
             else
             {
-                map.Add("SERIAL_NUMBER", (Object)serialNumber);
+                map.Add("SERIAL_NUMBER", serialNumber);
             }
 
             if (map.Contains("ADDRESS"))
             {
-                map["ADDRESS"] = (Object)symbolicName;
+                map["ADDRESS"] = symbolicName;
             }
             else
             {
-                map.Add("ADDRESS", (Object)symbolicName);
+                map.Add("ADDRESS", symbolicName);
             }
         }
 
@@ -137,11 +137,11 @@ namespace Zebra.Sdk.Comm.Internal
                         case "MANUFACTURER":
                             if (map.Contains("MFG"))
                             {
-                                map["MFG"] = (Object)value;
+                                map["MFG"] = value;
                             }
                             else
                             {
-                                map.Add("MFG", (Object)value);
+                                map.Add("MFG", value);
                             }
                             break;
 
@@ -149,11 +149,11 @@ namespace Zebra.Sdk.Comm.Internal
                         case "MODEL":
                             if (map.Contains("MODEL"))
                             {
-                                map["MODEL"] = (Object)value;
+                                map["MODEL"] = value;
                             }
                             else
                             {
-                                map.Add("MODEL", (Object)value);
+                                map.Add("MODEL", value);
                             }
                             break;
 
@@ -161,11 +161,11 @@ namespace Zebra.Sdk.Comm.Internal
                         case "COMMAND SET":
                             if (map.Contains("CMD"))
                             {
-                                map["CMD"] = (Object)value;
+                                map["CMD"] = value;
                             }
                             else
                             {
-                                map.Add("CMD", (Object)value);
+                                map.Add("CMD", value);
                             }
                             break;
 
@@ -173,11 +173,11 @@ namespace Zebra.Sdk.Comm.Internal
                         case "SERIAL NUMBER":
                             if (map.Contains("SERIAL_NUMBER"))
                             {
-                                map["SERIAL_NUMBER"] = (Object)value;
+                                map["SERIAL_NUMBER"] = value;
                             }
                             else
                             {
-                                map.Add("SERIAL_NUMBER", (Object)value);
+                                map.Add("SERIAL_NUMBER", value);
                             }
                             break;
                     }
