@@ -220,8 +220,7 @@ namespace Zebra.Sdk.Comm
                     // Asks the printer for device.unique_id; the quoted reply is stripped of its
                     // quotes below.
                     Write(System.Text.Encoding.UTF8.GetBytes("! U1 getvar \"device.unique_id\"\r\n"));
-                    var barray = Read();
-                    String response = System.Text.Encoding.UTF8.GetString(barray);
+                    String response = System.Text.Encoding.UTF8.GetString(Read());
                     if (!string.IsNullOrEmpty(response))
                     {
                         serialNumber = StringUtilities.StripQuotes(response);
