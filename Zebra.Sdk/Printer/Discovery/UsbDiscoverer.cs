@@ -13,8 +13,7 @@ namespace Zebra.Sdk.Printer.Discovery
 		private static readonly int ZEBRA_USB_VID = 0x0A5F;
 		public static void FindPrinters(Context context, DiscoveryHandler discoveryHandler)
 		{
-			Java.Lang.Object s = context.GetSystemService(Context.UsbService);
-			FindPrinters((UsbManager) s, discoveryHandler);
+			FindPrinters((UsbManager)context.GetSystemService(Context.UsbService), discoveryHandler);
 		}
 
 		public static void FindPrinters(UsbManager usbService, DiscoveryHandler discoveryHandler)
