@@ -56,7 +56,7 @@ namespace Zebra.Sdk.Comm
         /// <param name = "manager">The USB manager.</param>
         /// <param name = "device">The USB device.</param>
         public UsbConnection(UsbManager manager, UsbDevice device)
-        : this(manager, device, 5000, 500)
+        : this(manager, device, DEFAULT_MAX_TIMEOUT_FOR_READ, DEFAULT_TIME_TO_WAIT_FOR_MORE_DATA)
         {
         }
 
@@ -185,11 +185,11 @@ namespace Zebra.Sdk.Comm
 
                     if (map.Contains("SERIAL_NUMBER"))
                     {
-                        map["SERIAL_NUMBER"] = (Object)serialNumber;
+                        map["SERIAL_NUMBER"] = serialNumber;
                     }
                     else
                     {
-                        map.Add("SERIAL_NUMBER", (Object)serialNumber);
+                        map.Add("SERIAL_NUMBER", serialNumber);
                     }
                 }
             }
@@ -212,7 +212,7 @@ namespace Zebra.Sdk.Comm
             String serialNumber = "";
 
             // Card printers are not sent the getvar command; they keep an empty serial here.
-            if (!UsbUtils.IsCardPrinter((ConnectionAttributes)))
+            if (!UsbUtils.IsCardPrinter(ConnectionAttributes))
             {
                 try
                 {
@@ -220,8 +220,7 @@ namespace Zebra.Sdk.Comm
                     // Asks the printer for device.unique_id; the quoted reply is stripped of its
                     // quotes below.
                     Write(System.Text.Encoding.UTF8.GetBytes("! U1 getvar \"device.unique_id\"\r\n"));
-                    var barray = Read();
-                    String response = System.Text.Encoding.UTF8.GetString(barray);
+                    String response = System.Text.Encoding.UTF8.GetString(Read());
                     if (!string.IsNullOrEmpty(response))
                     {
                         serialNumber = StringUtilities.StripQuotes(response);

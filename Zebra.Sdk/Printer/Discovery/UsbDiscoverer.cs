@@ -13,8 +13,7 @@ namespace Zebra.Sdk.Printer.Discovery
 		private static readonly int ZEBRA_USB_VID = 0x0A5F;
 		public static void FindPrinters(Context context, DiscoveryHandler discoveryHandler)
 		{
-			Java.Lang.Object s = context.GetSystemService(Context.UsbService);
-			FindPrinters((UsbManager) s, discoveryHandler);
+			FindPrinters((UsbManager)context.GetSystemService(Context.UsbService), discoveryHandler);
 		}
 
 		public static void FindPrinters(UsbManager usbService, DiscoveryHandler discoveryHandler)
@@ -23,12 +22,12 @@ namespace Zebra.Sdk.Printer.Discovery
 			// is still always called.
 			if (usbService != null && Build.VERSION.SdkInt >= BuildVersionCodes.HoneycombMr1)
 			{
-				IDictionary<string, UsbDevice> d = usbService.DeviceList;
-				foreach (UsbDevice u in d.Values)
+				IDictionary<string, UsbDevice> devices = usbService.DeviceList;
+				foreach (UsbDevice device in devices.Values)
 				{
-					if (IsZebraUsbDevice(u))
+					if (IsZebraUsbDevice(device))
 					{
-						discoveryHandler.FoundPrinter(new DiscoveredPrinterUsb(u.DeviceName, usbService, u));
+						discoveryHandler.FoundPrinter(new DiscoveredPrinterUsb(device.DeviceName, usbService, device));
 					}
 				}
 			}
